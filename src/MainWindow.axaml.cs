@@ -1,0 +1,746 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using GalmeVik.Core.Crypto;
+using GalmeVik.Core.Iso8583.Engine;
+using GalmeVik.Core.Iso8583.Engine.Decoding;
+using GalmeVik.Core.Iso8583.Engine.Encoding;
+using GalmeVik.Core.Iso8583.Models;
+using GalmeVik.Core.Iso8583.Parsers;
+using GalmeVik.Core.Iso8583.Specs;
+using GalmeVik.Core.Iso8583.Validation;
+using GalmeVik.Core.Template.Parser;
+using GalmeVik.Data.Context;
+using GalmeVik.Data.Models;
+using GalmeVik.Data.Models.Common;
+using GalmeVik.Data.Repositories;
+using GalmeVik.Engine.Execution;
+using GalmeVik.Logging;
+using GalmeVik.Logging.Models;
+using GalmeVik.Network.Client;
+using GalmeVik.Network.Server;
+using Microsoft.Extensions.Logging;
+using MessageTemplate = GalmeVik.Data.Models.MessageTemplate;
+using Microsoft.EntityFrameworkCore;
+using MsLogLevel = Microsoft.Extensions.Logging.LogLevel;
+using System;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+
+namespace GalmeVik
+{
+    public partial class MainWindow : Window
+    {
+        private StackPanel CreateSuiteNode(GalmeVik.Data.Models.TestSuites suite, bool isExpanded)
+        {
+            var container = new StackPanel
+            {
+                Margin = new Thickness(0, 0, 0, 4)
+            };
+
+            // Suite header
+            var headerButton = new Button
+            {
+                Background = Brushes.Transparent,
+                BorderThickness = new Thickness(0),
+                Padding = new Thickness(12, 8),
+                CornerRadius = new CornerRadius(8),
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
+                ContextMenu = BuildSuiteContextMenu(suite)
+            };
+
+            var headerPanel = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8
+            };
+
+            var chevron = new TextBlock
+            {
+                Text = isExpanded ? "▼" : "▶",
+                FontSize = 12
+            };
+            BindTheme(chevron, TextBlock.ForegroundProperty, "Muted");
+
+            var title = new TextBlock
+            {
+                Text = suite.Name,
+                FontWeight = FontWeight.Medium
+            };
+            BindTheme(title, TextBlock.ForegroundProperty, "Slate");
+
+            headerPanel.Children.Add(chevron);
+            headerPanel.Children.Add(title);
+
+            headerButton.Content = headerPanel;
+
+            // Test cases container
+            var testCasesPanel = new StackPanel
+            {
+                Margin = new Thickness(24, 4, 0, 0),
+                IsVisible = isExpanded
+            };
+
+            // Toggle suite
+            headerButton.Click += (s, e) =>
+            {
+                // The expanded state lives in _expandedSuiteIds, so a suite stays open or closed
+                // when the tree is rebuilt.
+                var visible = !testCasesPanel.IsVisible;
+                testCasesPanel.IsVisible = visible;
+
+                chevron.Text = visible ? "▼" : "▶";
+
+                if (visible)
+                {
+                    _expandedSuiteIds.Add(suite.Id);
+                }
+                else
+                {
+                    _expandedSuiteIds.Remove(suite.Id);
+                }
+            };
+
+            // An empty suite still shows its panel with a placeholder, so expanding it gives
+            // visible feedback.
+            if (suite.TestCases.Count == 0)
+            {
+                var emptyText = new TextBlock
+                {
+                    Text = "(no test cases)",
+                    FontSize = 12,
+                    FontStyle = FontStyle.Italic,
+                    Margin = new Thickness(12, 4)
+                };
+                BindTheme(emptyText, TextBlock.ForegroundProperty, "Subtle");
+                testCasesPanel.Children.Add(emptyText);
+            }
+
+            foreach (var testCase in suite.TestCases.OrderBy(tc => tc.SortOrder))
+            {
+                var testText = new TextBlock
+                {
+                    Text = testCase.Name,
+                    FontSize = 13,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    TextTrimming = TextTrimming.CharacterEllipsis
+                };
+                BindTheme(testText, TextBlock.ForegroundProperty, "Muted");
+
+                // Native button → tap, Enter and Space, with keyboard focus and an accessible name.
+                var testButton = new Button
+                {
+                    Background = Brushes.Transparent,
+                    BorderThickness = new Thickness(0),
+                    Padding = new Thickness(12, 8),
+                    Margin = new Thickness(0, 2),
+                    CornerRadius = new CornerRadius(8),
+                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                    HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                    Content = BuildTestCaseRow(testCase, testText, out var turnaround)
+                };
+                // The turnaround text doubles as the tooltip and the accessible name, so screen
+                // readers announce what the row shows on hover.
+                ToolTip.SetTip(testButton, turnaround);
+                AutomationProperties.SetName(testButton, turnaround);
+
+                // The name and id are copied into locals so each click handler uses its own case
+                // rather than the loop variable.
+                var testName = testCase.Name;
+                var testCaseId = testCase.Id;
+
+                testButton.Click += (s, e) =>
+                {
+                    // Selecting a case makes Send compose its wire message.
+                    _selectedTestCaseId = testCaseId;
+
+                    SelectTestButton(testButton, testText);
+                    _logger.LogInformation($"Selected test case: {testName}");
+                    // Fire-and-forget: the label switches between Send and Listen once the case
+                    // loads, without blocking the click.
+                    _ = RefreshSendButtonForSelectionAsync();
+                };
+
+                testButton.DoubleTapped += (s, e) => OpenTestCaseEditor(testCaseId);
+
+                testCasesPanel.Children.Add(testButton);
+
+                // Restore selection visual state after a re-render.
+                if (testCaseId == _selectedTestCaseId)
+                {
+                    SelectTestButton(testButton, testText);
+                }
+            }
+
+            container.Children.Add(headerButton);
+            container.Children.Add(testCasesPanel);
+
+            return container;
+        }
+
+        private void InitializeLogs()
+        {
+            _logger.LogInformation("Application started");
+            _logger.LogInformation("ISO8583 Simulator initialized");
+            _logger.LogInformation("Ready to connect...");
+        }
+
+        private void OnMessageReceived(byte[] payload)
+        {
+            try
+            {
+                if (payload == null || payload.Length == 0)
+                {
+                    _logger.LogError("Payload is empty");
+                    return;
+                }
+
+                // Responder mode answers the request on the UI thread.
+                if (_armedResponder != null)
+                {
+                    Dispatcher.UIThread.Post(() => RespondToRequestAsync(payload, null));
+                    return;
+                }
+
+                // A response is parsed with the spec the last request was built with, so a case
+                // using its own spec decodes its reply the same way; the window's spec is only the
+                // fallback.
+                var spec = _lastRequestSpec ?? _spec;
+
+                if (_isoEngine != null && spec != null)
+                {
+                    try
+                    {
+                        var parsed = _isoEngine.Parse(payload, spec);
+
+                        LogMessageBlock("<<", "Received response", payload, parsed, spec);
+                        LogResponseValidation(parsed);
+                        return;
+                    }
+                    catch (Exception exe)
+                    {
+                        _logger.LogWarning(exe, "Could not parse received response.");
+                    }
+                }
+
+                // Reached when no engine or spec is available or parsing threw; the bytes are
+                // still logged so nothing received is lost from the log.
+                LogRawMessage("<<", payload);
+            }
+            finally
+            {
+                // The request/response waiter is completed here in the finally, so it fires on
+                // every path: empty payload, responder hand-off, parse failure or success.
+                // TrySetResult plus the IsCompleted check keeps a second arrival from throwing
+                // when the waiter is already done.
+                var pending = _pendingResponse;
+                if (pending != null && !pending.Task.IsCompleted)
+                {
+                    pending.TrySetResult(payload);
+                }
+            }
+        }
+
+        private async void BtnConnect_Click(object sender, RoutedEventArgs e)
+        {
+            LoadConnectionSettings();
+
+            if (_DBconnection != null)
+            {
+                // Mode "C" selects client mode. Any other value runs the server.
+                if (_DBconnection.Mode == "C")
+                {
+                    if (string.IsNullOrWhiteSpace(_DBconnection.Host) ||
+                        _DBconnection.Port <= 0)
+                    {
+                        _logger.LogError("Invalid connection settings.");
+                        return;
+                    }
+
+                    // An earlier client is disposed before the new one is made, so two connections
+                    // never deliver messages to OnMessageReceived at once.
+                    if (_client != null)
+                    {
+                        await _client.DisposeAsync();
+                        _client = null;
+                    }
+
+                    _logger.LogInformation(
+                        $"Connecting to {_DBconnection.Host}:{_DBconnection.Port}...");
+
+                    // Each message on the wire is framed with a two-byte header.
+                    _client = new TcpIsoClient(new TwoByteHeaderFramer(), _loggerFactory.CreateLogger<TcpIsoClient>())
+                    {
+                        Host = _DBconnection.Host!,
+                        Port = _DBconnection.Port,
+                        AutoReconnect = _DBconnection.AutoConnect,
+                        ConnectTimeoutMs = _DBconnection.Timeout,
+                        ReconnectDelayMs = _DBconnection.ReconnectDelay
+                    };
+
+                    _client.StateChanged += state => { _logger.LogInformation($"State → {state}"); };
+
+                    _client.MessageReceived += OnMessageReceived;
+
+
+                    try
+                    {
+                        await _client.ConnectAsync();
+
+                        _isConnected = true;
+
+                        BtnConnect.IsEnabled = false;
+                        BtnDisconnect.IsEnabled = true;
+
+                        // 🔥 UPDATE UI STATUS
+                        StatusIndicator.Fill = new SolidColorBrush(Color.Parse("#22C55E"));
+                        StatusText.Text = "Connected";
+                        StatusText.Foreground = new SolidColorBrush(Color.Parse("#22C55E"));
+
+                        _logger.LogInformation("Connected successfully");
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Connection failed");
+
+                        BtnConnect.IsEnabled = true;
+                        BtnDisconnect.IsEnabled = false;
+                    }
+                }
+                else
+                {
+                    try
+                    {
+                        InitServer();
+
+                        _logger.LogInformation("Server started, waiting for clients...");
+
+                        // Server is "connected" once listening
+                        _isConnected = true;
+
+                        BtnConnect.IsEnabled = false;
+                        BtnDisconnect.IsEnabled = true;
+
+                        // UPDATE UI STATUS
+                        StatusIndicator.Fill = new SolidColorBrush(Color.Parse("#22C55E"));
+                        StatusText.Text = "Server Running";
+                        StatusText.Foreground = new SolidColorBrush(Color.Parse("#22C55E"));
+
+
+                        // This handler is added on every successful server start, so after
+                        // repeated starts it is attached once per start.
+                        OnIsoRequestReceived += (clientId, msg) => { _logger.LogInformation("Handled externally → MTI " + msg.Mti); };
+
+
+
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Failed to start server");
+
+                        BtnConnect.IsEnabled = true;
+                        BtnDisconnect.IsEnabled = false;
+                    }
+                }
+            }
+            else
+            {
+                _logger.LogError($"Connection not found.");
+            }
+        }
+
+        private async void BtnDisconnect_Click(object sender, RoutedEventArgs e)
+        {
+            // The buttons flip before any teardown, so a slow or failing disconnect cannot be
+            // clicked twice. The status text below is updated only when teardown succeeds.
+            _isConnected = false;
+            BtnConnect.IsEnabled = true;
+            BtnDisconnect.IsEnabled = false;
+
+            if (_DBconnection!.Mode == "C")
+            {
+                if (_client == null)
+                {
+                    _logger.LogWarning("Client is not initialized");
+                    return;
+                }
+
+                try
+                {
+                    // AutoReconnect is turned off first, so the client does not reconnect on its
+                    // own while it is being disconnected.
+                    _client.AutoReconnect = false;
+
+                    _logger.LogInformation("Disconnecting client...");
+
+                    await _client.DisconnectAsync();
+
+                    await _client.DisposeAsync();
+                    // Clearing the field lets the next Connect build a fresh client instead of
+                    // reusing a disposed one.
+                    _client = null;
+
+                    _isConnected = false;
+
+                    BtnConnect.IsEnabled = true;
+                    BtnDisconnect.IsEnabled = false;
+
+                    // UPDATE UI STATUS
+                    StatusIndicator.Fill = new SolidColorBrush(Color.Parse("#EF4444"));
+                    StatusText.Text = "Disconnected";
+                    StatusText.Foreground = new SolidColorBrush(Color.Parse("#F87171"));
+
+                    _logger.LogInformation("Client disconnected successfully");
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Error while disconnecting client");
+                }
+            }
+            else
+            {
+                if (_server == null)
+                {
+                    _logger.LogWarning("Server is not initialized");
+                    return;
+                }
+
+                if (!_server.IsListening)
+                {
+                    _logger.LogWarning("Server already stopped");
+                    return;
+                }
+
+                await _server.StopAsync();
+
+                _logger.LogInformation("Server stopped from UI");
+            }
+            // UPDATE STATUS (shared)
+            StatusIndicator.Fill = new SolidColorBrush(Color.Parse("#EF4444"));
+            StatusText.Text = "Disconnected";
+            StatusText.Foreground = new SolidColorBrush(Color.Parse("#F87171"));
+
+        }
+
+        private async void BtnSend_Click(object sender, RoutedEventArgs e)
+        {
+            if (_isSending)
+            {
+                return; // do not re-enter while a run is in flight
+            }
+
+            if (_selectedTestCaseId is null)
+            {
+                _logger.LogWarning("Select a test case in the tree first - Send builds the message from the selected case.");
+                return;
+            }
+
+            if (!EnsureConnectionReady(out var mode))
+            {
+                return;
+            }
+
+            // A missing or below-one iteration count becomes one, so at least one message or
+            // request is always handled.
+            int iterations = (int)(NumIterations.Value ?? 1);
+            if (iterations < 1)
+            {
+                iterations = 1;
+            }
+
+            // A case with its response enabled listens instead of sending.
+            var testCase = await LoadSelectedTestCaseAsync();
+            // A case that fails to load (null) is sent as an ordinary message. Only a loaded case
+            // with its response enabled arms the responder, which holds the sending state until it
+            // disarms.
+            if (testCase != null && testCase.ResponseEnabled)
+            {
+                ArmResponder(testCase, iterations);
+                return;
+            }
+
+            // The token source exists only for this run and is disposed and cleared in finally, so
+            // a Stop pressed after the run finds no stale source.
+            _runCts = new CancellationTokenSource();
+            SetSendingState(true);
+
+            try
+            {
+                await RunIterationsAsync(mode, iterations, _runCts.Token);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Send failed");
+            }
+            finally
+            {
+                SetSendingState(false);
+                _runCts.Dispose();
+                _runCts = null;
+            }
+        }
+
+        private void LogUnarmedRequestHint()
+        {
+            var name = _selectedResponderName;
+
+            if (name != null)
+            {
+                _logger.LogWarning("Nothing is listening, so no reply was sent. '{Name}' has a response ready - press Listen to answer.", name);
+            }
+            else
+            {
+                _logger.LogWarning("Nothing is listening, so no reply was sent. Select a test case with an active response, then press Listen.");
+            }
+        }
+
+        // Whether the selected test case has responder capabilities toggled on, and
+        // what the call to action should say — Send Message, or Listen for a Request.
+        private async Task RefreshSendButtonForSelectionAsync()
+        {
+            TestCase? selected = await LoadSelectedTestCaseAsync();
+
+            // The button says Listen only for a loaded case with its response enabled. A deleted
+            // or unselected case falls back to Send.
+            _selectedResponderName = (selected != null && selected.ResponseEnabled) ? selected.Name : null;
+
+            bool listening = _selectedResponderName != null;
+
+            SendButtonLabel.Text = listening ? "Listen for Request" : "Send Message";
+            BtnSend.SetValue(ToolTip.TipProperty, listening
+                ? "Wait for an incoming request and reply with this test case's response"
+                : "Select a test case, then send (Ctrl+Enter)");
+        }
+
+        private async Task<TestCase?> LoadSelectedTestCaseAsync()
+        {
+            if (!_selectedTestCaseId.HasValue)
+            {
+                return null;
+            }
+
+            // A short-lived context per lookup means the case is read fresh, so edits made in the
+            // editor are picked up on the next selection or send.
+            using var db = new AppDbContext();
+            return await db.TestCases.FindAsync(_selectedTestCaseId.Value);
+        }
+
+        // Arm as a responder. With more than one response-enabled case in the
+        // suite, each request is answered by the first rule that matches it.
+        private void ArmResponder(TestCase testCase, int count)
+        {
+            // Arming only records state. Requests are answered as they arrive through
+            // OnMessageReceived, and the count falls by one per reply until it reaches zero.
+            _armedResponder = testCase;
+            _armedRemaining = count;
+            _armedRules = LoadResponderRules(testCase);
+            SetSendingState(true);
+
+            // With zero or one rule this logs as a single-case responder. The selected case is
+            // always the fallback, even when it sits later in the sort order than the rules.
+            if (_armedRules.Count <= 1)
+            {
+                _logger.LogInformation(
+                    "Listening as acquirer with '{Name}'. Waiting for {Count} request(s); Stop cancels.",
+                    testCase.Name, count);
+            }
+            else
+            {
+                _logger.LogInformation(
+                    "Listening as acquirer with {Rules} rule(s) from the suite. Waiting for {Count} request(s); Stop cancels.",
+                    _armedRules.Count, count);
+                foreach (TestCase rule in _armedRules)
+                {
+                    _logger.LogInformation("  rule: {Mti} {Name}",
+                        string.IsNullOrWhiteSpace(rule.Mti) ? "(any)" : rule.Mti, rule.Name);
+                }
+                _logger.LogInformation("  no match falls back to '{Fallback}'.", testCase.Name);
+            }
+        }
+
+        // Every response-enabled case of the suite, lowest sort order first.
+        // If they cannot be loaded, the selected case is the only rule.
+        private List<TestCase> LoadResponderRules(TestCase testCase)
+        {
+            try
+            {
+                using var db = new AppDbContext();
+                // The selected case is in this list only if it still has its response enabled in
+                // the database. A case without a suite match still acts as the fallback in
+                // RespondToRequestAsync.
+                return db.TestCases
+                    .Where(tc => tc.TestSuiteId == testCase.TestSuiteId && tc.ResponseEnabled)
+                    .OrderBy(tc => tc.SortOrder)
+                    .ToList();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Could not load the suite's other responder cases.");
+                // Falls back to a single rule, so a database failure still leaves a working
+                // responder.
+                return new List<TestCase> { testCase };
+            }
+        }
+
+        private void DisarmResponder(string reason)
+        {
+            // Disarming when nothing is armed does nothing, so several failure paths can call it
+            // without resetting the sending state twice.
+            if (_armedResponder == null)
+            {
+                return;
+            }
+
+            _logger.LogInformation("Stopped listening: {Reason}", reason);
+
+            _armedResponder = null;
+            _armedRules = new List<TestCase>();
+            _armedRemaining = 0;
+            SetSendingState(false);
+        }
+
+        // Answer one inbound request with the response of the rule it matches.
+        private async Task RespondToRequestAsync(byte[] payload, string? clientId)
+        {
+            TestCase? testCase = _armedResponder;
+            if (testCase is null)
+            {
+                return;
+            }
+
+            // The armed case's spec decodes the request and encodes the reply. When that spec does
+            // not resolve, the window's spec is used.
+            SpecProfile inboundSpec = ResolveSpec(testCase.SpecId) ?? _spec!;
+
+            try
+            {
+                var request = _isoEngine!.Parse(payload, inboundSpec);
+                LogMessageBlock("<<", "Incoming request", payload, request, inboundSpec);
+
+                // The first matching rule answers. With no match the selected case answers anyway,
+                // so a request always gets a reply while armed.
+                var (match, evaluations) = ResponderEngine.SelectRule(_armedRules, request);
+                TestCase answering = match?.Rule ?? testCase;
+
+                if (match != null)
+                {
+                    _logger.LogInformation("Rule '{Name}' answers this request ({Conditions} condition(s) matched).",
+                        answering.Name, match.Conditions);
+                }
+                else if (_armedRules.Count > 1)
+                {
+                    _logger.LogWarning("No rule matched this request; answering with '{Fallback}'.", testCase.Name);
+                    foreach (var evaluation in evaluations)
+                    {
+                        _logger.LogWarning("  {Reason}", evaluation.Describe());
+                    }
+                }
+                else
+                {
+                    // An empty evaluation list is treated as no differences, so the request is
+                    // reported as matching.
+                    var differences = evaluations.FirstOrDefault()?.Differences ?? new List<ResponderEngine.Mismatch>();
+                    if (differences.Count == 0)
+                    {
+                        _logger.LogInformation("Request matches the expected fields.");
+                    }
+                    else
+                    {
+                        _logger.LogWarning("Request differs from '{Name}' on {Count} field(s):", answering.Name, differences.Count);
+                        foreach (var mismatch in differences)
+                        {
+                            _logger.LogWarning("  {Mismatch}", mismatch);
+                        }
+                    }
+                }
+
+                var card = await _resolver.LoadLinkedCardAsync(answering.LinkedCardProfileId);
+                // Issuer keys exist only when the linked card has an AC key. Without them the
+                // response is still built, and any reason the ARPC was skipped is logged below.
+                var keys = card == null || string.IsNullOrWhiteSpace(card.AcKey)
+                    ? null
+                    : new ResponderEngine.IssuerKeys(
+                        card.AcKey,
+                        card.Pan,
+                        string.IsNullOrWhiteSpace(card.PanSeqNo) ? "00" : card.PanSeqNo,
+                        card.ArpcMethod == "Method2" ? ArpcBuilder.Method.Method2 : ArpcBuilder.Method.Method1,
+                        card.Csu);
+
+                var build = ResponderEngine.BuildResponse(answering.ResponseFieldValuesJson, answering.ResponseMti, request, keys, card);
+                var response = build.Message;
+                var arpc = build.Arpc;
+
+                if (arpc != null)
+                {
+                    _logger.LogInformation("ARPC generated: scheme={Scheme} CVN={Cvn} ARC={Arc} ARPC={Arpc} tag91={Tag91}",
+                        arpc.Scheme, arpc.Cvn, arpc.Arc, arpc.Arpc, arpc.IssuerAuthenticationData);
+                    if (arpc.ArqcVerified)
+                    {
+                        _logger.LogInformation("ARQC verified: the card's 9F26 matches.");
+                    }
+                    else
+                    {
+                        // A wrong ARQC does not stop the reply. The ARPC is computed from the
+                        // value the card sent, so the terminal side still receives a response to
+                        // check.
+                        _logger.LogWarning("ARQC MISMATCH: card sent {Received}, expected {Expected}. The ARPC was still generated from the received value.",
+                            arpc.ReceivedArqc, arpc.ExpectedArqc);
+                    }
+                }
+                else if (build.ArpcSkippedReason is string skippedReason)
+                {
+                    _logger.LogWarning("No ARPC: {Reason}", skippedReason);
+                }
+
+                var wire = _isoEngine.Build(response, inboundSpec);
+                LogMessageBlock(">>", $"Response for '{answering.Name}'", wire, response, inboundSpec);
+
+                // A reply goes to the server client that sent the request when there is one,
+                // otherwise over the client connection. With neither, listening stops, since later
+                // requests could not be answered either.
+                if (clientId != null && _server != null)
+                {
+                    await _server.SendAsync(clientId, wire);
+                }
+                else if (_client != null)
+                {
+                    await _client.SendAsync(wire);
+                }
+                else
+                {
+                    _logger.LogError("Nothing to reply on - the connection is gone.");
+                    DisarmResponder("connection lost");
+                    return;
+                }
+
+                // Only requests that were actually sent a reply count toward the armed total. A
+                // failure disarms without decrementing.
+                _armedRemaining--;
+                if (_armedRemaining <= 0)
+                {
+                    DisarmResponder("all requests answered");
+                }
+                else
+                {
+                    _logger.LogInformation("{Remaining} request(s) still to answer.", _armedRemaining);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to answer the request.");
+                DisarmResponder("error while responding");
+            }
+        }
+    }
+}
