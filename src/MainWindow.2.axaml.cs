@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using GalmeVik.Core.Card;
 using GalmeVik.Core.Iso8583.Engine;
 using GalmeVik.Core.Iso8583.Models;
 using GalmeVik.Core.Iso8583.Specs;
@@ -8,7 +7,6 @@ using GalmeVik.Data.Context;
 using GalmeVik.Data.Models;
 using GalmeVik.Data.Repositories;
 using GalmeVik.Engine.Converter;
-using GalmeVik.Engine.TcpServer;
 using GalmeVik.Logger;
 using GalmeVik.Network;
 using GalmeVik.Network.Server;
@@ -20,7 +18,6 @@ using System.Threading;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using TestsWindow = GalmeVik.Views.ManageTestCasesWindow;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -29,7 +26,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Automation;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media.TextFormatting;
-using GalmeVik.Views.Main.SidePanels;
 
 namespace GalmeVik;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using GalmeVik.Services;
 using GalmeVik.Network.Client;
 using GalmeVik.Network.Framing;
 using GalmeVik.Network.Server;

@@ -206,7 +206,7 @@ public static class ResponderEngine
         // is filled here; a leaf with a generation method set is left as it is.
         var leaf = FieldSnapshot.Leaves(responseIcc.SubFields!)
             .FirstOrDefault(leaf => leaf.AllowDE
-                && leaf.GenerateMethod == GenerationMethod.None
+                && leaf.GenerateMethod == GenerationMethod.Auto
                 && FieldSnapshot.TagOf(leaf.Name).Equals(IssuerAuthTag, StringComparison.OrdinalIgnoreCase));
 
         // The template does not ask for it - a test-case that does not

@@ -122,74 +122,67 @@ public sealed class TestCaseValueResolver
                 generateMethod = parsedMethod;
             }
 
-            // Fields marked CompositeApn or CompositeEmv are skipped entirely here; they are
-            // neither resolved nor queued.
-            bool isComposite = generateMethod is GenerationMethod.CompositeApn or GenerationMethod.CompositeEmv;
-
-            if (!isComposite)
+            var cardDataItem = CardDataItem.Automatic;
+            if (item.TryGetProperty("cardDataItem", out var cardItemEl) &&
+                cardItemEl.ValueKind == JsonValueKind.String &&
+                Enum.TryParse<CardDataItem>(cardItemEl.GetString(), out var cardItem))
             {
-                var cardDataItem = CardDataItem.Automatic;
-                if (item.TryGetProperty("cardDataItem", out var cardItemEl) &&
-                    cardItemEl.ValueKind == JsonValueKind.String &&
-                    Enum.TryParse<CardDataItem>(cardItemEl.GetString(), out var cardItem))
-                {
-                    cardDataItem = cardItem;
-                }
-
-                if (item.TryGetProperty("subFields", out var sfArray) &&
-                    sfArray.ValueKind == JsonValueKind.Array &&
-                    sfArray.GetArrayLength() > 0)
-                {
-                    // Fields with subfields are deferred until every flat field is resolved,
-                    // because subfield generation reads DE-2, DE-3 and DE-4 from resolvedFields.
-                    pendingComposites.Add((fieldNum, item));
-                    continue;
-                }
-
-                // Without a declared maxLength, the length of the static value is used; an empty
-                // value gives 0.
-                int maxLength = item.TryGetProperty("maxLength", out var ml) &&
-                                ml.TryGetInt32(out var mlVal)
-                    ? mlVal
-                    : value.Length;
-
-                string? result;
-                if (generateMethod == GenerationMethod.CardData)
-                {
-                    result = GetCardDataValue(cardDataItem, fieldNum, card, maxLength) ?? string.Empty;
-
-                    // A CardData field with no card value is logged and then dropped by the blank
-                    // check below, rather than sent empty.
-                    if (string.IsNullOrWhiteSpace(result))
-                        _logger.LogWarning(
-                            card is null
-                                ? "DE-{Field} is set to CardData ({Item}) but no card profile is linked to the test case."
-                                : "DE-{Field} is set to CardData ({Item}) but the linked card has no value for it.",
-                            fieldNum, cardDataItem);
-                }
-                else if (generateMethod == GenerationMethod.Auto)
-                {
-                    var typeValue = item.TryGetProperty("dataType", out var tv)
-                                    && tv.ValueKind == JsonValueKind.String
-                                    && Enum.TryParse<GalmeVik.Core.Iso8583.Models.DataType>(
-                                        tv.GetString(), out var parsedType)
-                        ? parsedType
-                        : GalmeVik.Core.Iso8583.Models.DataType.N;
-
-                    // Card data takes priority, and the generator is used only when the card map
-                    // returns null. Without a usable dataType, the generator is given DataType.N.
-                    result = GetCardDataValue(cardDataItem, fieldNum, card, maxLength)
-                             ?? GalmeVik.Engine.Generation.AutoFieldGenerator.Generate(typeValue, maxLength);
-                }
-                else
-                {
-                    result = Substitute(value, card);
-                }
-
-                // Blank results are never stored, so a field is either absent or non-blank.
-                if (!string.IsNullOrWhiteSpace(result))
-                    resolvedFields[fieldNum] = result;
+                cardDataItem = cardItem;
             }
+
+            if (item.TryGetProperty("subFields", out var sfArray) &&
+                sfArray.ValueKind == JsonValueKind.Array &&
+                sfArray.GetArrayLength() > 0)
+            {
+                // Fields with subfields are deferred until every flat field is resolved,
+                // because subfield generation reads DE-2, DE-3 and DE-4 from resolvedFields.
+                pendingComposites.Add((fieldNum, item));
+                continue;
+            }
+
+            // Without a declared maxLength, the length of the static value is used; an empty
+            // value gives 0.
+            int maxLength = item.TryGetProperty("maxLength", out var ml) &&
+                            ml.TryGetInt32(out var mlVal)
+                ? mlVal
+                : value.Length;
+
+            string? result;
+            if (generateMethod == GenerationMethod.CardData)
+            {
+                result = GetCardDataValue(cardDataItem, fieldNum, card, maxLength) ?? string.Empty;
+
+                // A CardData field with no card value is logged and then dropped by the blank
+                // check below, rather than sent empty.
+                if (string.IsNullOrWhiteSpace(result))
+                    _logger.LogWarning(
+                        card is null
+                            ? "DE-{Field} is set to CardData ({Item}) but no card profile is linked to the test case."
+                            : "DE-{Field} is set to CardData ({Item}) but the linked card has no value for it.",
+                        fieldNum, cardDataItem);
+            }
+            else if (generateMethod == GenerationMethod.Auto)
+            {
+                var typeValue = item.TryGetProperty("dataType", out var tv)
+                                && tv.ValueKind == JsonValueKind.String
+                                && Enum.TryParse<GalmeVik.Core.Iso8583.Models.DataType>(
+                                    tv.GetString(), out var parsedType)
+                    ? parsedType
+                    : GalmeVik.Core.Iso8583.Models.DataType.N;
+
+                // Card data takes priority, and the generator is used only when the card map
+                // returns null. Without a usable dataType, the generator is given DataType.N.
+                result = GetCardDataValue(cardDataItem, fieldNum, card, maxLength)
+                         ?? GalmeVik.Engine.Generation.AutoFieldGenerator.Generate(typeValue, maxLength);
+            }
+            else
+            {
+                result = Substitute(value, card);
+            }
+
+            // Blank results are never stored, so a field is either absent or non-blank.
+            if (!string.IsNullOrWhiteSpace(result))
+                resolvedFields[fieldNum] = result;
         }
 
         foreach (var (fieldNum, el) in pendingComposites)

@@ -37,7 +37,7 @@ public static class SubFieldComposer
     public static string Compose(IsoSubField container, SubFieldComposition inherited)
     {
         // Inherit is resolved one level at a time, against the composition the caller passes down.
-        var composition = container.Composition == SubFieldComposition.Inherit
+        var composition = container.Composition == SubFieldComposition.Auto
             ? inherited
             : container.Composition;
         return Compose(container.SubFields, composition, container.WrapperTag);

@@ -85,7 +85,7 @@ public class FieldDefinition : INotifyPropertyChanged
     {
         get
         {
-            if (GenerateMethod == GenerationMethod.CardData && CardDataItem != CardDataItem.None)
+            if (GenerateMethod == GenerationMethod.CardData && CardDataItem != CardDataItem.Automatic)
                 return "Card: " + CardDataCatalog.Label(CardDataItem);
             return GenerateMethod switch
             {
@@ -124,7 +124,7 @@ public class FieldDefinition : INotifyPropertyChanged
 
     [JsonIgnore]
     public SubFieldComposition EffectiveComposition =>
-        Composition == SubFieldComposition.Unknown
+        Composition == SubFieldComposition.Auto
             ? (IsTlv ? SubFieldComposition.Tlv : SubFieldComposition.Concat)
             : Composition;
 

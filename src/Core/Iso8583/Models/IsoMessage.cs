@@ -1,24 +1,24 @@
+using System;
 using System.Collections.Generic;
 
-namespace GalmeVik.Core.Iso8583.Models
-{
-    // Parsed message instance
-    public class IsoMessage
-    {
-        public SpecProfile? Specification { get; set; }
-        public byte[]? MasterBitmap { get; set; }
-        public string? MessageType { get; set; }
-        public Dictionary<int, ParsedField> Fields { get; set; } = new();
-        public Dictionary<int, byte[]> RawFields { get; set; } = new();
-        public Dictionary<string, ParsedField> Headers { get; set; } = new();
+namespace GalmeVik.Core.Iso8583.Models;
 
-        /// <summary>
-        /// Returns the parsed value for the field number, or an empty string when the message has
-        /// no entry for it, so callers cannot tell an absent field from an empty one.
-        /// </summary>
-        public string GetField(int fieldNumber)
-        {
-            return Fields.TryGetValue(fieldNumber, out var field) ? field.Value : "";
-        }
-    }
+public class IsoMessage
+{
+    public byte[]? RawBytes { get; set; }
+
+    public Dictionary<string, string> Headers { get; set; } = new();
+
+    public string Mti { get; set; } = string.Empty;
+
+    public Dictionary<int, string> Fields { get; set; } = new();
+
+    public DateTime Timestamp { get; set; } = DateTime.UtcNow;
+
+    public string? SpecProfileName { get; set; }
+
+    public bool HasField(int fieldNumber) => Fields.ContainsKey(fieldNumber);
+    public string? GetField(int fieldNumber) => Fields.TryGetValue(fieldNumber, out var v) ? v : null;
+    public void SetField(int fieldNumber, string value) => Fields[fieldNumber] = value;
+    public void RemoveField(int fieldNumber) => Fields.Remove(fieldNumber);
 }

@@ -43,7 +43,7 @@ public class IsoSubField : INotifyPropertyChanged
     /// </summary>
     [JsonIgnore]
     public SubFieldComposition EffectiveComposition =>
-        Composition != SubFieldComposition.Inherit ? Composition : InheritedComposition;
+        Composition != SubFieldComposition.Auto ? Composition : InheritedComposition;
 
     private SubFieldComposition InheritedComposition
     {

@@ -1,0 +1,34 @@
+namespace GalmeVik.Logger;
+
+/// <summary>
+/// The live-log lines of this run, shared by every logger. Loggers write from socket threads, so
+/// every access is locked; <see cref="LogLines.LineAdded"/> is raised on the writing thread.
+/// </summary>
+public static class LogSink
+{
+    public static LogLines Logs { get; } = new();
+}
+
+public sealed class LogLines
+{
+    private readonly object _gate = new();
+    private readonly List<string> _lines = new();
+
+    public event Action<string>? LineAdded;
+
+    public void Add(string line)
+    {
+        lock (_gate) _lines.Add(line);
+        LineAdded?.Invoke(line);
+    }
+
+    public void Clear()
+    {
+        lock (_gate) _lines.Clear();
+    }
+
+    public string[] Snapshot()
+    {
+        lock (_gate) return _lines.ToArray();
+    }
+}
