@@ -39,15 +39,15 @@ public class ReversalBuilderTests
     public void Value_sets_the_field_and_echo_without_a_request_value_leaves_it_out()
     {
         var rev = Reverse("""
-            [
-              {"field":2,"element":{"generateMethod":"Random"}},
-              {"field":39,"element":{"generateMethod":"Value","value":"400","echo":true}},
-              {"field":56,"element":{"generateMethod":"Value","value":"271019141500"}}
-            ]
+            {"fields":[
+              {"fieldNumber":2,"allowDE":true,"generateMethod":"Auto","dataType":"N","maxLength":16},
+              {"fieldNumber":39,"allowDE":true,"generateMethod":"Echo","value":"400"},
+              {"fieldNumber":56,"allowDE":true,"generateMethod":"Static","value":"271019141500"}
+            ]}
             """);
 
         rev.Mti.ShouldBe("0400");
-        // Random regenerates the PAN, so it is expected to differ from the request's
+        // Auto regenerates the PAN, so it is expected to differ from the request's
         // 4111111111111111.
         rev.Fields[2].ShouldNotBe("4111111111111111");
         // Value "400" is configured, but echo takes priority and the request has no DE-39, so the
@@ -60,7 +60,7 @@ public class ReversalBuilderTests
     public void Copy_pulls_the_value_from_the_named_original_field()
     {
         var rev = Reverse("""
-            [{"field":37,"element":{"generateMethod":"Copy","copyFrom":11}}]
+            {"fields":[{"fieldNumber":37,"allowDE":true,"generateMethod":"Copy","copyFromField":11}]}
             """);
 
         rev.Fields[37].ShouldBe("000001");
@@ -70,7 +70,7 @@ public class ReversalBuilderTests
     public void Opting_out_of_echo_counts_no_echo()
     {
         var built = ReversalBuilder.Build(
-            """[{"field":2,"element":{"generateMethod":"Random","echo":false}}]""",
+            """{"fields":[{"fieldNumber":2,"allowDE":true,"generateMethod":"Auto","dataType":"N","maxLength":16,"echo":false}]}""",
             string.Empty,
             Request(),
             LookupResolver(),
@@ -87,7 +87,7 @@ public class ReversalBuilderTests
     public void Echo_without_a_request_value_is_reported_and_left_out()
     {
         var built = ReversalBuilder.Build(
-            """[{"field":39,"element":{"generateMethod":"Copy","value":"400","echo":true}}]""",
+            """{"fields":[{"fieldNumber":39,"allowDE":true,"generateMethod":"Copy","value":"400","echo":true}]}""",
             string.Empty,
             Request(),
             LookupResolver(),
@@ -104,7 +104,7 @@ public class ReversalBuilderTests
         // copyFrom 0 is not treated as a copy, so the entry falls to the final pass and is
         // reported as having no source chosen.
         var built = ReversalBuilder.Build(
-            """[{"field":7,"element":{"generateMethod":"Copy","copyFrom":0}}]""",
+            """{"fields":[{"fieldNumber":7,"allowDE":true,"generateMethod":"Copy","copyFromField":0}]}""",
             string.Empty,
             Request(),
             LookupResolver(),
