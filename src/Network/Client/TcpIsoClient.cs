@@ -54,6 +54,8 @@ namespace GalmeVik.Network.Client
                 return;
             }
 
+            // A reconnect still pending from an earlier link is stopped first.
+            _cts.Cancel();
             _cts = new CancellationTokenSource();
 
             try
@@ -220,6 +222,9 @@ namespace GalmeVik.Network.Client
                 }
                 catch (Exception ex)
                 {
+                    if (ct.IsCancellationRequested)
+                        return;
+
                     _logger.LogWarning(ex, "Reconnect to {Host}:{Port} failed; retrying in {Delay} ms", Host, Port, ReconnectDelayMs);
                     SetState(ConnectionState.Reconnecting);
                 }
