@@ -21,7 +21,7 @@ public partial class EditCardProfiles : Window
     private string _track2Layout = string.Empty;
     private bool _isLoadingProfile;
 
-    /// <summary>While true, TextChanged does no work - used when the form fills itself in.</summary>
+    /// <summary>While true, TextChanging does no work - used when the form fills itself in.</summary>
     private bool _suspendTriggers;
     private bool _track2HandEdited;
 
@@ -58,14 +58,14 @@ public partial class EditCardProfiles : Window
         // These inputs feed CVV, the PIN block or PVV, so they request a full recalculation.
         foreach (var box in new[] { TxtPan, TxtExpiry, TxtServiceCode, TxtPin, TxtPvki })
         {
-            box.TextChanged += (_, _) => Schedule(recalculate: true);
+            box.TextChanging += (_, _) => Schedule(recalculate: true);
         }
 
         // CVV and PVV are outputs that Track 2 carries. Typing them only recomposes Track 2, and
         // recalculating would overwrite what was typed.
         foreach (var box in new[] { TxtCvv, TxtPvv })
         {
-            box.TextChanged += (_, _) => Schedule(recalculate: false);
+            box.TextChanging += (_, _) => Schedule(recalculate: false);
         }
 
         // Changing a key changes every value made with it.
@@ -74,7 +74,7 @@ public partial class EditCardProfiles : Window
             combo.SelectionChanged += (_, _) => Schedule(recalculate: true);
         }
 
-        TxtTrack2.TextChanged += TxtTrack2_TextChanged;
+        TxtTrack2.TextChanging += TxtTrack2_TextChanged;
         _recalcTimer.Tick += async (_, _) => await RunScheduledPassAsync();
     }
 
@@ -124,7 +124,7 @@ public partial class EditCardProfiles : Window
         _recalcTimer.Start();
     }
 
-    private void TxtTrack2_TextChanged(object? sender, TextChangedEventArgs e)
+    private void TxtTrack2_TextChanged(object? sender, TextChangingEventArgs e)
     {
         if (_suspendTriggers)
         {
@@ -455,7 +455,14 @@ public partial class EditCardProfiles : Window
         FillForm(selected);
         _track2HandEdited = handEdited;
 
-        await RecalculateAndRecomposeAsync();
+        try
+        {
+            await RecalculateAndRecomposeAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessage("Calculation Error", ex.Message);
+        }
     }
 
     private async void BtnAutoCalculate_Click(object? sender, RoutedEventArgs e)
@@ -709,7 +716,15 @@ public partial class EditCardProfiles : Window
         _recalcTimer.Stop();
 
         // Refresh the derived fields before validating, so they are never stale relative to what is saved.
-        await RecalculateAndRecomposeAsync();
+        try
+        {
+            await RecalculateAndRecomposeAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessage("Calculation Error", ex.Message);
+            return;
+        }
 
         var dto = ReadForm();
 
