@@ -56,6 +56,9 @@ internal static class CardsTestKit
     public static Button ButtonWith(Control root, string content) =>
         root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == content);
 
+    public static CheckBox CheckBoxWith(Control root, string label) =>
+        root.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content as string == label);
+
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Lets the UI thread run until the condition holds, or fails after a few seconds.</summary>
