@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Interactivity;
+using GalmeVik.Core.Iso8583.Models;
 
 namespace GalmeVik.Views
 {
@@ -158,9 +159,9 @@ namespace GalmeVik.Views
             basicPanel.Children.Add(CreateLabeledField("Description", TxtDescription, null));
 
             var formatGrid = CreateTwoColumnGrid();
-            // Items are added in this order, so their indexes are 0 for HEX and 1 for BINARY.
-            // Anything that selects by index depends on this order.
-            CmbBitmapFormat = CreateCombo("CmbBitmapFormat", nameScope, "HEX", "BINARY");
+            // Items are added in this order, so their indexes are 0 for HEX, 1 for BINARY and 2 for
+            // ASCII. Anything that selects by index depends on this order.
+            CmbBitmapFormat = CreateCombo("CmbBitmapFormat", nameScope, "HEX", "BINARY", "ASCII");
             formatGrid.Children.Add(CreateLabeledField("Bitmap Format", CmbBitmapFormat, 0));
             // The indexes here are 0 for ASCII, 1 for EBCDIC and 2 for BINARY.
             CmbMtiEncoding = CreateCombo("CmbMtiEncoding", nameScope, "ASCII", "EBCDIC", "BINARY");
@@ -502,6 +503,119 @@ namespace GalmeVik.Views
                 Width = new DataGridLength(width),
                 CellTemplate = cellTemplate
             };
+        }
+
+        /// <summary>
+        /// Name over version and description, as each profile shows in the spec list.
+        /// </summary>
+        private static IDataTemplate CreateSpecListItemTemplate()
+        {
+            return new FuncDataTemplate<SpecProfile>((_, _) =>
+            {
+                var panel = new StackPanel { Spacing = 2, Margin = new Thickness(4, 2, 4, 2) };
+                var name = new TextBlock { FontSize = 14, FontWeight = FontWeight.Medium };
+                name.Bind(TextBlock.TextProperty, new Binding("Name"));
+                BindResource(name, TextBlock.ForegroundProperty, "TextStrong");
+                var version = new TextBlock { FontSize = 12 };
+                version.Bind(TextBlock.TextProperty, new Binding("Version"));
+                BindResource(version, TextBlock.ForegroundProperty, "Muted");
+                var description = new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
+                description.Bind(TextBlock.TextProperty, new Binding("Description"));
+                BindResource(description, TextBlock.ForegroundProperty, "Muted");
+                panel.Children.Add(name);
+                panel.Children.Add(version);
+                panel.Children.Add(description);
+                return panel;
+            });
+        }
+
+        private static IDataTemplate CreateHeaderEncodingTemplate()
+        {
+            return new FuncDataTemplate<HeaderItem>((_, _) => CreateCellCombo("FieldEncodingOptions", "Encoding"));
+        }
+
+        private IDataTemplate CreateHeaderActionsTemplate()
+        {
+            return new FuncDataTemplate<HeaderItem>((_, _) => CreateDeleteButton(BtnDeleteHeader_Click));
+        }
+
+        private static IDataTemplate CreateFieldTypeTemplate()
+        {
+            return new FuncDataTemplate<FieldItem>((_, _) => CreateCellCombo("DataTypeOptions", "DataType"));
+        }
+
+        private static IDataTemplate CreateFieldEncodingTemplate()
+        {
+            return new FuncDataTemplate<FieldItem>((_, _) => CreateCellCombo("FieldEncodingOptions", "Encoding"));
+        }
+
+        private static IDataTemplate CreateLengthEncodingTemplate()
+        {
+            return new FuncDataTemplate<FieldItem>((_, _) => CreateCellCombo("LengthEncodingOptions", "LengthEncoding"));
+        }
+
+        private static IDataTemplate CreatePresenceTemplate()
+        {
+            return new FuncDataTemplate<FieldItem>((_, _) => CreateCellCombo("FieldPresenceOptions", "Presence"));
+        }
+
+        /// <summary>
+        /// The composition combo, with a line under it saying what Auto resolves to; the line is
+        /// hidden while CompositionResolved is empty.
+        /// </summary>
+        private static IDataTemplate CreateCompositionTemplate()
+        {
+            return new FuncDataTemplate<FieldItem>((_, _) =>
+            {
+                var panel = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
+                panel.Children.Add(CreateCellCombo("CompositionOptions", "Composition"));
+                var resolved = new TextBlock { FontSize = 10, Margin = new Thickness(4, 0, 0, 0) };
+                resolved.Bind(TextBlock.TextProperty, new Binding("CompositionResolved") { StringFormat = "resolves to {0}" });
+                resolved.Bind(IsVisibleProperty, new Binding("CompositionResolved") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty });
+                BindResource(resolved, TextBlock.ForegroundProperty, "Muted");
+                panel.Children.Add(resolved);
+                return panel;
+            });
+        }
+
+        private IDataTemplate CreateFieldActionsTemplate()
+        {
+            return new FuncDataTemplate<FieldItem>((_, _) => CreateDeleteButton(BtnDeleteField_Click));
+        }
+
+        /// <summary>
+        /// A combo over the row's options list, with the selection written back to the row.
+        /// </summary>
+        private static ComboBox CreateCellCombo(string optionsPath, string selectedPath)
+        {
+            var comboBox = new ComboBox
+            {
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding(optionsPath));
+            comboBox.Bind(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty, new Binding(selectedPath) { Mode = BindingMode.TwoWay });
+            return comboBox;
+        }
+
+        /// <summary>
+        /// The button carries its row in Tag, which is how the delete handlers find what to remove.
+        /// </summary>
+        private static Button CreateDeleteButton(EventHandler<RoutedEventArgs> handler)
+        {
+            var button = new Button
+            {
+                Content = "Delete",
+                Foreground = Brushes.White,
+                Padding = new Thickness(8, 4, 8, 4),
+                CornerRadius = new CornerRadius(4),
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            button.Bind(TagProperty, new Binding("."));
+            button.Click += handler;
+            BindResource(button, BackgroundProperty, "DangerFill");
+            return button;
         }
     }
 }

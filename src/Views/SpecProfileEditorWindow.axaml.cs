@@ -24,7 +24,7 @@ namespace GalmeVik.Views
 
         public SpecProfileEditorWindow(ILoggerFactory loggerFactory)
         {
-            InitializeComponent();
+            InitializeLayout();
             _loggerFactory = loggerFactory;
             _loader = new SpecProfileLoader(_loggerFactory.CreateLogger<SpecProfileLoader>());
 
@@ -152,10 +152,10 @@ namespace GalmeVik.Views
             TxtName.Text = spec.Name;
             TxtVersion.Text = spec.Version.ToString();
             TxtDescription.Text = spec.Description;
-            // Combo indexes map Hex to 0 and Binary to 1; MTI encoding maps ASCII to 0, EBCDIC to
+            // Combo indexes map Hex to 0, Binary to 1 and ASCII to 2; MTI encoding maps ASCII to 0, EBCDIC to
             // 1 and BINARY to 2. Save uses the same mapping in reverse, so both must change
             // together.
-            CmbBitmapFormat.SelectedIndex = spec.BitmapFormat == BitmapFormat.Hex ? 0 : 1;
+            CmbBitmapFormat.SelectedIndex = spec.BitmapFormat == BitmapFormat.Hex ? 0 : spec.BitmapFormat == BitmapFormat.ASCII ? 2 : 1;
             CmbMtiEncoding.SelectedIndex = spec.MtiEncoding == FieldEncoding.EBCDIC ? 1 :
                                          spec.MtiEncoding == FieldEncoding.BINARY ? 2 : 0;
 
@@ -301,7 +301,7 @@ namespace GalmeVik.Views
                 // A version that does not parse falls back to ISO1987.
                 _currentSpec.Version = Enum.TryParse<IsoVersion>(TxtVersion.Text, out var version) ? version : IsoVersion.ISO1987;
                 _currentSpec.Description = TxtDescription.Text ?? "";
-                _currentSpec.BitmapFormat = CmbBitmapFormat.SelectedIndex == 0 ? BitmapFormat.Hex : BitmapFormat.Binary;
+                _currentSpec.BitmapFormat = CmbBitmapFormat.SelectedIndex == 0 ? BitmapFormat.Hex : CmbBitmapFormat.SelectedIndex == 2 ? BitmapFormat.ASCII : BitmapFormat.Binary;
                 _currentSpec.MtiEncoding = CmbMtiEncoding.SelectedIndex == 1 ? FieldEncoding.EBCDIC :
                                           CmbMtiEncoding.SelectedIndex == 2 ? FieldEncoding.BINARY :
                                           FieldEncoding.ASCII;
@@ -558,6 +558,14 @@ namespace GalmeVik.Views
                 .Select(group => group.Key)
                 .OrderBy(fieldNumber => fieldNumber)
                 .ToList();
+        }
+
+        /// <summary>
+        /// Delete confirmation; true only when the user confirms.
+        /// </summary>
+        private System.Threading.Tasks.Task<bool> ShowConfirmation(string title, string message)
+        {
+            return Dialogs.ConfirmAsync(this, title, message);
         }
 
         /// <summary>

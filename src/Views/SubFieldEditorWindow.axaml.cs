@@ -35,8 +35,8 @@ namespace GalmeVik.Views
 			TxtFieldInfo.Text = $"Subfields for Field {field.FieldNumber}: {field.Name}";
 
 			CmbComposition.ItemsSource = SubFieldItem.AllCompositions;
-			CmbComposition.SelectedItem = field.OriginalField?.Composition ?? SubFieldComposition.Auto;
-			TxtWrapperTag.Text = field.OriginalField?.WrapperTag ?? string.Empty;
+			CmbComposition.SelectedItem = field.Composition;
+			TxtWrapperTag.Text = field.WrapperTag ?? string.Empty;
 
 			// Imported subfields become top-level items with no parent.
 			if (field.OriginalField?.SubFields != null)
@@ -186,6 +186,10 @@ namespace GalmeVik.Views
 					.OrderBy(r => r.Order)
 					.Select(r => r.Apply())
 					.ToList();
+
+				// The spec editor saves from the row, so the row carries the choice as well.
+				_field.Composition = _field.OriginalField.Composition;
+				_field.WrapperTag = _field.OriginalField.WrapperTag;
 
 				// Counts top-level subfields only, not nested ones.
 				_field.SubFieldsCount = _field.OriginalField.SubFields.Count;

@@ -51,7 +51,7 @@ public partial class SubFieldValuesWindow : Window
         Title = $"Subfields - DE {field.FieldNumber}";
 
         TxtTitle.Text = $"DE {field.FieldNumber}: {field.Name}";
-        TxtComposedLabel.Text = field.IsTlv
+        TxtComposedLabel.Text = field.EffectiveComposition is SubFieldComposition.Tlv or SubFieldComposition.NestedTlv
             ? "Field value (BER-TLV, assembled from the enabled tags)"
             : "Field value (the subfields joined in order)";
 

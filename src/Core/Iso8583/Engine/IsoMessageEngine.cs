@@ -60,10 +60,10 @@ public class IsoMessageEngine
 
         // 4. Bitmap
         var presentFields = new List<int>();
-        // Field 1 is never taken from the caller, because it marks the secondary bitmap and
-        // BitmapHelper.BuildBitmap derives it from the field set. Ordering by key keeps the field
-        // bodies in the same order as the bitmap bits.
-        foreach (var kvp in message.Fields.Where(kvp => kvp.Key != 1).OrderBy(kvp => kvp.Key))
+        // Fields 0 (the MTI row) and 1 are never taken from the caller: the MTI is written above,
+        // and field 1 marks the secondary bitmap, which BitmapHelper.BuildBitmap derives from the
+        // field set. Ordering by key keeps the field bodies in the same order as the bitmap bits.
+        foreach (var kvp in message.Fields.Where(kvp => kvp.Key > 1).OrderBy(kvp => kvp.Key))
         {
             // Check if field is actually defined in this spec
             if (spec.GetField(kvp.Key) == null)

@@ -152,7 +152,7 @@ public static class SubFieldComposer
 
     /// <summary>
     /// Wraps hex <paramref name="content"/> in a TLV element: tag, length in
-    /// bytes (prefixed with 81 above 127 bytes) and value. A blank tag or empty
+    /// bytes (prefixed with 81 above 127 bytes, 82 above 255) and value. A blank tag or empty
     /// content returns the content unwrapped.
     /// </summary>
     private static string Wrap(string tag, string content)
@@ -168,9 +168,11 @@ public static class SubFieldComposer
         int byteLength = content.Length / 2;
         var sb = new StringBuilder();
         sb.Append(tag.Trim().ToUpperInvariant());
-        // Above 127 bytes the long-form prefix 81 is used. For example, 200 bytes is written as
-        // "81C8". Only one length byte follows, so lengths above 255 produce more than two digits.
-        sb.Append(byteLength <= 0x7F ? byteLength.ToString("X2") : "81" + byteLength.ToString("X2"));
+        // Above 127 bytes the long-form prefix 81 is used, above 255 the prefix 82 with two length
+        // bytes. For example, 200 bytes is written as "81C8" and 300 bytes as "82012C".
+        sb.Append(byteLength <= 0x7F ? byteLength.ToString("X2")
+            : byteLength <= 0xFF ? "81" + byteLength.ToString("X2")
+            : "82" + byteLength.ToString("X4"));
         sb.Append(content.ToUpperInvariant());
         return sb.ToString();
     }
