@@ -24,7 +24,7 @@ internal static class SpecUi
 
     public static Button Button(Control root, string content, object? tag = null) =>
         root.GetVisualDescendants().Concat(root.GetLogicalDescendants()).OfType<Button>()
-            .First(b => b.Content as string == content && (tag == null || ReferenceEquals(b.Tag, tag)));
+            .First(b => b.Content as string == content && (tag == null || ReferenceEquals(b.Tag ?? b.DataContext, tag)));
 
     public static void Click(Control root, string content, object? tag = null) =>
         Button(root, content, tag).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
