@@ -152,7 +152,7 @@ namespace GalmeVik.Views
             TxtName.Text = spec.Name;
             TxtVersion.Text = spec.Version.ToString();
             TxtDescription.Text = spec.Description;
-            // Combo indexes map Hex to 0, Binary to 1 and ASCII to 2; MTI encoding maps ASCII to 0, EBCDIC to
+            // Bitmap indexes map Hex to 0, Binary to 1, ASCII to 2; MTI encoding maps ASCII to 0, EBCDIC to
             // 1 and BINARY to 2. Save uses the same mapping in reverse, so both must change
             // together.
             CmbBitmapFormat.SelectedIndex = spec.BitmapFormat == BitmapFormat.Hex ? 0 : spec.BitmapFormat == BitmapFormat.ASCII ? 2 : 1;
