@@ -47,7 +47,7 @@ public partial class ReversalEditorWindow : Window
     /// <summary>Seconds to wait after the reply to the original request arrives. 0 sends it straight away.</summary>
     public int ReversalDelaySeconds { get; private set; }
 
-    private readonly ObservableCollection<FieldDefinition> _allFields = new();
+    private protected readonly ObservableCollection<FieldDefinition> _allFields = new();
     private readonly ObservableCollection<object> _allRows = new();
     private readonly ObservableCollection<object> _filteredRows = new();
     private readonly SpecProfile _spec;
@@ -675,7 +675,7 @@ public partial class ReversalEditorWindow : Window
 
     //  Apply / cancel 
 
-    private void UpdateStatus()
+    protected virtual void UpdateStatus()
     {
         // Checked changes can fire while InitializeComponent is still running, before the status
         // text exists.

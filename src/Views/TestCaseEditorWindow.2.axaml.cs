@@ -323,16 +323,16 @@ namespace GalmeVik.Views
             nameScope.Register("FieldsDataGrid", FieldsDataGrid);
             WithResource(FieldsDataGrid, BackgroundProperty, "Surface");
 
-            FieldsDataGrid.Columns.Add(CreateColumn("Enable", new DataGridLength(70), BuildEnableCell));
-            FieldsDataGrid.Columns.Add(CreateColumn("ID", new DataGridLength(60), BuildIdCell));
-            FieldsDataGrid.Columns.Add(CreateColumn("Field Name", new DataGridLength(280), BuildNameCell));
-            FieldsDataGrid.Columns.Add(CreateColumn("Type", new DataGridLength(90), BuildTypeCell));
-            FieldsDataGrid.Columns.Add(CreateColumn("Len", new DataGridLength(80), BuildLengthCell));
-            FieldsDataGrid.Columns.Add(CreateColumn("GenerateMethod", new DataGridLength(170), BuildGenerateMethodCell));
+            FieldsDataGrid.Columns.Add(CreateColumn("Enable", new DataGridLength(70), BuildAllowDeCell));
+            FieldsDataGrid.Columns.Add(CreateColumn("ID", new DataGridLength(60), BuildFieldNumberCell));
+            FieldsDataGrid.Columns.Add(CreateColumn("Field Name", new DataGridLength(280), BuildDisplayNameCell));
+            FieldsDataGrid.Columns.Add(CreateColumn("Type", new DataGridLength(90), BuildDataTypeCell));
+            FieldsDataGrid.Columns.Add(CreateColumn("Len", new DataGridLength(80), BuildMaxLengthCell));
+            FieldsDataGrid.Columns.Add(CreateColumn("GenerateMethod", new DataGridLength(170), BuildGenerationCell));
             var valueColumn = CreateColumn("Value", new DataGridLength(1, DataGridLengthUnitType.Star), BuildValueCell);
             valueColumn.MinWidth = 120;
             FieldsDataGrid.Columns.Add(valueColumn);
-            FieldsDataGrid.Columns.Add(CreateColumn("Subfields", new DataGridLength(120), BuildSubfieldsCell));
+            FieldsDataGrid.Columns.Add(CreateColumn("Subfields", new DataGridLength(120), BuildSubfieldsButton));
             FieldsDataGrid.Columns.Add(CreateColumn("Description", new DataGridLength(300), BuildDescriptionCell));
 
             var fieldsPanel = new DockPanel();

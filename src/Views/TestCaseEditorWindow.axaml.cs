@@ -78,6 +78,59 @@ public partial class TestCaseEditorWindow : Window
     }
 
     /// <summary>
+    /// Headers first, numbered negatively so they sort ahead of the data elements, then the MTI
+    /// (field 0) and every data element from DE 2 onwards, each a detached copy of the spec's row
+    /// so the user's ticks and methods never reach the spec itself.
+    /// </summary>
+    private void LoadFromSpec()
+    {
+        var headerOrder = -1;
+        foreach (var header in SpecRowClone.Headers(_spec.Headers))
+        {
+            header.FieldNumber = headerOrder--;
+            _allRows.Add(header);
+        }
+
+        // DE 1 is the bitmap, which the message builds itself.
+        foreach (var f in _spec.Fields.Where(f => f.FieldNumber != 1).OrderBy(f => f.FieldNumber))
+        {
+            var c = SpecRowClone.Field(f);
+            c.Level = 0;
+            c.GenerateMethod = f.GenerateMethod;
+
+            for (var i = 0; i < c.SubFields.Count; i++)
+                InitialiseSubField(c.SubFields[i], c, null, i);
+
+            // Runs after the subfields are initialised so it sees their reset values.
+            SubFieldEnabling.Prune(c.SubFields);
+
+            _allFields.Add(c);
+            _allRows.Add(c);
+        }
+
+        RefreshFilteredFields();
+    }
+
+    /// <summary>
+    /// A stored case gets its own title and the Delete and Duplicate buttons; a new one keeps the
+    /// default title and hides both, as there is nothing stored to delete or copy.
+    /// </summary>
+    private void ConfigureModeUi()
+    {
+        if (_editTestCaseId == null)
+            return;
+
+        TxtEditorTitle.Text = $"Edit Test Case: {TestCaseName}";
+        Title = "Edit Test Case";
+        BtnDelete.IsVisible = true;
+        BtnDuplicate.IsVisible = true;
+    }
+
+    private Task ShowMessage(string title, string message) => Dialogs.MessageAsync(this, title, message);
+
+    private Task<bool> ShowConfirm(string title, string message) => Dialogs.ConfirmAsync(this, title, message);
+
+    /// <summary>
     /// Order matters: both combo lists must be filled before a saved case selects its suite and
     /// card by Id, and the card values are loaded only after that selection is settled.
     /// </summary>

@@ -162,6 +162,8 @@ namespace GalmeVik.Views
 
         private void BtnClearAll_Click(object? sender, RoutedEventArgs e)
         {
+            // Cleared values must not come back when a field is later switched off Card Data.
+            _valueBeforeCardData.Clear();
             foreach (var field in _allFields)
             {
                 field.Value = "";
@@ -566,10 +568,9 @@ namespace GalmeVik.Views
                     allowDE = header.AllowDE,
                 });
 
-            // Rows are taken from the spec's field list, not from the editable rows. A spec field
-            // with no matching editable row still gets an entry, with an empty value from
-            // GetFieldValue.
-            var rows = _spec.Fields
+            // Rows are the editor's own copies, which carry every tick, method and card item the
+            // user set. The MTI row is left out: the MTI is stored in its own column.
+            var rows = _allFields.Where(field => field.FieldNumber > 0)
                 .OrderBy(field => field.FieldNumber)
                 .Select(field => new
                 {
