@@ -56,6 +56,9 @@ public partial class ReversalEditorWindow : Window
     private readonly Dictionary<FieldDefinition, string> _valueBeforeCardData = new();
     private readonly List<(int FieldNumber, string Name)> _requestFields = new();
 
+    /// <summary>An empty reversal over an empty spec; the XAML compiler needs a parameterless constructor.</summary>
+    public ReversalEditorWindow() : this(new SpecProfile(), null, false, string.Empty, "{}", 0, "{}") { }
+
     public ReversalEditorWindow(
         SpecProfile spec,
         int? cardProfileId,

@@ -25,6 +25,9 @@ public partial class ValidationRulesWindow : Window
     /// <summary>Canonical JSON of the saved rules; "[]" until rules are applied.</summary>
     public string ValidationRulesJson { get; private set; } = "[]";
 
+    /// <summary>An empty rule list; the XAML compiler needs a parameterless constructor.</summary>
+    public ValidationRulesWindow() : this(null) { }
+
     public ValidationRulesWindow(string? existingJson)
     {
         InitializeComponent();
