@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using GalmeVik.Core.Cards;
 using GalmeVik.Core.Iso8583.Engine;
 using GalmeVik.Core.Iso8583.Models;
@@ -305,5 +306,42 @@ public class TestCaseEditorTests
         StoredFieldReader.Read(tc.ReversalFieldValuesJson).Where(f => f.Enabled)
             .Select(f => (f.FieldNumber, f.Method, f.CopyFrom))
             .ShouldBe(new[] { (11, GenerationMethod.Echo, 0), (37, GenerationMethod.Copy, 11) });
+    });
+
+    [Fact]
+    public Task Subfield_values_edited_in_their_window_are_saved_with_the_field() => Ui.Run(async () =>
+    {
+        // The seed's DE 55 has no tags, so this profile gives it two.
+        var spec = System.Text.Json.JsonSerializer.Deserialize<SpecProfile>(System.Text.Json.JsonSerializer.Serialize(Profile))!;
+        spec.Fields.Single(f => f.FieldNumber == 55).SubFields.AddRange(new[]
+        {
+            new IsoSubField { Name = "9F02-Amount", Order = 0, Length = 12 },
+            new IsoSubField { Name = "9F1A-Country", Order = 1, Length = 4 },
+        });
+        var window = new TestCaseEditorWindow(spec, SpecId);
+        window.Show();
+        await Until(() => window.FindControl<ComboBox>("CmbCardData")!.SelectedItem != null, "editor loaded");
+        window.FindControl<TextBox>("TxtTestCaseName")!.Text = "With tags";
+        Row(window, 0).Value = "0200";
+        var icc = Row(window, 55);
+        icc.AllowDE = true;
+
+        var grid = window.FindControl<DataGrid>("FieldsDataGrid")!;
+        grid.ScrollIntoView(icc, null);
+        await Until(() => grid.GetVisualDescendants().OfType<Button>().Any(b => b.Tag == icc && b.IsVisible), "DE-55 shown");
+        Click(grid.GetVisualDescendants().OfType<Button>().First(b => b.Tag == icc && b.IsVisible));
+        var values = await Dialog<SubFieldValuesWindow>(window);
+        TextBox ValueBox(IsoSubField sub) => values.GetVisualDescendants().OfType<TextBox>().First(t => t.DataContext == sub);
+        await Until(() => values.GetVisualDescendants().OfType<TextBox>().Any(t => t.DataContext == icc.SubFields[0]), "tags shown");
+        ValueBox(icc.SubFields[0]).Text = "000000001500";
+        Click(values, "Done");
+        await Until(() => !values.IsVisible, "values applied");
+        icc.Value.ShouldBe("9F0206000000001500");
+
+        await Save(window);
+
+        var saved = StoredFieldReader.Read(SavedCase("With tags").FieldValuesJson).Single(f => f.FieldNumber == 55);
+        saved.Enabled.ShouldBeTrue();
+        FieldSnapshot.Materialize(saved.Element)!.Value.ShouldBe("9F0206000000001500");
     });
 }
