@@ -599,7 +599,7 @@ public partial class ReversalEditorWindow : Window
         UpdateStatus();
 
         var summary = $"{parsed.Fields.Count} data element(s) filled from the message and set to Static."
-                      + (string.IsNullOrWhiteSpace(parsed.Mti) ? "" : $" The reversal MTI is now {parsed.Mti}.");
+                      + (string.IsNullOrWhiteSpace(parsed.Mti) ? "" : $" The {TxtMtiLabel.Text} is now {parsed.Mti}.");
 
         await Dialogs.MessageAsync(
             this,
