@@ -637,7 +637,7 @@ public partial class MainWindow
         sb.Append(LogBar);
         _logger.LogInformation(sb.ToString());
 
-        SaveMessageLog(direction, side, "(unparsed)", "", null, payload, ascii, "");
+        SaveMessageLog(direction, side, "(unparsed)", "", _lastRequestSpec ?? _spec, payload, ascii, "");
     }
 
     /// <summary>
