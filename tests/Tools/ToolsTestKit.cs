@@ -1,0 +1,49 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using GalmeVik.Data;
+using GalmeVik.Data.Repositories;
+using GalmeVik.Data.Services;
+
+namespace GalmeVik.Tests.Tools;
+
+/// <summary>The start-up steps the Settings and Message Log windows rely on, and helpers to drive them.</summary>
+internal static class ToolsTestKit
+{
+    private static bool _prepared;
+
+    /// <summary>The database steps App.Start runs before the toolbar can open these windows.</summary>
+    public static void PrepareDatabase()
+    {
+        if (_prepared) return;
+        DatabaseInitializer.Initialize();
+        SettingsStore.EnsureSchema();
+        MessageLogRepository.EnsureCreated();
+        KeyStore.Initialize();
+        _prepared = true;
+    }
+
+    public static Button ButtonWith(Control root, string content) =>
+        root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == content);
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Lets the UI thread run until the condition holds, or fails after a few seconds.</summary>
+    public static async Task Until(Func<bool> condition, string what)
+    {
+        for (var i = 0; i < 300; i++)
+        {
+            if (condition()) return;
+            await Task.Delay(20);
+        }
+        throw new TimeoutException("Timed out waiting for " + what);
+    }
+
+    /// <summary>Waits for the dialog the window opened and clicks its button.</summary>
+    public static async Task AnswerDialog(Window owner, string button)
+    {
+        await Until(() => owner.OwnedWindows.Count > 0, "a dialog");
+        Click(ButtonWith(owner.OwnedWindows[^1], button));
+        await Until(() => owner.OwnedWindows.Count == 0, "the dialog to close");
+    }
+}
