@@ -12,14 +12,17 @@ internal static class ToolsTestKit
 {
     private static bool _prepared;
 
-    /// <summary>The database steps App.Start runs before the toolbar can open these windows.</summary>
+    /// <summary>The database steps App.Start and App.CompleteStartup run before the toolbar can open these windows.</summary>
     public static void PrepareDatabase()
     {
         if (_prepared) return;
         DatabaseInitializer.Initialize();
         SettingsStore.EnsureSchema();
         MessageLogRepository.EnsureCreated();
+        TestSuiteRepository.EnsureSchema();
+        CardProfileRepository.EnsureSchema();
         KeyStore.Initialize();
+        CryptoKeyRepository.EnsureSchema(KeyStore.Current);
         _prepared = true;
     }
 
