@@ -815,7 +815,7 @@ public partial class MainWindow
         }
 
         var picker = new GalmeVik.Views.SelectActiveProfileWindow(
-            _loggerFactory, _spec.Name, allowCreate: true);
+            _loggerFactory, _spec.Name, chooseOnly: true);
         await picker.ShowDialog(this);
 
         if (!picker.IsConfirmed || picker.SelectedProfile == null) return;

@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using GalmeVik.Core;
 using GalmeVik.Core.Crypto;
 using GalmeVik.Core.Iso8583.Engine;
 using GalmeVik.Core.Iso8583.Models;
@@ -14,7 +15,9 @@ using GalmeVik.Core.Iso8583.Specs;
 using GalmeVik.Data.Context;
 using GalmeVik.Data.Models;
 using GalmeVik.Data.Repositories;
+using GalmeVik.Engine.Converter;
 using GalmeVik.Engine.Execution;
+using GalmeVik.Logger;
 using GalmeVik.Network.Client;
 using GalmeVik.Network.Server;
 using Microsoft.Extensions.Logging;
@@ -32,6 +35,288 @@ namespace GalmeVik
 {
     public partial class MainWindow : Window
     {
+        // How long a client-mode send waits for its response.
+        private const int ResponseTimeoutMs = 10_000;
+
+        // The rule above and below each message block in the live log.
+        private const string LogBar = "  ════════════════════════════════════════════════";
+
+        private readonly ILogger<MainWindow> _logger;
+        private readonly ILoggerFactory _loggerFactory;
+        private readonly IsoMessageEngine _isoEngine;
+        private readonly TestCaseValueResolver _resolver;
+        private readonly Converters _converters = new();
+
+        // The active spec profile and its id in the Specs table.
+        private SpecProfile _spec;
+        private int? ActiveProfileId { get; set; }
+
+        // Connection row Id 1 and the client or server built from it.
+        private Connection? _DBconnection;
+        private TcpIsoClient? _client;
+        private TcpIsoServer? _server;
+        private bool _isConnected;
+
+        private readonly Dictionary<Type, Window> _sideWindows = new();
+
+        // Tree state that survives a reload of the tree.
+        private int? _selectedTestCaseId;
+        private readonly HashSet<int> _expandedSuiteIds = new();
+        private Button? _selectedTestButton;
+        private TextBlock? _selectedTestText;
+
+        // Responder: the armed case, its suite's rules and how many requests are left.
+        private TestCase? _armedResponder;
+        private int _armedRemaining;
+        private List<TestCase> _armedRules = new();
+        private string? _selectedResponderName;
+
+        // The last request that went out, for the response check and the reversal.
+        private TaskCompletionSource<byte[]>? _pendingResponse;
+        private SpecProfile? _lastRequestSpec;
+        private List<ValidationRule> _lastRequestRules = new();
+        private IsoMessage? _lastRequestMessage;
+        private TestCase? _lastRequestTestCase;
+        private CardProfileDto? _lastRequestCard;
+
+        private CancellationTokenSource? _runCts;
+        private bool _isSending;
+
+        // Spec profiles of test cases that use a profile other than the active one, by id.
+        private readonly Dictionary<int, SpecProfile> _specCache = new();
+
+        // The live log text. Loggers write from socket threads, so lines queue here and are
+        // appended on the UI thread in batches.
+        private readonly System.Text.StringBuilder _log = new();
+        private readonly System.Collections.Concurrent.ConcurrentQueue<string> _pendingLogLines = new();
+        private int _logFlushPosted;
+
+        /// <summary>Raised for a request the server handles outside the responder.</summary>
+        private event Action<string, IsoMessage>? OnIsoRequestReceived;
+
+        public MainWindow(SpecProfile spec, int? profileId, ILoggerFactory loggerFactory)
+        {
+            InitializeComponent();
+
+            _spec = spec;
+            ActiveProfileId = profileId;
+            _loggerFactory = loggerFactory;
+            _logger = loggerFactory.CreateLogger<MainWindow>();
+            _isoEngine = new IsoMessageEngine(loggerFactory.CreateLogger<IsoMessageEngine>());
+            _resolver = new TestCaseValueResolver(loggerFactory.CreateLogger<TestCaseValueResolver>());
+
+            ActiveSpecLabel.Text = spec.Name;
+            VersionLabel.Text = AppInfo.NameAndVersion;
+
+            // The lines written before this window opened (startup, spec sync) come first, then
+            // every new line as it is written. The listener is dropped with the window.
+            foreach (var line in LogSink.Logs.SnapshotAndListen(OnLogLineAdded))
+            {
+                _pendingLogLines.Enqueue(line);
+            }
+            FlushLogLines();
+            Closed += (_, _) => LogSink.Logs.LineAdded -= OnLogLineAdded;
+
+            InitializeLogs();
+
+            // The toggle shows the saved choice; setting it raises the Changed handler, which
+            // saves the same value back and redraws the button.
+            BtnParsedDetail.IsChecked = SettingsStore.LogParsedDetail;
+            ApplyParsedDetailButtonState();
+
+            // Ctrl+Enter sends, as the Send tooltip says. Tunnelling sees it before a focused
+            // control such as the iterations box handles Enter.
+            AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
+
+            _ = LoadTestSuitesAsync();
+        }
+
+        private void OnWindowKeyDown(object? sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control))
+            {
+                e.Handled = true;
+                if (BtnSend.IsEnabled)
+                {
+                    BtnSend_Click(BtnSend, new RoutedEventArgs(Button.ClickEvent));
+                }
+            }
+        }
+
+        // Called on the writing thread: queue the line and post one flush for the whole batch.
+        private void OnLogLineAdded(string line)
+        {
+            _pendingLogLines.Enqueue(line);
+            if (Interlocked.Exchange(ref _logFlushPosted, 1) == 0)
+            {
+                Dispatcher.UIThread.Post(FlushLogLines);
+            }
+        }
+
+        private void FlushLogLines()
+        {
+            Interlocked.Exchange(ref _logFlushPosted, 0);
+            while (_pendingLogLines.TryDequeue(out var line))
+            {
+                _log.AppendLine(line);
+            }
+
+            LogTextBlock.Text = _log.ToString();
+            // Scrolled after the layout pass, once the extent includes the new lines.
+            Dispatcher.UIThread.Post(() => LogScrollViewer.ScrollToEnd(), DispatcherPriority.Background);
+        }
+
+        /// <summary>
+        /// Binds a property to a theme resource, so it follows a theme switch.
+        /// </summary>
+        private static void BindTheme(Control control, AvaloniaProperty property, string key)
+        {
+            control.Bind(property, control.GetResourceObservable(key));
+        }
+
+        private static Geometry? IconGeometry(string key)
+        {
+            return Application.Current?.TryGetResource(key, null, out var resource) == true
+                ? resource as Geometry
+                : null;
+        }
+
+        /// <summary>
+        /// Highlights the row of the selected test case and returns the previous one to normal.
+        /// </summary>
+        private void SelectTestButton(Button button, TextBlock text)
+        {
+            if (_selectedTestButton != null && _selectedTestButton != button)
+            {
+                _selectedTestButton.Background = Brushes.Transparent;
+            }
+            if (_selectedTestText != null && _selectedTestText != text)
+            {
+                BindTheme(_selectedTestText, TextBlock.ForegroundProperty, "Muted");
+                _selectedTestText.FontWeight = FontWeight.Normal;
+            }
+
+            BindTheme(button, Button.BackgroundProperty, "BgMuted");
+            BindTheme(text, TextBlock.ForegroundProperty, "TextStrong");
+            text.FontWeight = FontWeight.SemiBold;
+
+            _selectedTestButton = button;
+            _selectedTestText = text;
+        }
+
+        /// <summary>
+        /// The row of a test case: its name, and the message turnaround it runs - the request
+        /// MTI and the reply MTI, with the reversal when one follows.
+        /// </summary>
+        private Control BuildTestCaseRow(TestCase testCase, TextBlock text, out string turnaround)
+        {
+            string request = string.IsNullOrWhiteSpace(testCase.Mti) ? "(any)" : testCase.Mti;
+            string flow;
+            if (testCase.ResponseEnabled)
+            {
+                // A responder case waits for the request and answers with its response MTI.
+                flow = $"{request} ← {testCase.ResponseMti}";
+            }
+            else
+            {
+                // ISO 8583 answers a request with the next message function: 0200 → 0210.
+                string reply = testCase.Mti.Length == 4 && char.IsDigit(testCase.Mti[2])
+                    ? testCase.Mti[..2] + (char)(testCase.Mti[2] + 1) + testCase.Mti[3]
+                    : "?";
+                flow = $"{request} → {reply}";
+            }
+            if (testCase.ReversalEnabled)
+            {
+                flow += $" · {testCase.ReversalMti}";
+            }
+
+            turnaround = $"{testCase.Name}: {flow}";
+
+            var flowText = new TextBlock
+            {
+                Text = flow,
+                FontSize = 11,
+                FontFamily = new FontFamily("Consolas,Courier New,monospace"),
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(8, 0, 0, 0)
+            };
+            BindTheme(flowText, TextBlock.ForegroundProperty, "Subtle");
+
+            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+            Grid.SetColumn(text, 0);
+            Grid.SetColumn(flowText, 1);
+            row.Children.Add(text);
+            row.Children.Add(flowText);
+            return row;
+        }
+
+        /// <summary>The right-click menu of a suite.</summary>
+        private ContextMenu BuildSuiteContextMenu(GalmeVik.Data.Models.TestSuites suite)
+        {
+            var menu = new ContextMenu();
+            return menu;
+        }
+
+        /// <summary>
+        /// Opens a test case in the editor; the tree is reloaded when it was saved or deleted.
+        /// </summary>
+        private async void OpenTestCaseEditor(int testCaseId)
+        {
+            if (_testCaseEditorOpen) return;
+            _testCaseEditorOpen = true;
+
+            try
+            {
+                var editor = new GalmeVik.Views.TestCaseEditorWindow(_spec, ActiveProfileId, testCaseId);
+                await editor.ShowDialog(this);
+
+                if (editor.IsSaved || editor.IsDeleted)
+                {
+                    _logger.LogInformation(editor.IsDeleted
+                        ? $"Deleted test case: {editor.TestCaseName}"
+                        : $"Saved test case: {editor.TestCaseName}");
+                    await LoadTestSuitesAsync();
+                    // The label follows a response switched on or off in the editor.
+                    await RefreshSendButtonForSelectionAsync();
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Could not open the test case editor.");
+            }
+            finally
+            {
+                _testCaseEditorOpen = false;
+            }
+        }
+
+        /// <summary>
+        /// Rebuilds the tree from the active profile's suites.
+        /// </summary>
+        private async Task LoadTestSuitesAsync()
+        {
+            try
+            {
+                List<GalmeVik.Data.Models.TestSuites> suites;
+                using (var db = new AppDbContext())
+                {
+                    suites = await new TestSuiteRepository(db).GetBySpecAsync(ActiveProfileId);
+                }
+
+                TreeContainer.Children.Clear();
+                _selectedTestButton = null;
+                _selectedTestText = null;
+                foreach (var suite in suites)
+                {
+                    TreeContainer.Children.Add(CreateSuiteNode(suite, _expandedSuiteIds.Contains(suite.Id)));
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to load test suites");
+            }
+        }
+
         private StackPanel CreateSuiteNode(GalmeVik.Data.Models.TestSuites suite, bool isExpanded)
         {
             var container = new StackPanel

@@ -18,8 +18,23 @@ public sealed class LogLines
 
     public void Add(string line)
     {
-        lock (_gate) _lines.Add(line);
-        LineAdded?.Invoke(line);
+        // Raised inside the lock, so a listener added by SnapshotAndListen misses no line and
+        // sees none twice.
+        lock (_gate)
+        {
+            _lines.Add(line);
+            LineAdded?.Invoke(line);
+        }
+    }
+
+    /// <summary>The lines so far, and every later line to <paramref name="listener"/>.</summary>
+    public string[] SnapshotAndListen(Action<string> listener)
+    {
+        lock (_gate)
+        {
+            LineAdded += listener;
+            return _lines.ToArray();
+        }
     }
 
     public void Clear()
