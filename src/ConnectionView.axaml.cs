@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using GalmeVik.Data.Context;
 using GalmeVik.Data.Models;
+using GalmeVik.Network.Framing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Linq;
@@ -21,6 +22,17 @@ public partial class ConnectionView : Window
         // before the saved settings are written into them.
         onLoad();
     }
+    /// <summary>
+    /// The framer for a saved Frame value, in the order of the framer choice: 0 two-byte header,
+    /// 1 four-byte header, 2 TPDU, 3 raw (no header). Any other value gets the two-byte header.
+    /// </summary>
+    public static IMessageFramer CreateFramer(int frame) => frame switch
+    {
+        1 => new FourByteHeaderFramer(),
+        2 => new TpduHeaderFramer(),
+        3 => new RawFramer(),
+        _ => new TwoByteHeaderFramer()
+    };
     private void AddLog(string message)
     {
         _logger.LogInformation(message);
@@ -73,6 +85,8 @@ public partial class ConnectionView : Window
                 TxtReconnectDelay.Text = firstConnection.ReconnectDelay.ToString();
                 TxtConnectTimeout.Text = firstConnection.Timeout.ToString();
                 ChkTls.IsChecked = firstConnection.UseSsl;
+                TxtTlsPath.Text = firstConnection.SslPath;
+                ChkAutoReconnect.IsChecked = firstConnection.AutoConnect;
                 // A stored frame index outside the combo's item range falls back to 0, so a bad
                 // database value never leaves the framer unselected.
                 CboFramer.SelectedIndex = firstConnection.Frame >= 0 && firstConnection.Frame < CboFramer.ItemCount ? firstConnection.Frame : 0;
@@ -106,6 +120,8 @@ public partial class ConnectionView : Window
                 existingConnection.ReconnectDelay = int.TryParse(TxtReconnectDelay.Text, out int reconnectDelay) ? reconnectDelay : 0;
                 existingConnection.Timeout = int.TryParse(TxtConnectTimeout.Text, out int timeout) ? timeout : 0;
                 existingConnection.UseSsl = ChkTls.IsChecked == true;
+                existingConnection.SslPath = string.IsNullOrWhiteSpace(TxtTlsPath.Text) ? null : TxtTlsPath.Text.Trim();
+                existingConnection.AutoConnect = ChkAutoReconnect.IsChecked == true;
                 existingConnection.Frame = CboFramer.SelectedIndex >= 0 ? CboFramer.SelectedIndex : 0;
                 
                 db.SaveChanges();

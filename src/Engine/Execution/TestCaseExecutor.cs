@@ -18,6 +18,7 @@ public class TestCaseExecutor
     private readonly SpecProfileLoader _specLoader;
     private readonly TestCaseValueResolver _resolver;
     private readonly ILogger _logger;
+    private readonly SpecProfile? _activeSpec;
 
     private const int Stan = 11;
 
@@ -28,12 +29,17 @@ public class TestCaseExecutor
         IsoMessageEngine engine,
         SpecProfileLoader specLoader,
         TestCaseValueResolver resolver,
-        ILogger logger)
+        ILogger logger,
+        SpecProfile? activeSpec = null)
     {
         _engine = engine;
         _specLoader = specLoader;
         _resolver = resolver;
         _logger = logger;
+        // A case with no spec id is built with the active spec, as a single Send does.
+        _activeSpec = activeSpec;
+        // Loaded once here, so a loader made for a run sees the profiles saved before it.
+        _specLoader.LoadAll();
     }
 
     public async Task<TestCaseResult> ExecuteAsync(
@@ -47,7 +53,7 @@ public class TestCaseExecutor
 
         try
         {
-            var spec = (testCase.SpecId is int specId ? _specLoader.GetProfileById(specId) : null)
+            var spec = (testCase.SpecId is int specId ? _specLoader.GetProfileById(specId) : _activeSpec)
                 ?? throw new InvalidOperationException(
                     testCase.SpecId is int id
                         ? $"Spec profile {id} not found."
@@ -231,8 +237,9 @@ public class TestCaseExecutor
             // than ending the loop quietly.
             if (ct.IsCancellationRequested) break;
             // Cases share one transport and run one at a time, so each case's handler is the only
-            // one listening while it waits.
-            yield return await ExecuteAsync(tc, transport, ct);
+            // one listening while it waits. The case on the wire is not given the token: a stop
+            // lets it finish and ends the run after it.
+            yield return await ExecuteAsync(tc, transport);
             if (delayBetweenMs > 0)
                 await Task.Delay(delayBetweenMs, ct);
         }
