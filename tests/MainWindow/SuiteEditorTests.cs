@@ -1,0 +1,59 @@
+using Avalonia.Controls;
+using GalmeVik.Data.Context;
+using GalmeVik.Data.Repositories;
+using GalmeVik.Views;
+
+namespace GalmeVik.Tests.MainWindow;
+
+/// <summary>New and edit through TestSuiteEditorWindow; delete through the repository it saves to.</summary>
+public class SuiteEditorTests
+{
+    private static async Task<TestSuiteEditorWindow> Open(int? suiteId, int? specId)
+    {
+        var window = new TestSuiteEditorWindow(suiteId, specId);
+        window.Show();
+        await Loopback.WaitUntil(() => Loopback.Find<ComboBox>(window, "CmbSpec").SelectedItem != null);
+        return window;
+    }
+
+    [Fact]
+    public async Task A_suite_is_created_renamed_and_deleted()
+    {
+        Loopback.PrepareDatabase();
+        var (spec, specId) = Loopback.SeedSpec();
+        int suiteId = 0;
+
+        await Ui.Run(async () =>
+        {
+            var create = await Open(null, specId);
+            Loopback.Find<TextBlock>(create, "TxtHeader").Text.ShouldBe("New Test Suite");
+            Loopback.Find<ComboBox>(create, "CmbSpec").SelectedItem!.ToString().ShouldBe(spec.Name);
+            Loopback.Find<TextBox>(create, "TxtName").Text = "  Purchases  ";
+            Loopback.Click(Loopback.ButtonWithText(create, "Save"));
+            await Loopback.WaitUntil(() => create.IsSaved);
+            suiteId = create.SavedSuite!.Id;
+
+            var edit = await Open(suiteId, null);
+            Loopback.Find<TextBlock>(edit, "TxtHeader").Text.ShouldBe("Edit Test Suite");
+            Loopback.Find<TextBox>(edit, "TxtName").Text.ShouldBe("Purchases");
+            Loopback.Find<TextBox>(edit, "TxtName").Text = "Purchases EMV";
+            Loopback.Click(Loopback.ButtonWithText(edit, "Save"));
+            await Loopback.WaitUntil(() => edit.IsSaved);
+
+            var cancel = await Open(suiteId, null);
+            Loopback.Find<TextBox>(cancel, "TxtName").Text = "Not saved";
+            Loopback.Click(Loopback.ButtonWithText(cancel, "Cancel"));
+            cancel.IsSaved.ShouldBeFalse();
+        });
+
+        using (var db = new AppDbContext())
+        {
+            var saved = await new TestSuiteRepository(db).GetByIdAsync(suiteId);
+            saved!.Name.ShouldBe("Purchases EMV");
+            saved.SpecId.ShouldBe(specId);
+            await new TestSuiteRepository(db).DeleteAsync(suiteId);
+        }
+        using (var db = new AppDbContext())
+            (await new TestSuiteRepository(db).GetByIdAsync(suiteId)).ShouldBeNull();
+    }
+}
