@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Markup.Xaml.Styling;
-using Avalonia.Themes.Fluent;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -27,20 +25,10 @@ public static class Ui
         new(() => HeadlessUnitTestSession.StartNew(typeof(Ui)));
 
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public static Task Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None);
 
     public static Task Run(Func<Task> action) =>
         Session.Value.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
-}
-
-/// <summary>Fluent and DataGrid themes, as the program's App loads them.</summary>
-public class TestApp : Application
-{
-    public override void Initialize()
-    {
-        Styles.Add(new FluentTheme());
-        Styles.Add(new StyleInclude(new Uri("avares://GalmeVik/")) { Source = new Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml") });
-    }
 }
