@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using GalmeVik.Network.Framing;
@@ -21,6 +22,9 @@ namespace GalmeVik.Network.Client
         public int Port { get; set; } = 8583;
         public bool AutoReconnect { get; set; } = false;
         public bool UseTls { get; set; } = false;
+        // A certificate file (PEM or DER) the TLS server's certificate must chain to; when empty
+        // the system's trusted roots decide.
+        public string? TrustedCertificatePath { get; set; }
         public int ConnectTimeoutMs { get; set; } = 10000;
         public int ReconnectDelayMs { get; set; } = 5000;
 
@@ -138,7 +142,18 @@ namespace GalmeVik.Network.Client
                 if (UseTls)
                 {
                     var ssl = new SslStream(stream, false);
-                    await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = Host }, ct);
+                    var options = new SslClientAuthenticationOptions { TargetHost = Host };
+                    if (!string.IsNullOrWhiteSpace(TrustedCertificatePath))
+                    {
+                        options.CertificateChainPolicy = new X509ChainPolicy
+                        {
+                            TrustMode = X509ChainTrustMode.CustomRootTrust,
+                            RevocationMode = X509RevocationMode.NoCheck
+                        };
+                        options.CertificateChainPolicy.CustomTrustStore.Add(
+                            X509CertificateLoader.LoadCertificateFromFile(TrustedCertificatePath));
+                    }
+                    await ssl.AuthenticateAsClientAsync(options, ct);
                     stream = ssl;
                 }
 
