@@ -66,7 +66,7 @@ public class SelectActiveProfileWindowTests
         {
             var other = StoreAnother();
             var opened = new List<Window>();
-            using var _ = Window.WindowOpenedEvent.AddClassHandler<MainWindow>((w, _) => opened.Add(w));
+            using var _ = Window.WindowOpenedEvent.AddClassHandler<global::GalmeVik.MainWindow>((w, _) => opened.Add(w));
             var (owner, picker, closed) = OpenChooseOnly();
 
             Pick(picker, other);
@@ -128,8 +128,8 @@ public class SelectActiveProfileWindowTests
         await Ui.Run(() =>
         {
             UseSeed();
-            var opened = new List<MainWindow>();
-            using var _ = Window.WindowOpenedEvent.AddClassHandler<MainWindow>((w, _) => opened.Add(w));
+            var opened = new List<global::GalmeVik.MainWindow>();
+            using var _ = Window.WindowOpenedEvent.AddClassHandler<global::GalmeVik.MainWindow>((w, _) => opened.Add(w));
             var picker = new SelectActiveProfileWindow();
             picker.Show();
             Settle(picker);
