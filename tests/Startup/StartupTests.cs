@@ -1,5 +1,6 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -161,6 +162,12 @@ public class StartupTests
 
             purchase.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             purchase.Background.ShouldBe(main.FindResource(main.ActualThemeVariant, "BgMuted"));
+
+            // Ctrl+Enter is Send: with no connection set up it stops at the connection check.
+            var log = main.FindControl<SelectableTextBlock>("LogTextBlock")!;
+            await Until(() => log.Text!.Contains("Selected test case: Purchase"));
+            main.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter, KeyModifiers = KeyModifiers.Control });
+            await Until(() => log.Text![log.Text.LastIndexOf("Selected test case: Purchase")..].Contains("No connection configured"));
 
             // Selecting the responder case clears the first row and turns Send into Listen.
             answer.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
