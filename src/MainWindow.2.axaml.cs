@@ -173,14 +173,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Starts the TCP server on the port of the connection row with Id 1. The row must exist, or
-    /// reading its port throws here, inside an async void method.
+    /// Starts the TCP server on the port and framer of the connection row with Id 1. The row must
+    /// exist; a missing row or a port that cannot be bound throws to the awaiting caller.
     /// </summary>
-    private async void InitServer()
+    private async Task InitServer()
     {
         using var db = new AppDbContext();
         var connection = db.Connections.FirstOrDefault(c => c.Id == 1);
-        _server = new TcpIsoServer(new TwoByteHeaderFramer(), _loggerFactory.CreateLogger<TcpIsoServer>());
+        _server = new TcpIsoServer(ConnectionView.CreateFramer(connection!.Frame), _loggerFactory.CreateLogger<TcpIsoServer>());
         _server.Port = connection!.Port;
         // The handlers are attached only after StartAsync completes, so a connection or message
         // that arrives while the server is starting reaches no handler here.

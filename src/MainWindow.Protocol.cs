@@ -18,22 +18,15 @@ namespace GalmeVik;
 public partial class MainWindow
 {
     // ================================================================
-    //  Suite run - drives every sendable test case of the selected
-    //  test case's suite, in SortOrder.
+    //  Suite run - drives every sendable test case of a suite, in
+    //  SortOrder.
     // ================================================================
 
     /// <summary>
-    /// Runs every sendable test case in the suite of the test case that is selected in the tree,
-    /// in SortOrder.
+    /// Runs every sendable test case of the suite chosen in the tree, in SortOrder.
     /// </summary>
-    private async Task RunSelectedSuiteAsync()
+    private async Task RunSelectedSuiteAsync(TestSuites selectedSuite)
     {
-        if (_selectedTestCaseId == null)
-        {
-            _logger.LogWarning("Select a test case first - the run covers the suite it belongs to.");
-            return;
-        }
-
         if (!EnsureConnectionReady(out var mode)) return;
 
         // Any other mode was already rejected by EnsureConnectionReady. The null case covers a
@@ -50,24 +43,18 @@ public partial class MainWindow
             return;
         }
 
-        TestCase? selectedTestCase;
         TestSuites? suite;
         using (var db = new AppDbContext())
         {
-            // The lookup goes through the selected test case because the run covers that case's
-            // whole suite, not the single case.
-            selectedTestCase = await db.TestCases.FindAsync(_selectedTestCaseId.Value);
-
-            suite = selectedTestCase == null
-                ? null
-                : db.TestSuites.FirstOrDefault(s => s.Id == selectedTestCase.TestSuiteId);
+            // Read again, so cases edited since the tree was drawn run as saved.
+            suite = db.TestSuites.FirstOrDefault(s => s.Id == selectedSuite.Id);
             if (suite != null)
                 suite.TestCases = db.TestCases.Where(tc => tc.TestSuiteId == suite.Id).ToList();
         }
 
         if (suite == null)
         {
-            _logger.LogWarning("Could not find the suite for the selected test case.");
+            _logger.LogWarning("Could not find the suite '{Suite}'.", selectedSuite.Name);
             return;
         }
 
@@ -89,7 +76,8 @@ public partial class MainWindow
             _isoEngine,
             new GalmeVik.Core.Iso8583.Specs.SpecProfileLoader(_loggerFactory.CreateLogger<GalmeVik.Core.Iso8583.Specs.SpecProfileLoader>()),
             _resolver,
-            _logger);
+            _logger,
+            _spec);
 
         _logger.LogInformation("Running suite '{Suite}': {Count} test case(s) over the {Transport}.",
             suite.Name, sendable.Count, transport.Description);

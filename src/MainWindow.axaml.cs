@@ -254,7 +254,79 @@ namespace GalmeVik
         private ContextMenu BuildSuiteContextMenu(GalmeVik.Data.Models.TestSuites suite)
         {
             var menu = new ContextMenu();
+            menu.Items.Add(SuiteMenuItem("Run suite", () => RunSelectedSuiteAsync(suite)));
+            menu.Items.Add(SuiteMenuItem("Edit suite", () => OpenSuiteEditorAsync(suite.Id)));
+            menu.Items.Add(SuiteMenuItem("New suite", () => OpenSuiteEditorAsync(null)));
+            menu.Items.Add(new Separator());
+            menu.Items.Add(SuiteMenuItem("Delete suite", () => DeleteSuiteAsync(suite)));
             return menu;
+        }
+
+        private static MenuItem SuiteMenuItem(string header, Func<Task> action)
+        {
+            var item = new MenuItem { Header = header };
+            item.Click += async (_, _) => await action();
+            return item;
+        }
+
+        // The tree panel's own menu, so a suite can be made while the tree is still empty.
+        private async void MnuNewSuite_Click(object? sender, RoutedEventArgs e)
+        {
+            await OpenSuiteEditorAsync(null);
+        }
+
+        /// <summary>
+        /// Opens the suite editor for a new suite (no id) or an existing one; the tree is reloaded
+        /// when it saved.
+        /// </summary>
+        private async Task OpenSuiteEditorAsync(int? suiteId)
+        {
+            var editor = new GalmeVik.Views.TestSuiteEditorWindow(suiteId, ActiveProfileId);
+            await editor.ShowDialog(this);
+            if (!editor.IsSaved) return;
+
+            _logger.LogInformation(suiteId == null ? "Created test suite: {Name}" : "Saved test suite: {Name}",
+                editor.SavedSuite?.Name);
+            await LoadTestSuitesAsync();
+        }
+
+        /// <summary>
+        /// Deletes a suite and its test cases once the user confirms.
+        /// </summary>
+        private async Task DeleteSuiteAsync(GalmeVik.Data.Models.TestSuites suite)
+        {
+            try
+            {
+                List<int> caseIds;
+                using (var db = new AppDbContext())
+                {
+                    caseIds = await db.TestCases.Where(tc => tc.TestSuiteId == suite.Id).Select(tc => tc.Id).ToListAsync();
+                }
+
+                if (!await GalmeVik.Views.Dialogs.ConfirmAsync(this, "Delete suite",
+                        $"Delete the suite '{suite.Name}' and its {caseIds.Count} test case(s)?"))
+                {
+                    return;
+                }
+
+                using (var db = new AppDbContext())
+                {
+                    await new TestSuiteRepository(db).DeleteAsync(suite.Id);
+                }
+                _logger.LogInformation("Deleted test suite: {Name}", suite.Name);
+
+                // The selected case went with its suite.
+                if (_selectedTestCaseId is int selected && caseIds.Contains(selected))
+                {
+                    _selectedTestCaseId = null;
+                    await RefreshSendButtonForSelectionAsync();
+                }
+                await LoadTestSuitesAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Could not delete the suite '{Name}'.", suite.Name);
+            }
         }
 
         /// <summary>
@@ -440,6 +512,8 @@ namespace GalmeVik
                 {
                     // Selecting a case makes Send compose its wire message.
                     _selectedTestCaseId = testCaseId;
+                    // A profile switch leaves Send disabled until a case is picked.
+                    BtnSend.IsEnabled = !_isSending;
 
                     SelectTestButton(testButton, testText);
                     _logger.LogInformation($"Selected test case: {testName}");
@@ -555,11 +629,14 @@ namespace GalmeVik
                     _logger.LogInformation(
                         $"Connecting to {_DBconnection.Host}:{_DBconnection.Port}...");
 
-                    // Each message on the wire is framed with a two-byte header.
-                    _client = new TcpIsoClient(new TwoByteHeaderFramer(), _loggerFactory.CreateLogger<TcpIsoClient>())
+                    // Each message on the wire is framed as the saved connection says, over TLS when
+                    // it is switched on.
+                    _client = new TcpIsoClient(ConnectionView.CreateFramer(_DBconnection.Frame), _loggerFactory.CreateLogger<TcpIsoClient>())
                     {
                         Host = _DBconnection.Host!,
                         Port = _DBconnection.Port,
+                        UseTls = _DBconnection.UseSsl,
+                        TrustedCertificatePath = _DBconnection.SslPath,
                         AutoReconnect = _DBconnection.AutoConnect,
                         ConnectTimeoutMs = _DBconnection.Timeout,
                         ReconnectDelayMs = _DBconnection.ReconnectDelay
@@ -598,7 +675,7 @@ namespace GalmeVik
                 {
                     try
                     {
-                        InitServer();
+                        await InitServer();
 
                         _logger.LogInformation("Server started, waiting for clients...");
 

@@ -31,6 +31,7 @@ internal static class Loopback
         CardProfileRepository.EnsureSchema();
         CounterStore.EnsureCreated();
         KeyStore.Initialize();
+        CryptoKeyRepository.EnsureSchema(KeyStore.Current);
     }
 
     public static (SpecProfile Spec, int Id) SeedSpec()
