@@ -34,11 +34,14 @@ internal static class Loopback
         CryptoKeyRepository.EnsureSchema(KeyStore.Current);
     }
 
+    public const string SeedSpecName = "ISO 8583:1987 ASCII";
+
+    /// <summary>The seed database's spec profile (other tests add their own).</summary>
     public static (SpecProfile Spec, int Id) SeedSpec()
     {
         var loader = new SpecProfileLoader(NullLogger<SpecProfileLoader>.Instance);
         loader.LoadAll();
-        var spec = loader.GetAll().First();
+        var spec = loader.GetProfile(SeedSpecName)!;
         return (spec, loader.GetProfileId(spec.Name)!.Value);
     }
 

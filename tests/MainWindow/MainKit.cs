@@ -73,7 +73,10 @@ internal static class MainKit
         LogSink.Logs.Clear();
         var window = new Main(spec, specId, AppLogger.Factory);
         window.Show();
-        await Loopback.WaitUntil(() => Loopback.Find<StackPanel>(window, "TreeContainer").Children.Count > 0);
+        int suites;
+        using (var db = new AppDbContext())
+            suites = (await new TestSuiteRepository(db).GetBySpecAsync(specId)).Count;
+        await Loopback.WaitUntil(() => Loopback.Find<StackPanel>(window, "TreeContainer").Children.Count == suites);
         return window;
     }
 

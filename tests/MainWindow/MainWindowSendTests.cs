@@ -135,4 +135,31 @@ public class MainWindowSendTests
         });
         received.ShouldBe([("0200", "000301"), ("0400", "000301")]);
     }
+
+    [Fact]
+    public async Task A_server_that_cannot_start_is_reported_and_not_shown_as_running()
+    {
+        Loopback.PrepareDatabase();
+        var busy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, 0);
+        busy.Start();
+        try
+        {
+            await Ui.Run(async () =>
+            {
+                SetConnection("S", ((System.Net.IPEndPoint)busy.LocalEndpoint).Port, 0);
+                var window = await Open();
+                Loopback.Click(Loopback.Find<Button>(window, "BtnConnect"));
+
+                await WaitForLog(window, "Failed to start server");
+                Loopback.Find<TextBlock>(window, "StatusText").Text.ShouldBe("Disconnected");
+                Loopback.Find<Button>(window, "BtnConnect").IsEnabled.ShouldBeTrue();
+                Loopback.Find<Button>(window, "BtnDisconnect").IsEnabled.ShouldBeFalse();
+                window.Close();
+            });
+        }
+        finally
+        {
+            busy.Stop();
+        }
+    }
 }
