@@ -25,10 +25,13 @@ internal static class MainKit
         db.SaveChanges();
     }
 
+    private static readonly List<int> Seeded = new();
+
     public static async Task<int> SeedSuite(string name, int specId, params TestCase[] cases)
     {
         using var db = new AppDbContext();
         var suite = await new TestSuiteRepository(db).SaveAsync(new TestSuiteDto { Name = name, SpecId = specId });
+        Seeded.Add(suite.Id);
         int order = 0;
         foreach (var testCase in cases)
         {
@@ -39,6 +42,15 @@ internal static class MainKit
         }
         await db.SaveChangesAsync();
         return suite.Id;
+    }
+
+    /// <summary>Deletes the suites a test seeded, so the next test sees the database as it was.</summary>
+    public static async Task DropSeededSuites()
+    {
+        using var db = new AppDbContext();
+        foreach (var id in Seeded)
+            await new TestSuiteRepository(db).DeleteAsync(id);
+        Seeded.Clear();
     }
 
     public static string Fields(params (int Field, string Method, string Value)[] fields) => JsonSerializer.Serialize(new
@@ -122,4 +134,12 @@ internal static class MainKit
         await Loopback.WaitUntil(() => window.OwnedWindows.OfType<T>().Any());
         return window.OwnedWindows.OfType<T>().First();
     }
+}
+
+/// <summary>Main-window tests drop the suites they seeded, whatever their outcome.</summary>
+public abstract class SeededSuites : IAsyncLifetime
+{
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public Task DisposeAsync() => MainKit.DropSeededSuites();
 }

@@ -14,7 +14,7 @@ using static GalmeVik.Tests.MainWindow.MainKit;
 namespace GalmeVik.Tests.MainWindow;
 
 /// <summary>The main window listening in server mode and answering with the suite's responder rules.</summary>
-public class MainWindowResponderTests
+public class MainWindowResponderTests : SeededSuites
 {
     private const string Imk = "0123456789ABCDEFFEDCBA9876543210";
     private const string Pan = "4761739001010119";

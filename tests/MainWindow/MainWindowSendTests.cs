@@ -7,7 +7,7 @@ using static GalmeVik.Tests.MainWindow.MainKit;
 namespace GalmeVik.Tests.MainWindow;
 
 /// <summary>Connect, send, receive and reverse from the main window.</summary>
-public class MainWindowSendTests
+public class MainWindowSendTests : SeededSuites
 {
     private static TestCase Purchase(string name, string stan, string expectedCode) => new()
     {

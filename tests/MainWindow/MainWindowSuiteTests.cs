@@ -9,7 +9,7 @@ using static GalmeVik.Tests.MainWindow.MainKit;
 namespace GalmeVik.Tests.MainWindow;
 
 /// <summary>The suites tree's menus: run, new, edit and delete.</summary>
-public class MainWindowSuiteTests
+public class MainWindowSuiteTests : SeededSuites
 {
     private static bool TreeShows(GalmeVik.MainWindow window, string suiteName) =>
         Loopback.Find<StackPanel>(window, "TreeContainer").GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == suiteName);
@@ -91,7 +91,9 @@ public class MainWindowSuiteTests
         });
 
         using var db = new AppDbContext();
-        db.TestSuites.Count(s => s.Name == "Refunds and voids" && s.SpecId == specId).ShouldBe(1);
+        var made = db.TestSuites.Single(s => s.Name == "Refunds and voids" && s.SpecId == specId);
+        db.TestSuites.Remove(made);
+        db.SaveChanges();
         db.TestSuites.Any(s => s.Name == "Retired").ShouldBeFalse();
         db.TestCases.Any(c => c.Name == "Retired case").ShouldBeFalse();
     }

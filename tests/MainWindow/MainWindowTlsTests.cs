@@ -12,7 +12,7 @@ using static GalmeVik.Tests.MainWindow.MainKit;
 namespace GalmeVik.Tests.MainWindow;
 
 /// <summary>Connect over TLS as the saved connection asks, trusting the saved certificate.</summary>
-public class MainWindowTlsTests
+public class MainWindowTlsTests : SeededSuites
 {
     private static X509Certificate2 SelfSigned()
     {
