@@ -82,6 +82,10 @@ public partial class MainWindow
         _logger.LogInformation("Running suite '{Suite}': {Count} test case(s) over the {Transport}.",
             suite.Name, sendable.Count, transport.Description);
 
+        // The run window judges each reply; the live log must not judge them by the rules of the
+        // last single Send.
+        _lastRequestRules = new List<ValidationRule>();
+
         var runWindow = new GalmeVik.Views.TestRunWindow(executor, transport, sendable, suite.Name);
         await runWindow.ShowDialog(this);
     }

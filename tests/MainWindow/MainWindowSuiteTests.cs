@@ -31,7 +31,11 @@ public class MainWindowSuiteTests : SeededSuites
             SetConnection("C", port, 0);
             var window = await Open();
             await Connect(window, "Connected");
-            // No case is selected: the suite comes from the menu it was chosen in.
+            Select(window, "Expects a decline");
+            await Send(window);
+            await WaitForLog(window, "EXPECTED  FAIL");
+
+            // The suite comes from the menu it was chosen in, not from the selected case.
             Choose(SuiteMenu(window, "Nightly"), "Run suite");
 
             var run = await Dialog<TestRunWindow>(window);
@@ -41,6 +45,15 @@ public class MainWindowSuiteTests : SeededSuites
             Loopback.Find<TextBlock>(run, "TxtFailed").Text.ShouldBe("1");
             Loopback.Find<TextBlock>(run, "TxtErrors").Text.ShouldBe("0");
             Loopback.Find<TextBlock>(run, "TxtStatus").Text.ShouldBe("Finished.");
+            // The live log shows the run's replies without judging them by the single Send's rules.
+            string RunLog()
+            {
+                var log = Log(window);
+                int at = log.IndexOf("Running suite 'Nightly'");
+                return at < 0 ? "" : log[at..];
+            }
+            await Loopback.WaitUntil(() => RunLog().Split("CLIENT <<   Received response").Length == 3);
+            RunLog().ShouldNotContain("EXPECTED");
             Loopback.Click(Loopback.ButtonWithText(run, "Close"));
             window.Close();
         });
