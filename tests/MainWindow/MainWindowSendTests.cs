@@ -70,6 +70,9 @@ public class MainWindowSendTests : SeededSuites
             await WaitForLog(server, "Client disconnected");
             Loopback.Click(Loopback.Find<Button>(server, "BtnDisconnect"));
             await Loopback.WaitUntil(() => Loopback.Find<TextBlock>(server, "StatusText").Text == "Disconnected");
+            await WaitForLog(server, "Server stopped from UI");
+            await Task.Delay(300);
+            Log(server).ShouldNotContain("Socket error in accept loop");
             client.Close();
             server.Close();
         });

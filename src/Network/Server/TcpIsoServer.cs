@@ -168,6 +168,11 @@ namespace GalmeVik.Network.Server
                     _logger.LogWarning("Listener disposed (server stopping)");
                     break;
                 }
+                catch (SocketException) when (ct.IsCancellationRequested)
+                {
+                    // Stopping the listener aborts the pending accept; that is the stop, not a fault.
+                    break;
+                }
                 catch (SocketException ex)
                 {
                     _logger.LogError(ex, "Socket error in accept loop: {Code}", ex.SocketErrorCode);
