@@ -7,7 +7,7 @@ using static GalmeVik.Tests.MainWindow.MainKit;
 namespace GalmeVik.Tests.MainWindow;
 
 /// <summary>Connect, send, receive and reverse from the main window.</summary>
-public class MainWindowSendTests
+public class MainWindowSendTests : SeededSuites
 {
     private static TestCase Purchase(string name, string stan, string expectedCode) => new()
     {
@@ -70,6 +70,9 @@ public class MainWindowSendTests
             await WaitForLog(server, "Client disconnected");
             Loopback.Click(Loopback.Find<Button>(server, "BtnDisconnect"));
             await Loopback.WaitUntil(() => Loopback.Find<TextBlock>(server, "StatusText").Text == "Disconnected");
+            await WaitForLog(server, "Server stopped from UI");
+            await Task.Delay(300);
+            Log(server).ShouldNotContain("Socket error in accept loop");
             client.Close();
             server.Close();
         });
