@@ -44,7 +44,8 @@ public static class Harness
 
         var loader = new SpecProfileLoader(NullLogger<SpecProfileLoader>.Instance);
         loader.LoadAll();
-        Profile = loader.GetAll()[0];
+        // The seed profile: other tests add profiles of their own.
+        Profile = loader.GetAll().Single(p => p.Name == "ISO 8583:1987 ASCII");
         SpecId = loader.GetProfileId(Profile.Name)!.Value;
 
         using var db = new AppDbContext();
