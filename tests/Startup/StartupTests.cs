@@ -82,6 +82,13 @@ public class StartupTests
             KeyStore.IsUnlocked.ShouldBeFalse();
             opened.All.ShouldNotContain(w => w is SelectActiveProfileWindow);
 
+            // From the third miss on, the window adds that a lost password cannot be recovered.
+            var hint = unlock.FindControl<TextBlock>("HintText")!;
+            Click(unlock, "BtnUnlock");
+            hint.Text.ShouldBeNullOrEmpty();
+            Click(unlock, "BtnUnlock");
+            hint.Text.ShouldBe("There is no recovery for a lost master password.");
+
             // The right one finishes the startup and opens the picker.
             unlock.FindControl<TextBox>("TxtPassword")!.Text = "open sesame";
             Click(unlock, "BtnUnlock");
