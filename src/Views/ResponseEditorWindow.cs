@@ -31,6 +31,7 @@ public class ResponseEditorWindow : ReversalEditorWindow
         ChkReversalEnabled.Content = "Response active - running this test case listens for a matching request and answers it with this message";
         TxtMtiLabel.Text = "Response MTI";
         TxtReversalMti.PlaceholderText = "0210";
+        ToolTip.SetTip(BtnImportHex, "Parse a captured response and fill this screen from it: the MTI, the data elements it carried and their subfields, every one of them set to Static");
         TxtMtiHint.Text = "Leave the MTI blank to derive it from the request - the function digit goes up by one, so 0200 is answered as 0210 and 0100 as 0110. Echo and Copy take their values from the incoming request.";
         // A response goes out as soon as it is built, and Card Data reads the card linked to the
         // test case when it answers.
