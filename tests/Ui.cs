@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Headless;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -31,4 +34,21 @@ public static class Ui
 
     public static Task Run(Func<Task> action) =>
         Session.Value.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
+
+    /// <summary>The button the user sees with this caption.</summary>
+    public static Button ButtonWith(Control root, string content) =>
+        root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == content);
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Lets the UI thread run until the condition holds, or fails after a few seconds.</summary>
+    public static async Task Until(Func<bool> condition, string what)
+    {
+        for (var i = 0; i < 300; i++)
+        {
+            if (condition()) return;
+            await Task.Delay(20);
+        }
+        throw new TimeoutException("Timed out waiting for " + what);
+    }
 }

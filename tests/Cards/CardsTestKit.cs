@@ -5,6 +5,7 @@ using GalmeVik.Data;
 using GalmeVik.Data.Context;
 using GalmeVik.Data.Repositories;
 using GalmeVik.Data.Services;
+using static GalmeVik.Tests.Ui;
 
 namespace GalmeVik.Tests.Cards;
 
@@ -53,24 +54,8 @@ internal static class CardsTestKit
     public static T Named<T>(Window window, string name) where T : Control =>
         window.FindControl<T>(name) ?? throw new InvalidOperationException($"No control {name}.");
 
-    public static Button ButtonWith(Control root, string content) =>
-        root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == content);
-
     public static CheckBox CheckBoxWith(Control root, string label) =>
         root.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content as string == label);
-
-    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    /// <summary>Lets the UI thread run until the condition holds, or fails after a few seconds.</summary>
-    public static async Task Until(Func<bool> condition, string what)
-    {
-        for (var i = 0; i < 300; i++)
-        {
-            if (condition()) return;
-            await Task.Delay(20);
-        }
-        throw new TimeoutException("Timed out waiting for " + what);
-    }
 
     /// <summary>Waits for the dialog the window opened and returns it.</summary>
     public static async Task<Window> DialogOf(Window owner)

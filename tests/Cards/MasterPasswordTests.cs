@@ -5,6 +5,7 @@ using GalmeVik.Data.Repositories;
 using GalmeVik.Data.Services;
 using GalmeVik.Views;
 using static GalmeVik.Tests.Cards.CardsTestKit;
+using static GalmeVik.Tests.Ui;
 
 namespace GalmeVik.Tests.Cards;
 

@@ -3,6 +3,7 @@ using Avalonia.LogicalTree;
 using GalmeVik.Core.Cards;
 using GalmeVik.Views;
 using static GalmeVik.Tests.Cards.CardsTestKit;
+using static GalmeVik.Tests.Ui;
 
 namespace GalmeVik.Tests.Cards;
 

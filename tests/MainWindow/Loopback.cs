@@ -69,11 +69,6 @@ internal static class Loopback
     public static T Find<T>(Control root, string name) where T : Control =>
         root.FindControl<T>(name) ?? throw new InvalidOperationException($"No control {name}.");
 
-    public static Button ButtonWithText(Control root, string text) =>
-        root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
-
-    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     /// <summary>
     /// A host on loopback: answers each request with MTI + 10, the request's fields and DE 39 as
     /// <paramref name="responseCode"/> gives it; <paramref name="delay"/> holds back chosen answers.

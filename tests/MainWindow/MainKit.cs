@@ -99,7 +99,7 @@ internal static class MainKit
 
     public static async Task Connect(Main window, string status)
     {
-        Loopback.Click(Loopback.Find<Button>(window, "BtnConnect"));
+        Ui.Click(Loopback.Find<Button>(window, "BtnConnect"));
         await Loopback.WaitUntil(() => Loopback.Find<TextBlock>(window, "StatusText").Text == status);
     }
 
@@ -108,14 +108,14 @@ internal static class MainKit
     {
         var row = window.GetLogicalDescendants().OfType<Button>()
             .First(b => ToolTip.GetTip(b) is string tip && tip.StartsWith(caseName + ": "));
-        Loopback.Click(row);
+        Ui.Click(row);
     }
 
     public static async Task Send(Main window, int iterations = 1)
     {
         Loopback.Find<NumericUpDown>(window, "NumIterations").Value = iterations;
         await Loopback.WaitUntil(() => Loopback.Find<Button>(window, "BtnSend").IsEnabled);
-        Loopback.Click(Loopback.Find<Button>(window, "BtnSend"));
+        Ui.Click(Loopback.Find<Button>(window, "BtnSend"));
     }
 
     /// <summary>The right-click menu of a suite in the tree.</summary>

@@ -65,10 +65,10 @@ public class MainWindowSendTests : SeededSuites
             Log(client).ShouldContain("CLIENT <<   Received response   MTI 0210");
             Log(server).ShouldContain($"Response for 'Host answer f{frame}'");
 
-            Loopback.Click(Loopback.Find<Button>(client, "BtnDisconnect"));
+            Ui.Click(Loopback.Find<Button>(client, "BtnDisconnect"));
             await Loopback.WaitUntil(() => Loopback.Find<TextBlock>(client, "StatusText").Text == "Disconnected");
             await WaitForLog(server, "Client disconnected");
-            Loopback.Click(Loopback.Find<Button>(server, "BtnDisconnect"));
+            Ui.Click(Loopback.Find<Button>(server, "BtnDisconnect"));
             await Loopback.WaitUntil(() => Loopback.Find<TextBlock>(server, "StatusText").Text == "Disconnected");
             await WaitForLog(server, "Server stopped from UI");
             await Task.Delay(300);
@@ -151,7 +151,7 @@ public class MainWindowSendTests : SeededSuites
             {
                 SetConnection("S", ((System.Net.IPEndPoint)busy.LocalEndpoint).Port, 0);
                 var window = await Open();
-                Loopback.Click(Loopback.Find<Button>(window, "BtnConnect"));
+                Ui.Click(Loopback.Find<Button>(window, "BtnConnect"));
 
                 await WaitForLog(window, "Failed to start server");
                 Loopback.Find<TextBlock>(window, "StatusText").Text.ShouldBe("Disconnected");

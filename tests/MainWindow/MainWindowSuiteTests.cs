@@ -54,7 +54,7 @@ public class MainWindowSuiteTests : SeededSuites
             }
             await Loopback.WaitUntil(() => RunLog().Split("CLIENT <<   Received response").Length == 3);
             RunLog().ShouldNotContain("EXPECTED");
-            Loopback.Click(Loopback.ButtonWithText(run, "Close"));
+            Ui.Click(Ui.ButtonWith(run, "Close"));
             window.Close();
         });
     }
@@ -77,27 +77,27 @@ public class MainWindowSuiteTests : SeededSuites
             var create = await Dialog<TestSuiteEditorWindow>(window);
             await Loopback.WaitUntil(() => Loopback.Find<ComboBox>(create, "CmbSpec").SelectedItem != null);
             Loopback.Find<TextBox>(create, "TxtName").Text = "Refunds";
-            Loopback.Click(Loopback.ButtonWithText(create, "Save"));
+            Ui.Click(Ui.ButtonWith(create, "Save"));
             await Loopback.WaitUntil(() => TreeShows(window, "Refunds"));
 
             Choose(SuiteMenu(window, "Refunds"), "Edit suite");
             var edit = await Dialog<TestSuiteEditorWindow>(window);
             await Loopback.WaitUntil(() => Loopback.Find<TextBox>(edit, "TxtName").Text == "Refunds");
             Loopback.Find<TextBox>(edit, "TxtName").Text = "Refunds and voids";
-            Loopback.Click(Loopback.ButtonWithText(edit, "Save"));
+            Ui.Click(Ui.ButtonWith(edit, "Save"));
             await Loopback.WaitUntil(() => TreeShows(window, "Refunds and voids"));
 
             // Cancel in the confirmation keeps the suite; Delete removes it with its cases.
             Choose(SuiteMenu(window, "Retired"), "Delete suite");
             var keep = await Dialog<Window>(window);
-            Loopback.Click(Loopback.ButtonWithText(keep, "Cancel"));
+            Ui.Click(Ui.ButtonWith(keep, "Cancel"));
             await Loopback.WaitUntil(() => window.OwnedWindows.Count == 0);
             TreeShows(window, "Retired").ShouldBeTrue();
 
             Choose(SuiteMenu(window, "Retired"), "Delete suite");
             var confirm = await Dialog<Window>(window);
             confirm.GetLogicalDescendants().OfType<TextBlock>().ShouldContain(t => t.Text == "Delete the suite 'Retired' and its 1 test case(s)?");
-            Loopback.Click(Loopback.ButtonWithText(confirm, "Delete"));
+            Ui.Click(Ui.ButtonWith(confirm, "Delete"));
             await Loopback.WaitUntil(() => !TreeShows(window, "Retired"));
             TreeShows(window, "Refunds and voids").ShouldBeTrue();
             window.Close();

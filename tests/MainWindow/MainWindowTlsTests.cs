@@ -78,7 +78,7 @@ public class MainWindowTlsTests : SeededSuites
                 // Without the certificate the host's self-signed one is not trusted.
                 SetConnection("C", port, 0, useSsl: true);
                 var untrusting = await Open();
-                Loopback.Click(Loopback.Find<Button>(untrusting, "BtnConnect"));
+                Ui.Click(Loopback.Find<Button>(untrusting, "BtnConnect"));
                 await WaitForLog(untrusting, "Connection failed");
                 Loopback.Find<TextBlock>(untrusting, "StatusText").Text.ShouldBe("Disconnected");
                 untrusting.Close();

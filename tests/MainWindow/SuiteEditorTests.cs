@@ -29,7 +29,7 @@ public class SuiteEditorTests
             Loopback.Find<TextBlock>(create, "TxtHeader").Text.ShouldBe("New Test Suite");
             Loopback.Find<ComboBox>(create, "CmbSpec").SelectedItem!.ToString().ShouldBe(spec.Name);
             Loopback.Find<TextBox>(create, "TxtName").Text = "  Purchases  ";
-            Loopback.Click(Loopback.ButtonWithText(create, "Save"));
+            Ui.Click(Ui.ButtonWith(create, "Save"));
             await Loopback.WaitUntil(() => create.IsSaved);
             suiteId = create.SavedSuite!.Id;
 
@@ -37,12 +37,12 @@ public class SuiteEditorTests
             Loopback.Find<TextBlock>(edit, "TxtHeader").Text.ShouldBe("Edit Test Suite");
             Loopback.Find<TextBox>(edit, "TxtName").Text.ShouldBe("Purchases");
             Loopback.Find<TextBox>(edit, "TxtName").Text = "Purchases EMV";
-            Loopback.Click(Loopback.ButtonWithText(edit, "Save"));
+            Ui.Click(Ui.ButtonWith(edit, "Save"));
             await Loopback.WaitUntil(() => edit.IsSaved);
 
             var cancel = await Open(suiteId, null);
             Loopback.Find<TextBox>(cancel, "TxtName").Text = "Not saved";
-            Loopback.Click(Loopback.ButtonWithText(cancel, "Cancel"));
+            Ui.Click(Ui.ButtonWith(cancel, "Cancel"));
             cancel.IsSaved.ShouldBeFalse();
         });
 

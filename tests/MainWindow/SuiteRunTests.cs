@@ -65,7 +65,7 @@ public class SuiteRunTests
             var window = new TestRunWindow(executor, new ClientTransport(client), cases, "Loopback suite");
             window.Show();
             await Loopback.WaitUntil(() => received.Count == 3);
-            Loopback.Click(Loopback.Find<Button>(window, "BtnStop"));
+            Ui.Click(Loopback.Find<Button>(window, "BtnStop"));
             await Loopback.WaitUntil(() => !Loopback.Find<Button>(window, "BtnStop").IsEnabled);
 
             Loopback.Find<TextBlock>(window, "TxtPassed").Text.ShouldBe("2");

@@ -5,6 +5,7 @@ using GalmeVik.Logger;
 using GalmeVik.Views;
 using Microsoft.Extensions.Logging;
 using static GalmeVik.Tests.Tools.ToolsTestKit;
+using static GalmeVik.Tests.Ui;
 
 namespace GalmeVik.Tests.Tools;
 

@@ -5,6 +5,7 @@ using GalmeVik.Data.Repositories;
 using GalmeVik.Views;
 using Microsoft.EntityFrameworkCore;
 using static GalmeVik.Tests.Tools.ToolsTestKit;
+using static GalmeVik.Tests.Ui;
 
 namespace GalmeVik.Tests.Tools;
 

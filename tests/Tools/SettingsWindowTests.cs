@@ -8,6 +8,7 @@ using GalmeVik.Data.Services;
 using GalmeVik.Logger;
 using GalmeVik.Views;
 using static GalmeVik.Tests.Tools.ToolsTestKit;
+using static GalmeVik.Tests.Ui;
 
 namespace GalmeVik.Tests.Tools;
 

@@ -4,6 +4,7 @@ using Avalonia.LogicalTree;
 using GalmeVik.Data;
 using GalmeVik.Data.Repositories;
 using GalmeVik.Data.Services;
+using static GalmeVik.Tests.Ui;
 
 namespace GalmeVik.Tests.Tools;
 
@@ -24,22 +25,6 @@ internal static class ToolsTestKit
         KeyStore.Initialize();
         CryptoKeyRepository.EnsureSchema(KeyStore.Current);
         _prepared = true;
-    }
-
-    public static Button ButtonWith(Control root, string content) =>
-        root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == content);
-
-    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    /// <summary>Lets the UI thread run until the condition holds, or fails after a few seconds.</summary>
-    public static async Task Until(Func<bool> condition, string what)
-    {
-        for (var i = 0; i < 300; i++)
-        {
-            if (condition()) return;
-            await Task.Delay(20);
-        }
-        throw new TimeoutException("Timed out waiting for " + what);
     }
 
     /// <summary>Waits for the dialog the window opened and clicks its button.</summary>
