@@ -36,7 +36,7 @@ public static class SubFieldComposer
     /// </summary>
     public static string Compose(IsoSubField container, SubFieldComposition inherited)
     {
-        // Inherit is resolved one level at a time, against the composition the caller passes down.
+        // Auto is resolved one level at a time, against the composition the caller passes down.
         var composition = container.Composition == SubFieldComposition.Auto
             ? inherited
             : container.Composition;
