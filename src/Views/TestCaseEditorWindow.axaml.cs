@@ -96,6 +96,7 @@ public partial class TestCaseEditorWindow : Window
         {
             var c = SpecRowClone.Field(f);
             c.Level = 0;
+            c.GenerateMethod = f.GenerateMethod;
 
             for (var i = 0; i < c.SubFields.Count; i++)
                 InitialiseSubField(c.SubFields[i], c, null, i);
