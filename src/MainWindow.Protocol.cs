@@ -82,9 +82,10 @@ public partial class MainWindow
         _logger.LogInformation("Running suite '{Suite}': {Count} test case(s) over the {Transport}.",
             suite.Name, sendable.Count, transport.Description);
 
-        // The run window judges each reply; the live log must not judge them by the rules of the
-        // last single Send.
+        // The run window judges each reply; the live log must not judge them by the rules, nor
+        // read them with the spec, of the last single Send.
         _lastRequestRules = new List<ValidationRule>();
+        _lastRequestSpec = null;
 
         var runWindow = new GalmeVik.Views.TestRunWindow(executor, transport, sendable, suite.Name);
         await runWindow.ShowDialog(this);
@@ -825,8 +826,9 @@ public partial class MainWindow
         ActiveProfileId  = picker.SelectedProfileId;
         ActiveSpecLabel.Text = chosen.Name;
         // The cache can hold the previous active profile as a fallback for unknown IDs, so it is
-        // cleared on every switch.
+        // cleared on every switch, and replies are read with the new active spec.
         _specCache.Clear();
+        _lastRequestSpec = null;
         // The previous selection belonged to the old profile's tree, which is reloaded below, so
         // the selection and Send button are reset.
         _selectedTestCaseId     = null;

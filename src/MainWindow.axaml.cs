@@ -214,16 +214,14 @@ namespace GalmeVik
             string flow;
             if (testCase.ResponseEnabled)
             {
-                // A responder case waits for the request and answers with its response MTI.
-                flow = $"{request} ← {testCase.ResponseMti}";
+                // A responder case waits for the request and answers with its response MTI, or
+                // with the request's next message function when it has none.
+                flow = $"{request} ← {ResponderEngine.ResolveMti(testCase.ResponseMti, testCase.Mti)}";
             }
             else
             {
                 // ISO 8583 answers a request with the next message function: 0200 → 0210.
-                string reply = testCase.Mti.Length == 4 && char.IsDigit(testCase.Mti[2])
-                    ? testCase.Mti[..2] + (char)(testCase.Mti[2] + 1) + testCase.Mti[3]
-                    : "?";
-                flow = $"{request} → {reply}";
+                flow = $"{request} → {ResponderEngine.ResolveMti(null, testCase.Mti)}";
             }
             if (testCase.ReversalEnabled)
             {
@@ -262,17 +260,34 @@ namespace GalmeVik
             return menu;
         }
 
-        private static MenuItem SuiteMenuItem(string header, Func<Task> action)
+        private MenuItem SuiteMenuItem(string header, Func<Task> action)
         {
             var item = new MenuItem { Header = header };
-            item.Click += async (_, _) => await action();
+            item.Click += async (_, _) =>
+            {
+                try
+                {
+                    await action();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "The suite menu's '{Header}' failed.", header);
+                }
+            };
             return item;
         }
 
         // The tree panel's own menu, so a suite can be made while the tree is still empty.
         private async void MnuNewSuite_Click(object? sender, RoutedEventArgs e)
         {
-            await OpenSuiteEditorAsync(null);
+            try
+            {
+                await OpenSuiteEditorAsync(null);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Could not open the suite editor.");
+            }
         }
 
         /// <summary>

@@ -144,9 +144,9 @@ namespace GalmeVik.Views
         private void LoadSpecToEditor(SpecProfile spec)
         {
             _currentSpec = spec;
-            // The id is looked up by name, so a spec that has never been saved gets no id, and
-            // Save then creates it instead of overwriting.
-            _currentSpecId = _loader.GetProfileId(spec.Name);
+            // Only the loader's saved object gets the id stored under its name, so a spec that has
+            // never been saved gets no id, and Save then creates it instead of overwriting.
+            _currentSpecId = ReferenceEquals(_loader.GetProfile(spec.Name), spec) ? _loader.GetProfileId(spec.Name) : null;
 
             // Basic info
             TxtName.Text = spec.Name;
@@ -251,6 +251,7 @@ namespace GalmeVik.Views
                     LengthEncoding = f.LengthEncoding,
                     Presence = f.Presence,
                     Description = f.Description,
+                    GenerateMethod = f.GenerateMethod,
                     Composition = f.Composition,
                     WrapperTag = f.WrapperTag,
                     SubFields = f.SubFields?.Select(CopySubField).ToList() ?? new List<IsoSubField>()
@@ -451,7 +452,8 @@ namespace GalmeVik.Views
                     Encoding = FieldEncoding.ASCII,
                     LengthEncoding = LengthEncoding.ASCII,
                     Presence = FieldPresence.Optional,
-                    Description = string.Empty
+                    Description = string.Empty,
+                    GenerateMethod = GenerationMethod.Static
                 }
             };
 

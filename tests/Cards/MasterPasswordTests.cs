@@ -94,20 +94,9 @@ public class MasterPasswordTests
 
         try
         {
-            // Set, as Settings does it: the password comes from the dialog.
-            var owner = new Window();
-            owner.Show();
-            var dialog = new MasterPasswordDialog();
-            var result = dialog.ShowDialog<bool>(owner);
-            Named<TextBox>(dialog, "TxtPassword").Text = "first password";
-            Named<TextBox>(dialog, "TxtConfirm").Text = "first password";
-            await Until(() => Named<Button>(dialog, "BtnApply").IsEnabled, "apply to enable");
-            Click(ButtonWith(dialog, "Set password"));
-            (await result).ShouldBeTrue();
-            owner.Close();
-
-            KeyStore.SetMasterPassword(dialog.Password);
-            password = dialog.Password;
+            // Set: the Settings window's path through the dialog is its own test.
+            KeyStore.SetMasterPassword("first password");
+            password = "first password";
 
             KeyStore.Mode.ShouldBe(KeyStore.ModeMasterPassword);
             var underPassword = RawSecrets(keyId, profileId);

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using GalmeVik.Core.Crypto;
 using GalmeVik.Core.Iso8583.Models;
 using GalmeVik.Data.Context;
@@ -53,7 +54,9 @@ public class MainWindowResponderTests : SeededSuites
                 Name = "EMV purchase", Mti = "0200", ResponseEnabled = true, ResponseMti = "0210", LinkedCardProfileId = cardId,
                 FieldValuesJson = Fields((3, "Static", "000000")),
                 ResponseFieldValuesJson = EmvResponse,
-            });
+            },
+            // Matches none of the requests below; its row shows the reply MTI the responder works out.
+            new TestCase { Name = "Advice", Mti = "0190", ResponseEnabled = true, FieldValuesJson = Fields((3, "Static", "990000")) });
         int port = Loopback.FreePort();
         var engine = Loopback.Engine();
         string arqc = ArqcBuilder.Compute(new Dictionary<string, string> { ["9F36"] = "000A", ["9F37"] = "12345678" }, Imk, Pan, "00").Arqc;
@@ -64,6 +67,7 @@ public class MainWindowResponderTests : SeededSuites
             SetConnection("S", port, 0);
             var window = await Open();
             await Connect(window, "Server Running");
+            window.GetLogicalDescendants().OfType<Button>().Select(b => ToolTip.GetTip(b) as string).ShouldContain("Advice: 0190 ← 0100");
             await using var terminal = new TcpIsoClient(new TwoByteHeaderFramer(), NullLogger<TcpIsoClient>.Instance) { Host = "127.0.0.1", Port = port };
             terminal.MessageReceived += bytes => replies.Enqueue(engine.Parse(bytes, spec));
             await terminal.ConnectAsync();
@@ -72,7 +76,7 @@ public class MainWindowResponderTests : SeededSuites
             Select(window, "Balance inquiry");
             await Loopback.WaitUntil(() => Loopback.Find<TextBlock>(window, "SendButtonLabel").Text == "Listen for Request");
             await Send(window, iterations: 3);
-            await WaitForLog(window, "Listening as acquirer with 2 rule(s) from the suite. Waiting for 3 request(s)");
+            await WaitForLog(window, "Listening as acquirer with 3 rule(s) from the suite. Waiting for 3 request(s)");
 
             async Task Request(string mti, params (int Field, string Value)[] fields)
             {

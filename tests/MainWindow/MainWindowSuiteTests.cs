@@ -1,9 +1,11 @@
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.LogicalTree;
+using GalmeVik.Core.Iso8583.Specs;
 using GalmeVik.Data.Context;
 using GalmeVik.Data.Models;
 using GalmeVik.Views;
+using Microsoft.Extensions.Logging.Abstractions;
 using static GalmeVik.Tests.MainWindow.MainKit;
 
 namespace GalmeVik.Tests.MainWindow;
@@ -19,8 +21,15 @@ public class MainWindowSuiteTests : SeededSuites
     {
         Loopback.PrepareDatabase();
         var (spec, specId) = Loopback.SeedSpec();
-        await SeedSuite("Nightly", specId,
-            SuiteRunTests.Case("Approved", "000401", specId, "00"),
+        // The suite belongs to a copy of the seed's profile, made active after a single Send.
+        var (copy, _) = Loopback.SeedSpec();
+        copy.Name = "Nightly profile " + Guid.NewGuid().ToString("N")[..6];
+        var loader = new SpecProfileLoader(NullLogger<SpecProfileLoader>.Instance);
+        loader.SaveProfile(copy);
+        int copyId = loader.GetProfileId(copy.Name)!.Value;
+        await SeedSuite("Single", specId, SuiteRunTests.Case("Single decline", "000400", null, "05"));
+        await SeedSuite("Nightly", copyId,
+            SuiteRunTests.Case("Approved", "000401", copyId, "00"),
             SuiteRunTests.Case("Expects a decline", "000402", null, "05"));
         int port = Loopback.FreePort();
         await using var host = Loopback.Host(spec, port, 0, _ => "00");
@@ -31,9 +40,16 @@ public class MainWindowSuiteTests : SeededSuites
             SetConnection("C", port, 0);
             var window = await Open();
             await Connect(window, "Connected");
-            Select(window, "Expects a decline");
+            Select(window, "Single decline");
             await Send(window);
             await WaitForLog(window, "EXPECTED  FAIL");
+
+            Ui.Click(Loopback.Find<Button>(window, "BtnActiveSpec"));
+            var picker = await Dialog<SelectActiveProfileWindow>(window);
+            var profiles = Loopback.Find<ListBox>(picker, "ProfilesListBox");
+            profiles.SelectedItem = profiles.Items.OfType<SpecProfileListItem>().Single(p => p.Name == copy.Name);
+            Ui.Click(Ui.ButtonWith(picker, "Switch"));
+            await Loopback.WaitUntil(() => TreeShows(window, "Nightly"));
 
             // The suite comes from the menu it was chosen in, not from the selected case.
             Choose(SuiteMenu(window, "Nightly"), "Run suite");
@@ -54,6 +70,12 @@ public class MainWindowSuiteTests : SeededSuites
             }
             await Loopback.WaitUntil(() => RunLog().Split("CLIENT <<   Received response").Length == 3);
             RunLog().ShouldNotContain("EXPECTED");
+            // The replies are read with the active profile and stored under it for its Message Log.
+            await Loopback.WaitUntil(() =>
+            {
+                using var db = new AppDbContext();
+                return db.MessageLogs.Count(l => l.SpecId == copyId && l.Direction == "Response") == 2;
+            });
             Ui.Click(Ui.ButtonWith(run, "Close"));
             window.Close();
         });

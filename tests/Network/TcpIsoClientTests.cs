@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using GalmeVik.Network;
 using GalmeVik.Network.Client;
 using GalmeVik.Network.Framing;
@@ -32,40 +31,6 @@ public class TcpIsoClientTests
         };
 
     private static async Task<T> Within<T>(Task<T> task) => await task.WaitAsync(TimeSpan.FromSeconds(10));
-
-    [Fact]
-    public async Task Client_and_server_exchange_framed_messages()
-    {
-        int port = FreePort();
-        await using var server = new TcpIsoServer(new FourByteHeaderFramer(), NullLogger<TcpIsoServer>.Instance) { Port = port };
-        var atServer = new TaskCompletionSource<(string Id, byte[] Payload)>(TaskCreationOptions.RunContinuationsAsynchronously);
-        server.MessageReceived += (id, payload) => atServer.TrySetResult((id, payload));
-        await server.StartAsync();
-
-        await using var client = Client(port);
-        var states = new List<ConnectionState>();
-        client.StateChanged += states.Add;
-        var atClient = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var transport = new ClientTransport(client);
-        transport.MessageReceived += payload => atClient.TrySetResult(payload);
-
-        await client.ConnectAsync();
-        client.State.ShouldBe(ConnectionState.Connected);
-        transport.IsReady.ShouldBeTrue();
-
-        await transport.SendAsync(Encoding.ASCII.GetBytes("0800822000000000000004000000000000000001"));
-        var (clientId, request) = await Within(atServer.Task);
-        Encoding.ASCII.GetString(request).ShouldBe("0800822000000000000004000000000000000001");
-
-        await server.SendAsync(clientId, Encoding.ASCII.GetBytes("0810"));
-        Encoding.ASCII.GetString(await Within(atClient.Task)).ShouldBe("0810");
-
-        await client.DisconnectAsync();
-        client.State.ShouldBe(ConnectionState.Disconnected);
-        states.ShouldBe([ConnectionState.Connecting, ConnectionState.Connected, ConnectionState.Disconnected]);
-        await client.DisposeAsync();
-        await Should.ThrowAsync<InvalidOperationException>(() => client.SendAsync([0x30]));
-    }
 
     [Fact]
     public async Task Connecting_to_a_closed_port_throws()

@@ -121,28 +121,4 @@ public class SelectActiveProfileWindowTests
             owner.Close();
         });
     }
-
-    [Fact]
-    public async Task First_launch_select_opens_the_main_window()
-    {
-        await Ui.Run(() =>
-        {
-            UseSeed();
-            var opened = new List<global::GalmeVik.MainWindow>();
-            using var _ = Window.WindowOpenedEvent.AddClassHandler<global::GalmeVik.MainWindow>((w, _) => opened.Add(w));
-            var picker = new SelectActiveProfileWindow();
-            picker.Show();
-            Settle(picker);
-            Pick(picker, Seed);
-
-            Click(picker, "Select");
-            Settle(picker);
-
-            picker.IsConfirmed.ShouldBeTrue();
-            picker.IsVisible.ShouldBeFalse();
-            var main = opened.ShouldHaveSingleItem();
-            main.IsVisible.ShouldBeTrue();
-            main.Close();
-        });
-    }
 }

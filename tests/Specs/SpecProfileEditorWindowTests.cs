@@ -65,12 +65,23 @@ public class SpecProfileEditorWindowTests
             Click(window, "New Spec");
             Named<TextBox>(window, "TxtName").Text.ShouldBe("New Spec");
 
-            var name = Unique("Fresh");
-            SaveAs(window, name);
+            SaveAs(window, "New Spec");
 
-            var stored = Stored(name).ShouldNotBeNull();
+            var stored = Stored("New Spec").ShouldNotBeNull();
             stored.Fields.ShouldBeEmpty();
             stored.BitmapFormat.ShouldBe(BitmapFormat.Hex);
+            var id = Loader().GetProfileId("New Spec")!.Value;
+
+            // A second, unsaved New Spec is not the saved one: Save refuses the taken name and
+            // Delete drops only the list entry.
+            Click(window, "New Spec");
+            Click(window, "Save");
+            Answer(window, "OK").ShouldContain("Another spec profile is already called 'New Spec'");
+            Click(window, "Delete");
+            Answer(window, "Delete");
+            Answer(window, "OK");
+            Loader().GetProfileId("New Spec").ShouldBe(id);
+            Loader().Delete(id);
             window.Close();
         });
     }
@@ -87,8 +98,7 @@ public class SpecProfileEditorWindowTests
             var name = Unique("Copy of seed");
             SaveAs(window, name);
 
-            Stored(name)!.Fields.Select(f => f.FieldNumber).ShouldBe(Stored(Seed)!.Fields.Select(f => f.FieldNumber));
-            Stored(Seed).ShouldNotBeNull();
+            Stored(name)!.Fields.Select(f => (f.FieldNumber, f.GenerateMethod)).ShouldBe(Stored(Seed)!.Fields.Select(f => (f.FieldNumber, f.GenerateMethod)));
             window.Close();
         });
     }
@@ -214,6 +224,7 @@ public class SpecProfileEditorWindowTests
             var name = Unique("Fielded");
             SaveAs(window, name);
             Stored(name)!.Fields.Select(f => f.FieldNumber).ShouldBe(new[] { 0, 1, 2, 5 });
+            Stored(name)!.Fields.ShouldAllBe(f => f.GenerateMethod == GenerationMethod.Static);
             window.Close();
         });
     }
