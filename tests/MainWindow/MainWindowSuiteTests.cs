@@ -1,11 +1,9 @@
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.LogicalTree;
-using GalmeVik.Core.Iso8583.Specs;
 using GalmeVik.Data.Context;
 using GalmeVik.Data.Models;
 using GalmeVik.Views;
-using Microsoft.Extensions.Logging.Abstractions;
 using static GalmeVik.Tests.MainWindow.MainKit;
 
 namespace GalmeVik.Tests.MainWindow;
@@ -23,8 +21,8 @@ public class MainWindowSuiteTests : SeededSuites
         var (spec, specId) = Loopback.SeedSpec();
         // The suite belongs to a copy of the seed's profile, made active after a single Send.
         var (copy, _) = Loopback.SeedSpec();
-        copy.Name = "Nightly profile " + Guid.NewGuid().ToString("N")[..6];
-        var loader = new SpecProfileLoader(NullLogger<SpecProfileLoader>.Instance);
+        copy.Name = Specs.SpecUi.Unique("Nightly profile");
+        var loader = Specs.SpecUi.Loader();
         loader.SaveProfile(copy);
         int copyId = loader.GetProfileId(copy.Name)!.Value;
         await SeedSuite("Single", specId, SuiteRunTests.Case("Single decline", "000400", null, "05"));

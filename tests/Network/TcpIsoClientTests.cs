@@ -1,9 +1,9 @@
-using System.Net;
 using System.Net.Sockets;
 using GalmeVik.Network;
 using GalmeVik.Network.Client;
 using GalmeVik.Network.Framing;
 using GalmeVik.Network.Server;
+using GalmeVik.Tests.MainWindow;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace GalmeVik.Tests.Network;
@@ -11,15 +11,6 @@ namespace GalmeVik.Tests.Network;
 /// <summary>A TcpIsoClient and a TcpIsoServer over loopback.</summary>
 public class TcpIsoClientTests
 {
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     private static TcpIsoClient Client(int port, bool autoReconnect = false) =>
         new(new FourByteHeaderFramer(), NullLogger<TcpIsoClient>.Instance)
         {
@@ -35,7 +26,7 @@ public class TcpIsoClientTests
     [Fact]
     public async Task Connecting_to_a_closed_port_throws()
     {
-        await using var client = Client(FreePort());
+        await using var client = Client(Loopback.FreePort());
 
         await Should.ThrowAsync<SocketException>(() => client.ConnectAsync());
         client.State.ShouldBe(ConnectionState.Error);
@@ -44,7 +35,7 @@ public class TcpIsoClientTests
     [Fact]
     public async Task A_lost_link_reconnects_when_auto_reconnect_is_on()
     {
-        int port = FreePort();
+        int port = Loopback.FreePort();
         var server = new TcpIsoServer(new FourByteHeaderFramer(), NullLogger<TcpIsoServer>.Instance) { Port = port };
         await server.StartAsync();
         await using var client = Client(port, autoReconnect: true);
