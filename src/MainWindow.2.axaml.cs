@@ -173,20 +173,20 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Starts the TCP server on the port and framer of the connection row with Id 1. The row must
-    /// exist; a missing row or a port that cannot be bound throws to the awaiting caller.
+    /// Starts the TCP server on the port and framer of the connection row that Connect loaded, the
+    /// one whose mode chose the server. A port that cannot be bound throws to the awaiting caller.
     /// </summary>
     private async Task InitServer()
     {
         using var db = new AppDbContext();
-        var connection = db.Connections.FirstOrDefault(c => c.Id == 1);
+        var connection = db.Connections.FirstOrDefault();
         _server = new TcpIsoServer(ConnectionView.CreateFramer(connection!.Frame), _loggerFactory.CreateLogger<TcpIsoServer>());
         _server.Port = connection!.Port;
-        // The handlers are attached only after StartAsync completes, so a connection or message
-        // that arrives while the server is starting reaches no handler here.
-        await _server.StartAsync();
+        // The handlers are attached before StartAsync, so a connection or message that arrives
+        // while the server is starting reaches them.
         _server.ClientConnectionChanged += OnClientConnectionChanged;
         _server.MessageReceived += OnServerMessageReceived;
+        await _server.StartAsync();
     }
 
     private void OnClientConnectionChanged(string clientId, bool connected)
@@ -202,6 +202,13 @@ public partial class MainWindow : Window
 
     private void OnServerMessageReceived(string clientId, byte[] payload)
     {
+        // Raised on the server's receive thread; the log and state below belong to the window.
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Post(() => OnServerMessageReceived(clientId, payload));
+            return;
+        }
+
         if (payload == null || payload.Length <= 0)
         {
             _logger.LogError("Payload is empty");

@@ -563,6 +563,13 @@ namespace GalmeVik
 
         private void OnMessageReceived(byte[] payload)
         {
+            // Raised on the client's receive thread; the log and state below belong to the window.
+            if (!Dispatcher.UIThread.CheckAccess())
+            {
+                Dispatcher.UIThread.Post(() => OnMessageReceived(payload));
+                return;
+            }
+
             try
             {
                 if (payload == null || payload.Length == 0)
@@ -706,9 +713,9 @@ namespace GalmeVik
                         StatusText.Foreground = new SolidColorBrush(Color.Parse("#22C55E"));
 
 
-                        // This handler is added on every successful server start, so after
-                        // repeated starts it is attached once per start.
-                        OnIsoRequestReceived += (clientId, msg) => { _logger.LogInformation("Handled externally → MTI " + msg.Mti); };
+                        // Attached on the first successful server start only, so repeated starts
+                        // do not log a request once per start.
+                        OnIsoRequestReceived ??= (clientId, msg) => { _logger.LogInformation("Handled externally → MTI " + msg.Mti); };
 
 
 
@@ -829,6 +836,11 @@ namespace GalmeVik
 
             // A case with its response enabled listens instead of sending.
             var testCase = await LoadSelectedTestCaseAsync();
+            // A second click that came in while the case loaded finds the first run already going.
+            if (_isSending)
+            {
+                return;
+            }
             // A case that fails to load (null) is sent as an ordinary message. Only a loaded case
             // with its response enabled arms the responder, which holds the sending state until it
             // disarms.

@@ -23,13 +23,14 @@ namespace GalmeVik.Network
             {
                 if (value is null)
                     return;
-                Action<string, byte[]> adapter = (_, payload) => value(payload);
-                _handlers[value] = adapter;
+                // One adapter per handler, so each subscription adds it once more and each removal takes one.
+                if (!_handlers.TryGetValue(value, out Action<string, byte[]>? adapter))
+                    _handlers[value] = adapter = (_, payload) => value(payload);
                 _server.MessageReceived += adapter;
             }
             remove
             {
-                if (value is not null && _handlers.Remove(value, out Action<string, byte[]>? adapter))
+                if (value is not null && _handlers.TryGetValue(value, out Action<string, byte[]>? adapter))
                     _server.MessageReceived -= adapter;
             }
         }

@@ -171,10 +171,8 @@ public class FieldItem : INotifyPropertyChanged
     public int SubFieldsCount
     {
         get => _subFieldsCount;
-        // SubFieldsCount decides whether CompositionResolved is empty, yet this setter does not
-        // raise a change for it; a count set after binding leaves the hint stale until Name,
-        // Encoding or Composition changes.
-        set { _subFieldsCount = value; OnPropertyChanged(nameof(SubFieldsCount)); }
+        // SubFieldsCount decides whether CompositionResolved is empty, so it raises that too.
+        set { _subFieldsCount = value; OnPropertyChanged(nameof(SubFieldsCount)); OnPropertyChanged(nameof(CompositionResolved)); }
     }
 
     /// <summary>

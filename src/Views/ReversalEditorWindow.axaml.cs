@@ -507,8 +507,9 @@ public partial class ReversalEditorWindow : Window
     {
         ApplyGenerationChoice(field, GenerationMethod.Copy, CardDataItem.Automatic);
         // Set after ApplyGenerationChoice, which would otherwise leave the source as it was when
-        // Copy was already the method.
+        // Copy was already the method; the status is then worked out again with the source set.
         field.CopyFromField = sourceFieldNumber;
+        UpdateStatus();
     }
 
     //  Filtering 

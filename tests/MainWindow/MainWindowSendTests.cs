@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Avalonia.Controls;
+using GalmeVik.Data.Context;
 using GalmeVik.Data.Models;
+using Microsoft.EntityFrameworkCore;
 using static GalmeVik.Tests.MainWindow.MainKit;
 
 namespace GalmeVik.Tests.MainWindow;
@@ -137,6 +139,34 @@ public class MainWindowSendTests : SeededSuites
             window.Close();
         });
         received.ShouldBe([("0200", "000301"), ("0400", "000301")]);
+    }
+
+    [Fact]
+    public async Task The_server_starts_on_the_connection_row_that_chose_server_mode()
+    {
+        Loopback.PrepareDatabase();
+        int port = Loopback.FreePort();
+        SetConnection("S", port, 0);
+        using (var db = new AppDbContext())
+            db.Database.ExecuteSqlRaw("UPDATE Connections SET Id = 2 WHERE Id = 1");
+        try
+        {
+            await Ui.Run(async () =>
+            {
+                var window = await Open();
+                await Connect(window, "Server Running");
+                using var probe = new System.Net.Sockets.TcpClient();
+                await probe.ConnectAsync(System.Net.IPAddress.Loopback, port);
+                Ui.Click(Loopback.Find<Button>(window, "BtnDisconnect"));
+                await WaitForLog(window, "Server stopped from UI");
+                window.Close();
+            });
+        }
+        finally
+        {
+            using var db = new AppDbContext();
+            db.Database.ExecuteSqlRaw("UPDATE Connections SET Id = 1 WHERE Id = 2");
+        }
     }
 
     [Fact]

@@ -139,12 +139,9 @@ public class TestCaseExecutor
                     : new List<ValidationRule>();
 
                 var validationResults = ValidateResponse(parsed, rules);
-                // With rules, every rule must pass. With none (empty, unparsable, or validation
-                // disabled), the case passes only if the reply parsed; an unparseable reply then
-                // fails.
-                var passed = validationResults.Count > 0
-                    ? validationResults.All(v => v.Passed)
-                    : parsed is not null;
+                // The reply must parse, and with rules every rule must pass. An unparseable reply
+                // fails even when its empty values would satisfy the rules.
+                var passed = parsed is not null && validationResults.All(v => v.Passed);
 
                 return new TestCaseResult(
                     testCase, passed, requestHex, responseHex, parsed, validationResults,

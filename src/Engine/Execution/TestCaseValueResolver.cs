@@ -478,9 +478,9 @@ public sealed class TestCaseValueResolver
                     return string.Empty;
                 }
 
-                // Persisted and advanced here, the single consumer of 9F36, so every
-                // message built takes the next value.
-                return CounterStore.Next("ATC", 0xFFFF).ToString("X4");
+                // Persisted per card and advanced here, the single consumer of 9F36, so every
+                // message built for a card takes that card's next value.
+                return CounterStore.Next($"ATC:{card.Id}", 0xFFFF).ToString("X4");
             }
 
             case "9F41":
