@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using GalmeVik.Data.Context;
+using GalmeVik.Data.Models;
 using GalmeVik.Data.Repositories;
 using GalmeVik.Views;
 
@@ -55,5 +56,30 @@ public class SuiteEditorTests
         }
         using (var db = new AppDbContext())
             (await new TestSuiteRepository(db).GetByIdAsync(suiteId)).ShouldBeNull();
+    }
+
+    [Fact]
+    public async Task Listing_a_suite_under_one_spec_then_saving_it_keeps_the_cases_of_another_spec()
+    {
+        Loopback.PrepareDatabase();
+        var (_, specId) = Loopback.SeedSpec();
+        int suiteId = await MainKit.SeedSuite("Mixed specs", specId,
+            new TestCase { Name = "Ours", Mti = "0200" }, new TestCase { Name = "Other spec", Mti = "0200", SpecId = specId + 1 });
+        try
+        {
+            using (var db = new AppDbContext())
+            {
+                var repository = new TestSuiteRepository(db);
+                (await repository.GetBySpecAsync(specId)).Single(s => s.Id == suiteId).TestCases.Single().Name.ShouldBe("Ours");
+                await repository.SaveAsync(new TestSuiteDto { Id = suiteId, Name = "Mixed specs renamed", SpecId = specId });
+            }
+            using (var db = new AppDbContext())
+                db.TestCases.Where(tc => tc.TestSuiteId == suiteId).Select(tc => tc.Name).OrderBy(n => n).ToList()
+                    .ShouldBe(["Other spec", "Ours"]);
+        }
+        finally
+        {
+            await MainKit.DropSeededSuites();
+        }
     }
 }

@@ -123,7 +123,10 @@ public class TestSuiteRepository
         // A null spec means no filter, so every suite and every case is returned.
         if (specId is null) return await GetAllAsync();
         int id = specId.Value;
+        // Read untracked: this context would take the cases filtered out below as removed from
+        // their suite, and a later SaveChanges on it would delete them.
         var suites = await _ctx.TestSuites
+            .AsNoTracking()
             .Include(s => s.TestCases)
             .Where(s => s.SpecId == id || s.SpecId == null)
             .OrderBy(s => s.Name)
