@@ -111,8 +111,9 @@ public static class SpecSync
                 continue;
             }
 
-            // A profile with no recorded hash, or one still matching the hash recorded when it was shipped, is untouched.
-            bool untouched = string.IsNullOrEmpty(match.ShippedHash) ||
+            // Only a profile still matching the hash recorded when it was shipped is untouched. With no
+            // recorded hash (an older database) an edit cannot be ruled out, so the profile is kept.
+            bool untouched = !string.IsNullOrEmpty(match.ShippedHash) &&
                              string.Equals(localHash, match.ShippedHash, StringComparison.Ordinal);
 
             if (!untouched)

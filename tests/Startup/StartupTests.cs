@@ -4,10 +4,13 @@ using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using GalmeVik.Data;
 using GalmeVik.Data.Context;
 using GalmeVik.Data.Models;
 using GalmeVik.Data.Services;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using GalmeVik.Views;
 
 namespace GalmeVik.Tests.Startup;
@@ -208,4 +211,30 @@ public class StartupTests
         clear.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Until(() => log.Text!.TrimEnd().EndsWith("Log cleared") && !log.Text.Contains("Client disconnected"));
     });
+
+    private static object? Sql(string database, string sql)
+    {
+        using var conn = new SqliteConnection($"Data Source={database};Pooling=False");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        return cmd.ExecuteScalar();
+    }
+
+    [Fact]
+    public void Spec_sync_keeps_a_hand_edited_profile_of_a_database_without_recorded_hashes()
+    {
+        var dir = Directory.CreateTempSubdirectory("galmevik-sync-").FullName;
+        string runtime = Path.Combine(dir, "simulator.db"), shipped = Path.Combine(dir, "shipped.db");
+        File.Copy(DatabaseConfig.GetSeedDatabasePath(), runtime);
+        File.Copy(DatabaseConfig.GetSeedDatabasePath(), shipped);
+        Sql(shipped, "UPDATE Specs SET Details = '{\"name\":\"shipped later\"}' WHERE ID = 1;");
+        Sql(runtime, "UPDATE Specs SET Details = '{\"name\":\"edited by hand\"}' WHERE ID = 1;");
+
+        SpecSync.Apply(NullLogger.Instance, runtime, shipped);
+
+        Sql(runtime, "SELECT Details FROM Specs WHERE ID = 1;").ShouldBe("{\"name\":\"edited by hand\"}");
+        Directory.Delete(dir, recursive: true);
+    }
+
 }
