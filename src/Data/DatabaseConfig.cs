@@ -68,7 +68,10 @@ public static class DatabaseConfig
         }
         catch
         {
-            // Starting from the seed database is the fallback, not a failure.
+            // Starting from the seed database is the fallback, not a failure. A partial copy (say,
+            // the database without its log) is removed so that it is not taken for the adopted data.
+            if (Directory.Exists(target))
+                Directory.Delete(target, recursive: true);
         }
     }
 

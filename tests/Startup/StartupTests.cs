@@ -237,4 +237,23 @@ public class StartupTests
         Directory.Delete(dir, recursive: true);
     }
 
+    [Fact]
+    public void A_legacy_data_folder_that_fails_to_copy_leaves_no_partial_database()
+    {
+        var home = Directory.CreateTempSubdirectory("galmevik-legacy-").FullName;
+        var legacy = Directory.CreateDirectory(Path.Combine(home, "NorlaRia", "Logs")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(legacy, "simulator.db"), "data");
+        // A log file that cannot be read: the copy fails after the database went across.
+        File.CreateSymbolicLink(Path.Combine(legacy, "Logs", "app.log"), Path.Combine(home, "gone.log"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        try
+        {
+            File.Exists(DatabaseConfig.GetRuntimeDatabasePath()).ShouldBeFalse();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Ui.DataHome);
+            Directory.Delete(home, recursive: true);
+        }
+    }
 }
