@@ -1,7 +1,11 @@
 using GalmeVik.Core.Iso8583.Models;
+using GalmeVik.Data.Context;
 using GalmeVik.Data.Repositories;
 using GalmeVik.Engine.Execution;
 using GalmeVik.Tests.Crypto;
+using GalmeVik.Tests.MainWindow;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace GalmeVik.Tests.Execution;
@@ -129,5 +133,31 @@ public class TestCaseValueResolverTests
 
         LookupResolver().ResolveTestCaseValues("\"text\"", null, 1).fields.ShouldBeEmpty();
         LookupResolver().ResolveTestCaseValues("   ", null, 1).fields.ShouldBeEmpty();
+    }
+
+    [Fact]
+    public void Auto_atc_takes_the_next_stored_counter_and_a_database_error_is_not_read_as_1()
+    {
+        Loopback.PrepareDatabase();
+        const string json = """
+            {"fields":[{"fieldNumber":55,"allowDE":true,"composition":"Tlv","subFields":[
+                {"name":"9F36 - ATC","allowDE":true,"generateMethod":"Auto","order":1}]}]}
+            """;
+        string Atc() => LookupResolver().ResolveTestCaseValues(json, Card(), 1).fields[55];
+
+        string first = Atc();
+        Atc().ShouldNotBe(first);
+
+        // With the counter table unreadable, the error comes out instead of the value 0001.
+        using (var db = new AppDbContext())
+            db.Database.ExecuteSqlRaw("DROP TABLE AppCounters;");
+        try
+        {
+            Should.Throw<InvalidOperationException>(() => Atc()).InnerException.ShouldBeOfType<SqliteException>();
+        }
+        finally
+        {
+            CounterStore.EnsureCreated();
+        }
     }
 }

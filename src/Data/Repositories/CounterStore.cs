@@ -53,7 +53,7 @@ namespace GalmeVik.Data.Repositories
                     if (result is not null and not DBNull)
                     {
                         // Convert.ToInt32 throws on a stored value beyond the int range, and the
-                        // catch below then returns 1.
+                        // catch below passes that on.
                         stored = Convert.ToInt32(result);
                     }
                 }
@@ -82,10 +82,11 @@ namespace GalmeVik.Data.Repositories
                 tx.Commit();
                 return next;
             }
-            catch
+            catch (Exception ex)
             {
-                // Never throw out of this helper. With no usable counter row we restart at 1.
-                return 1;
+                // Returning 1 here would hand several callers the same value, so the failure goes
+                // to the caller.
+                throw new InvalidOperationException($"Could not advance the counter '{name}'.", ex);
             }
         }
     }
