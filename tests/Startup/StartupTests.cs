@@ -241,7 +241,8 @@ public class StartupTests
     public void A_legacy_data_folder_that_fails_to_copy_leaves_no_partial_database()
     {
         var home = Directory.CreateTempSubdirectory("galmevik-legacy-").FullName;
-        var legacy = Directory.CreateDirectory(Path.Combine(home, "NorlaRia", "Logs")).Parent!.FullName;
+        var legacyName = (string)typeof(DatabaseConfig).GetField("LegacyAppFolder", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        var legacy = Directory.CreateDirectory(Path.Combine(home, legacyName, "Logs")).Parent!.FullName;
         File.WriteAllText(Path.Combine(legacy, "simulator.db"), "data");
         // A log file that cannot be read: the copy fails after the database went across.
         File.CreateSymbolicLink(Path.Combine(legacy, "Logs", "app.log"), Path.Combine(home, "gone.log"));
