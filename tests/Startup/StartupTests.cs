@@ -4,10 +4,13 @@ using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using GalmeVik.Data;
 using GalmeVik.Data.Context;
 using GalmeVik.Data.Models;
 using GalmeVik.Data.Services;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using GalmeVik.Views;
 
 namespace GalmeVik.Tests.Startup;
@@ -208,4 +211,50 @@ public class StartupTests
         clear.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Until(() => log.Text!.TrimEnd().EndsWith("Log cleared") && !log.Text.Contains("Client disconnected"));
     });
+
+    private static object? Sql(string database, string sql)
+    {
+        using var conn = new SqliteConnection($"Data Source={database};Pooling=False");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        return cmd.ExecuteScalar();
+    }
+
+    [Fact]
+    public void Spec_sync_keeps_a_hand_edited_profile_of_a_database_without_recorded_hashes()
+    {
+        var dir = Directory.CreateTempSubdirectory("galmevik-sync-").FullName;
+        string runtime = Path.Combine(dir, "simulator.db"), shipped = Path.Combine(dir, "shipped.db");
+        File.Copy(DatabaseConfig.GetSeedDatabasePath(), runtime);
+        File.Copy(DatabaseConfig.GetSeedDatabasePath(), shipped);
+        Sql(shipped, "UPDATE Specs SET Details = '{\"name\":\"shipped later\"}' WHERE ID = 1;");
+        Sql(runtime, "UPDATE Specs SET Details = '{\"name\":\"edited by hand\"}' WHERE ID = 1;");
+
+        SpecSync.Apply(NullLogger.Instance, runtime, shipped);
+
+        Sql(runtime, "SELECT Details FROM Specs WHERE ID = 1;").ShouldBe("{\"name\":\"edited by hand\"}");
+        Directory.Delete(dir, recursive: true);
+    }
+
+    [Fact]
+    public void A_legacy_data_folder_that_fails_to_copy_leaves_no_partial_database()
+    {
+        var home = Directory.CreateTempSubdirectory("galmevik-legacy-").FullName;
+        var legacyName = (string)typeof(DatabaseConfig).GetField("LegacyAppFolder", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        var legacy = Directory.CreateDirectory(Path.Combine(home, legacyName, "Logs")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(legacy, "simulator.db"), "data");
+        // A log file that cannot be read: the copy fails after the database went across.
+        File.CreateSymbolicLink(Path.Combine(legacy, "Logs", "app.log"), Path.Combine(home, "gone.log"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        try
+        {
+            File.Exists(DatabaseConfig.GetRuntimeDatabasePath()).ShouldBeFalse();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Ui.DataHome);
+            Directory.Delete(home, recursive: true);
+        }
+    }
 }
