@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using GalmeVik.Core.Crypto;
 using GalmeVik.Data.Context;
 using GalmeVik.Data.Repositories;
@@ -17,10 +18,33 @@ public class CardRulesTests
     [InlineData("1234", "4111111111111111", Cvk, "2A3D408A1977DDE9")]
     // Clear block 0612A575BA9876FE, triple-length key.
     [InlineData("123456", "5399123456789012", "0123456789ABCDEFFEDCBA98765432100011223344556677", "7B9462436121A5F9")]
+    // The first clear block under a single-length key (single DES).
+    [InlineData("1234", "4111111111111111", "0123456789ABCDEF", "C30C31411AA3D043")]
     public void Pin_block_format_0_matches_known_values(string pin, string pan, string key, string expected)
     {
         PinBlockHelper.BuildFormat0PinBlock(pin, pan, key).ShouldBe(expected);
         PinBlockHelper.DecodeFormat0PinBlock(Convert.FromHexString(expected), pan, key).ShouldBe(pin);
+    }
+
+    [Fact]
+    public void Pin_block_formats_3_and_4_fill_and_encipher_as_iso_9564_sets_out()
+    {
+        var format3 = Convert.ToHexString(PinBlockHelper.BuildFormat3PinBlock("1234"));
+        format3[..6].ShouldBe("341234");
+        format3[6..].ShouldAllBe(c => c >= 'A' && c <= 'F');
+
+        // Format 4 is undone by deciphering, XORing the PAN field (PAN length less 12, the PAN,
+        // '0' fill) and deciphering again; the random half makes each block differ.
+        using var aes = Aes.Create();
+        aes.Key = Convert.FromHexString(Cvk);
+        var panField = Convert.FromHexString("44111111111111111".PadRight(32, '0'));
+        var blocks = new[] { 0, 1 }.Select(_ => PinBlockHelper.BuildFormat4PinBlock("1234", "4111111111111111", Cvk)).ToArray();
+        blocks[0].ShouldNotBe(blocks[1]);
+        foreach (var block in blocks)
+        {
+            var middle = aes.DecryptEcb(Convert.FromHexString(block), PaddingMode.None).Zip(panField, (a, b) => (byte)(a ^ b)).ToArray();
+            Convert.ToHexString(aes.DecryptEcb(middle, PaddingMode.None))[..16].ShouldBe("441234AAAAAAAAAA");
+        }
     }
 
     [Theory]
@@ -43,6 +67,16 @@ public class CardRulesTests
     public void Pvv_matches_known_values(string pan, string pvki, string pin, string expected)
     {
         PvvHelper.ComputePvv(pan, pvki, pin, Cvk).ShouldBe(expected);
+    }
+
+    [Theory]
+    // Validation data 1111111111101234 and 1111111111101999 under DES with the left PVK half:
+    // CFA9D7F7A689F476 and 2FCAABB5C05D179E.
+    [InlineData("1234", "9776")]
+    [InlineData("1999", "2505")]
+    public void Emv_pvv_takes_four_pin_digits(string pin, string expected)
+    {
+        EmvCryptoHelper.ComputePvv(Cvk, "4111111111111111", pin).ShouldBe(expected);
     }
 
     [Theory]

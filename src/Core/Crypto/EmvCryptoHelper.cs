@@ -166,7 +166,7 @@ public static class EmvCryptoHelper
     /// <summary>
     /// Compute a PIN Verification Value (PVV).
     /// Uses the rightmost 11 digits of the PAN without its check digit,
-    /// the PVK index, and the first PIN digit, padded with zeros to 16 digits.
+    /// the PVK index, and the four leftmost PIN digits: 16 digits.
     /// The PVK half is selected by the PVK index.
     /// </summary>
     public static string ComputePvv(string pvk32Hex, string pan, string pin, int pvki = 0)
@@ -175,8 +175,8 @@ public static class EmvCryptoHelper
         var panTrim = pan.TrimStart('0');
         // Use rightmost 12 digits of PAN sans check digit (last digit)
         var panStr = panTrim.Length >= 13 ? panTrim[..^1][^12..] : panTrim[..^1].PadLeft(12, '0');
-        // Only the last 11 of those 12 digits are used; an empty PIN throws at pin[0].
-        var validationData = (panStr[^11..] + pvki.ToString() + pin[0]).PadRight(16, '0');
+        // Only the last 11 of those 12 digits are used; a PIN under 4 digits throws at pin[..4].
+        var validationData = (panStr[^11..] + pvki.ToString() + pin[..4]).PadRight(16, '0');
         var ed = HexToBytes(validationData.Substring(0, 16));
         // An index of 0 uses the left half of the PVK and any other value uses the right half.
         var key = pvki == 0 ? pvk[..8] : pvk[8..16];

@@ -7,8 +7,8 @@ namespace GalmeVik.Core.Crypto;
 ///
 /// Format 0: Zero-Padded PIN XOR PAN — most common (PIN block = pinField XOR panField, then 3DES-ECB encrypt).
 /// Format 1: PIN followed by random hex fill.
-/// Format 3: PIN followed by random decimal fill.
-/// Format 4: PIN field XOR doubled PAN field, then AES-ECB encrypt.
+/// Format 3: PIN followed by random fill from A to F.
+/// Format 4: AES-ECB encrypt the PIN field, XOR the PAN field, AES-ECB encrypt again.
 /// </summary>
 public static class PinBlockHelper
 {
@@ -112,7 +112,7 @@ public static class PinBlockHelper
         ValidatePin(pin);
         string raw = $"3{pin.Length:X}{pin}";
         while (raw.Length < 16)
-            raw += (RandomByte() % 10).ToString();
+            raw += (char)('A' + RandomByte() % 6);
         return HexToBytes(raw);
     }
 
@@ -146,33 +146,33 @@ public static class PinBlockHelper
     // ---------------------------------------------------------------
 
     /// <summary>
-    /// Builds a Format 4 PIN block: format nibble '4', real PIN length, PIN digits,
-    /// then 'F' filler to 32 hex nibbles (128 bits). XOR with the 8-byte PAN field repeated twice.
+    /// Builds the plain Format 4 PIN field: format nibble '4', real PIN length, PIN digits,
+    /// 'A' fill to 16 nibbles, then 16 random nibbles (128 bits). The PAN field enters only between
+    /// the two encipherments, so the keyed overloads apply it.
     /// </summary>
     public static byte[] BuildFormat4PinBlock(string pin, string pan)
     {
         ValidatePin(pin);
         ValidatePan(pan);
-        // The field is 32 nibbles, so the PIN and 'F' fill span 16 bytes. Only the first half of
-        // the XOR mask carries the PAN field, and the second half repeats it.
-        byte[] pinField = HexToBytes($"4{pin.Length:X}{pin}".PadRight(32, 'F'));
-        byte[] panF = BuildPanField(pan);
-        var aesPan = new byte[16];
-        // The 8-byte PAN field is copied twice, so XorBlocks, which stops at the shorter array,
-        // covers all 16 bytes.
-        Buffer.BlockCopy(panF, 0, aesPan, 0, 8);
-        Buffer.BlockCopy(panF, 0, aesPan, 8, 8);
-        return XorBlocks(pinField, aesPan);
+        // The field is 32 nibbles: the PIN and 'A' fill span the first 8 bytes, random bytes the
+        // last 8.
+        byte[] pinField = HexToBytes($"4{pin.Length:X}{pin}".PadRight(16, 'A').PadRight(32, '0'));
+        RandomNumberGenerator.Fill(pinField.AsSpan(8));
+        return pinField;
     }
 
     public static string BuildFormat4PinBlock(string pin, string pan, string pinKeyHex)
     {
-        return BytesToHex(EncryptAes(BuildFormat4PinBlock(pin, pan), ParseAesKey(pinKeyHex)));
+        return BuildFormat4PinBlock(pin, pan, ParseAesKey(pinKeyHex));
     }
 
     public static string BuildFormat4PinBlock(string pin, string pan, byte[] pinKey)
     {
-        return BytesToHex(EncryptAes(BuildFormat4PinBlock(pin, pan), ValidateAesKey(pinKey)));
+        byte[] key = ValidateAesKey(pinKey);
+        byte[] pinField = BuildFormat4PinBlock(pin, pan);
+        // PAN field: PAN length less 12, the whole PAN, then '0' fill to 32 nibbles.
+        byte[] panField = HexToBytes($"{pan.Length - 12:X}{pan}".PadRight(32, '0'));
+        return BytesToHex(EncryptAes(XorBlocks(EncryptAes(pinField, key), panField), key));
     }
 
     // ---------------------------------------------------------------
@@ -181,7 +181,7 @@ public static class PinBlockHelper
 
     private static byte[] EncryptTripleDes(byte[] data, byte[] key)
     {
-        using var tdes = TripleDES.Create();
+        using SymmetricAlgorithm tdes = key.Length == 8 ? DES.Create() : TripleDES.Create();
         tdes.Key     = key;
         tdes.Mode    = CipherMode.ECB;
         tdes.Padding = PaddingMode.None;
@@ -193,7 +193,7 @@ public static class PinBlockHelper
 
     private static byte[] DecryptTripleDes(byte[] data, byte[] key)
     {
-        using var tdes = TripleDES.Create();
+        using SymmetricAlgorithm tdes = key.Length == 8 ? DES.Create() : TripleDES.Create();
         tdes.Key     = key;
         tdes.Mode    = CipherMode.ECB;
         tdes.Padding = PaddingMode.None;
@@ -218,18 +218,18 @@ public static class PinBlockHelper
             throw new ArgumentException("PIN key must not be empty.", nameof(hexKey));
         if (hexKey.Length != 16 && hexKey.Length != 32 && hexKey.Length != 48)
             throw new ArgumentException("3DES PIN key must be 16, 32, or 48 hex chars (8, 16, or 24 bytes).", nameof(hexKey));
-        // A 16-char hex key gives 8 bytes, which is expanded to K,K,K. That is equivalent to
-        // single DES.
+        // A 16-char hex key gives 8 bytes, which is kept as a single DES key.
         return ExpandTripleDesKey(HexToBytes(hexKey));
     }
 
-    /// <summary>Expand an 8/16/24-byte raw key to the 24-byte Triple-DES key format.</summary>
+    /// <summary>Expand a 16/24-byte raw key to the 24-byte Triple-DES key format; 8 bytes stay single DES.</summary>
     private static byte[] ExpandTripleDesKey(byte[] key)
     {
-        // The 24-byte result feeds TripleDES.Key. A 16-byte key K1‖K2 becomes K1‖K2‖K1.
+        // A 24-byte result feeds TripleDES.Key. A 16-byte key K1‖K2 becomes K1‖K2‖K1. TripleDES
+        // refuses K,K,K as weak, so an 8-byte key stays 8 bytes for DES.
         return key.Length switch
         {
-            8  => key.Concat(key).Concat(key).ToArray(),               // E(K,K,K)
+            8  => key,                                                 // single DES
             16 => key[..8].Concat(key[8..]).Concat(key[..8]).ToArray(),// E(K1,K2,K1)
             24 => key,
             _  => throw new ArgumentException("3DES PIN key must be 8, 16, or 24 bytes.", nameof(key))
