@@ -69,6 +69,17 @@ public class Track2ComposerWindowTests
         composer.Close();
     });
 
+    [Theory]
+    [InlineData("[1]")]
+    [InlineData("{\"order\":[1]}")]
+    [InlineData("{\"off\":[true]}")]
+    [InlineData("{\"separator\":5}")]
+    [InlineData("{\"other\":7}")]
+    public void A_layout_with_wrong_json_kinds_falls_back_to_the_default(string json)
+    {
+        Track2Layout.Parse(json).ShouldBeSameAs(Track2Layout.Default);
+    }
+
     [Fact]
     public async Task Cancel_keeps_the_layout_it_was_given() => await Ui.Run(async () =>
     {

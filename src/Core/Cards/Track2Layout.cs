@@ -99,8 +99,8 @@ public sealed class Track2Layout
                 order.Add(key);
             }
 
-            // GetString throws InvalidOperationException for a non-string separator or other
-            // value, and only JsonException is caught here.
+            // GetString and TryGetProperty throw InvalidOperationException for a non-string value
+            // or a root that is not an object; both are caught below so that the default applies.
             return new Track2Layout
             {
                 Order = order,
@@ -109,7 +109,7 @@ public sealed class Track2Layout
                 OtherData = root.TryGetProperty(OtherKey, out var otherElement) ? otherElement.GetString() ?? string.Empty : string.Empty,
             };
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return Default;
         }
