@@ -70,6 +70,57 @@ public class IsoMessageEngineTests
         parsed.Mti.ShouldBe("0210");
     }
 
+    [Fact]
+    public void A_variable_field_with_no_maximum_builds_as_it_parses()
+    {
+        var spec = Spec(BitmapFormat.Hex);
+        spec.Fields.Add(new FieldDefinition { FieldNumber = 48, Name = "Additional data", DataType = DataType.LLLVAR, MaxLength = 0 });
+        var message = new IsoMessage { Mti = "0200", Fields = { [48] = "ABC" } };
+
+        Engine.Parse(Engine.Build(message, spec), spec).Fields[48].ShouldBe("ABC");
+    }
+
+    [Fact]
+    public void A_hand_edited_template_reads_wrong_json_kinds_as_missing()
+    {
+        const string json = """
+            {"fields":[7,{"fieldNumber":"3","value":"x"},{"fieldNumber":4,"name":12,"value":true},
+              {"fieldNumber":55,"subFields":[{"name":"9F02","length":"6","order":null,"value":"000000001500"}]}]}
+            """;
+
+        var fields = StoredFieldReader.Read(json);
+
+        fields.Select(f => (f.FieldNumber, f.Name, f.Value)).ShouldBe(new[] { (4, "", ""), (55, "", "") });
+        var sub = FieldSnapshot.Materialize(fields[1].Element)!.SubFields.ShouldHaveSingleItem();
+        (sub.Length, sub.Order, sub.Value).ShouldBe((0, 0, "000000001500"));
+    }
+
+    [Fact]
+    public void A_token_buffer_omits_a_blank_numeric_element()
+    {
+        static IsoSubField Part(SubFieldRole role, int length) => new() { Role = role, Length = length };
+        var field = new FieldDefinition
+        {
+            FieldNumber = 63,
+            Composition = SubFieldComposition.TokenBuffer,
+            SubFields =
+            {
+                new IsoSubField { Role = SubFieldRole.BufferHeader, SubFields = { Part(SubFieldRole.Count, 2), Part(SubFieldRole.TotalLength, 3) } },
+                new IsoSubField { Role = SubFieldRole.ElementHeader, Order = 1, SubFields = { Part(SubFieldRole.ElementId, 2), Part(SubFieldRole.ElementLength, 2) } },
+                new IsoSubField { Name = "Q1", Order = 2, Format = "N", Length = 4, Value = "12" },
+                new IsoSubField { Name = "Q2", Order = 3, Format = "N", Length = 4, Value = "" },
+            }
+        };
+
+        SubFieldComposer.Compose(field).ShouldBe("01008" + "Q104" + "0012");
+    }
+
+    [Fact]
+    public void A_tlv_length_near_the_int_maximum_stops_the_read()
+    {
+        TlvParser.Parse("9F0201AA" + "82847FFFFFFF00").ShouldHaveSingleItem().Tag.ShouldBe("9F02");
+    }
+
     [Theory]
     [InlineData(100, "64")]
     [InlineData(200, "81C8")]

@@ -101,8 +101,8 @@ public class FieldCodec
         };
 
         // The maximum is checked against encoded bytes, so for binary it counts bytes, not hex
-        // characters.
-        if (valueBytes.Length > def.MaxLength)
+        // characters. A MaxLength of 0 places no limit, as in decoding.
+        if (def.MaxLength > 0 && valueBytes.Length > def.MaxLength)
             throw new ArgumentException(
                 $"Field {def.FieldNumber} value length {valueBytes.Length} exceeds max {def.MaxLength}.");
 

@@ -128,7 +128,7 @@ public static class FieldSnapshot
     /// A non-number, a fractional value or a number outside the Int32 range all read as null.
     /// </summary>
     public static int? ReadInt(JsonElement el, string name) =>
-        el.TryGetProperty(name, out var v) && v.TryGetInt32(out var n) ? n : (int?)null;
+        el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : (int?)null;
 
     /// <summary>
     /// Only string-valued enums are accepted; a numeric JSON value reads as null.

@@ -34,8 +34,9 @@ public static class StoredFieldReader
 
             foreach (JsonElement element in items.EnumerateArray())
             {
-                // A missing, non-numeric or negative number maps to -1 and the element is skipped.
-                int fieldNumber = element.TryGetProperty("fieldNumber", out JsonElement n) && n.TryGetInt32(out int v)
+                // A non-object element, or a missing, non-numeric or negative number maps to -1 and
+                // the element is skipped.
+                int fieldNumber = element.ValueKind == JsonValueKind.Object && FieldSnapshot.ReadInt(element, "fieldNumber") is int v
                     ? v : -1;
                 if (fieldNumber < 0)
                     continue;
@@ -53,21 +54,21 @@ public static class StoredFieldReader
                     ? GenerationMethod.Echo
                     : ReadEnum(element, "generateMethod", GenerationMethod.Static);
 
-                // Missing text properties become empty strings, a missing allowDE leaves the field
-                // disabled, and missing numbers become 0.
+                // Missing or non-string text properties become empty strings, a missing allowDE
+                // leaves the field disabled, and missing or non-numeric numbers become 0.
                 fields.Add(new StoredField(
                     FieldNumber: fieldNumber,
-                    Name: element.TryGetProperty("name", out JsonElement n2) ? n2.GetString() ?? "" : "",
-                    Value: element.TryGetProperty("value", out JsonElement v2) ? v2.GetString() ?? "" : "",
+                    Name: FieldSnapshot.ReadString(element, "name") ?? "",
+                    Value: FieldSnapshot.ReadString(element, "value") ?? "",
                     Enabled: element.TryGetProperty("allowDE", out JsonElement a) && a.ValueKind == JsonValueKind.True,
                     Echo: legacyEcho || method == GenerationMethod.Echo,
                     HasSubFields: hasSubFields,
                     Element: element.Clone(),
-                    CopyFrom: element.TryGetProperty("copyFromField", out JsonElement c) && c.TryGetInt32(out int cv) ? cv : 0,
+                    CopyFrom: FieldSnapshot.ReadInt(element, "copyFromField") ?? 0,
                     Method: method,
                     CardItem: ReadEnum(element, "cardDataItem", CardDataItem.Automatic),
                     DataType: ReadEnum(element, "dataType", DataType.N),
-                    MaxLength: element.TryGetProperty("maxLength", out JsonElement m) && m.TryGetInt32(out int m2) ? m2 : 0));
+                    MaxLength: FieldSnapshot.ReadInt(element, "maxLength") ?? 0));
             }
         }
         catch (JsonException)

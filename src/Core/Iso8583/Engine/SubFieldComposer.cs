@@ -198,9 +198,10 @@ public static class SubFieldComposer
         {
             string value = element.IsParentField
                 ? Compose(element, SubFieldComposition.Fixed)
-                : Fit(element.Value, element.Length, element.Format);
+                : string.IsNullOrWhiteSpace(element.Value) ? string.Empty : Fit(element.Value, element.Length, element.Format);
 
-            // Empty elements are simply absent from the buffer.
+            // Empty elements are simply absent from the buffer; a blank value is not fitted, so
+            // numeric zero padding does not make it look populated.
             if (value.Trim().Length == 0)
                 continue;
 

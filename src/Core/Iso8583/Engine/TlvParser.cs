@@ -97,7 +97,7 @@ public static class TlvParser
                 int extra = length & 0x7F;
 
                 // An extra count of 0 or above 4 is rejected; four bytes can still shift into a
-                // negative int, which the check below catches.
+                // negative int, or one near the int maximum, which the check below catches.
                 if (extra == 0 || extra > 4 || position + extra > bytes.Length)
                     break;
 
@@ -106,7 +106,7 @@ public static class TlvParser
                     length = (length << 8) | bytes[position++];
             }
 
-            if (length < 0 || position + length > bytes.Length)
+            if (length < 0 || length > bytes.Length - position)
                 break;
 
             string value = length == 0
