@@ -41,6 +41,8 @@ public class MainWindowSuiteTests : SeededSuites
             Select(window, "Single decline");
             await Send(window);
             await WaitForLog(window, "EXPECTED  FAIL");
+            // The switch is refused while the Send is still finishing.
+            await Loopback.WaitUntil(() => Loopback.Find<Button>(window, "BtnSend").IsEnabled);
 
             Ui.Click(Loopback.Find<Button>(window, "BtnActiveSpec"));
             var picker = await Dialog<SelectActiveProfileWindow>(window);
