@@ -79,4 +79,29 @@ public class MessageLogWindowTests
         window.FindControl<TextBlock>("TxtSummary")!.Text.ShouldBe($"No messages logged yet for profile \"{spec.Name}\".");
         window.Close();
     });
+
+    [Fact]
+    public async Task Rows_written_together_while_the_log_is_read_are_all_kept()
+    {
+        PrepareDatabase();
+        const int archiveSpec = 990002;
+        var payload = System.Text.Encoding.ASCII.GetBytes("0210F23A");
+        // SaveMessageLog writes each request and reply from the thread pool, beside the program's reads.
+        using var stop = new CancellationTokenSource();
+        var reads = Task.Run(async () =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                using (var db = new AppDbContext()) db.Specs.ToList();
+                await Task.Yield();
+            }
+        });
+        for (var round = 0; round < 50; round++)
+        {
+            await Task.WhenAll(Enumerable.Range(0, 3).Select(_ => Task.Run(() => LogAsync(archiveSpec, "Archive", "Received response", "0210", payload))));
+        }
+        stop.Cancel();
+        await reads;
+        (await CountAsync(archiveSpec)).ShouldBe(150);
+    }
 }

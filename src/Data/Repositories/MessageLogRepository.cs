@@ -72,6 +72,10 @@ namespace GalmeVik.Data.Repositories
 
         public async Task AddAsync(MessageLog log)
         {
+            // Entries are written from the thread pool beside other reads and writes, so SQLite
+            // waits up to 5 s for their locks instead of failing the write at once.
+            await _ctx.Database.OpenConnectionAsync();
+            await _ctx.Database.ExecuteSqlRawAsync("PRAGMA busy_timeout = 5000;");
             _ctx.MessageLogs.Add(log);
             await _ctx.SaveChangesAsync();
         }
