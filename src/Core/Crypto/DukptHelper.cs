@@ -121,17 +121,17 @@ public static class DukptHelper
     private static byte[] GenerateKey(byte[] key, byte[] data)
     {
         // Encrypt is the single-DES-with-whitening step on the unmasked key.
-        var leftEncrypt = Encrypt(key, data);
+        var rightHalf = Encrypt(key, data);
 
         var inverted = (byte[])key.Clone();
         for (int i = 0; i < inverted.Length; i++)
             inverted[i] ^= KeyMask[i];
 
-        var rightEncrypt = Encrypt(inverted, data);
+        var leftHalf = Encrypt(inverted, data);
 
         // The masked result goes first, then the unmasked one; swapping them changes every derived
         // key.
-        return rightEncrypt.Concat(leftEncrypt).ToArray();
+        return leftHalf.Concat(rightHalf).ToArray();
     }
 
     private static byte[] Encrypt(byte[] key, byte[] data)
