@@ -276,7 +276,7 @@ public partial class EditCardProfiles : Window
         TxtPan.Text = dto.Pan;
         TxtPanSeqNo.Text = dto.PanSeqNo;
         TxtExpiry.Text = dto.Expiry;
-        TxtServiceCode.Text = dto.Service_code;
+        TxtServiceCode.Text = dto.ServiceCode;
 
         TxtCvv.Text = dto.Cvv;
         TxtCvv2.Text = dto.Cvv2;
@@ -358,7 +358,7 @@ public partial class EditCardProfiles : Window
             Pan = TxtPan.Text?.Trim() ?? string.Empty,
             PanSeqNo = TxtPanSeqNo.Text?.Trim() ?? "00",
             Expiry = TxtExpiry.Text?.Trim() ?? string.Empty,
-            Service_code = TxtServiceCode.Text?.Trim() ?? string.Empty,
+            ServiceCode = TxtServiceCode.Text?.Trim() ?? string.Empty,
 
             Cvv = TxtCvv.Text?.Trim() ?? string.Empty,
             Cvv2 = TxtCvv2.Text?.Trim() ?? string.Empty,

@@ -143,7 +143,7 @@ public class EditCardProfilesTests
         var name = Unique("Stored");
         var id = await StoreProfileAsync(new CardProfileDto
         {
-            Name = name, Pan = Pan, Expiry = "8701", Service_code = "101", Pin = "1234", Pvki = "1",
+            Name = name, Pan = Pan, Expiry = "8701", ServiceCode = "101", Pin = "1234", Pvki = "1",
             Cvv = "999", Pvv = "0000", PinBlock = "1111222233334444", Track2 = "STORED-TRACK",
             CvkKeyId = keys.Cvk, ZpkKeyId = keys.Zpk, PvkKeyId = keys.Pvk,
         });

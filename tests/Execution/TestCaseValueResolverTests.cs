@@ -24,7 +24,7 @@ public class TestCaseValueResolverTests
         Pan = "4761739001010119",
         PanSeqNo = "01",
         Expiry = "2512",
-        Service_code = "201",
+        ServiceCode = "201",
         Cvv = "123",
         ICvv = "987",
         Track2 = "4761739001010119=25122010000012300000",

@@ -130,7 +130,7 @@ public class TestCaseEditorTests
         using var db = new AppDbContext();
         var card = await new CardProfileRepository(db, KeyStore.Current).SaveAsync(new CardProfileDto
         {
-            Name = "Visa test " + Guid.NewGuid().ToString("N")[..6], Pan = "4761739001010010", Expiry = "2512", Service_code = "201"
+            Name = "Visa test " + Guid.NewGuid().ToString("N")[..6], Pan = "4761739001010010", Expiry = "2512", ServiceCode = "201"
         });
         return card.Id;
     }

@@ -19,7 +19,7 @@ public static class CardDataCatalog
         new(CardDataItem.PanMasked, "PAN (masked)", card => card.PanMasked),
         new(CardDataItem.PanSequenceNumber, "PAN sequence number", card => card.PanSeqNo),
         new(CardDataItem.Expiry, "Expiry date", card => card.Expiry),
-        new(CardDataItem.ServiceCode, "Service code", card => card.Service_code),
+        new(CardDataItem.ServiceCode, "Service code", card => card.ServiceCode),
         new(CardDataItem.Cvv, "CVV", card => card.Cvv),
         new(CardDataItem.Cvv2, "CVV2", card => card.Cvv2),
         new(CardDataItem.ICvv, "iCVV", card => card.ICvv),

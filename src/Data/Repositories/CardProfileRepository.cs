@@ -100,7 +100,7 @@ namespace GalmeVik.Data.Repositories
 
             Pan = _crypto.Decrypt(profile.EncryptedPan),
             Expiry = _crypto.Decrypt(profile.EncryptedExpiry),
-            Service_code = _crypto.Decrypt(profile.EncryptedServiceCode),
+            ServiceCode = _crypto.Decrypt(profile.EncryptedServiceCode),
             Cvv = _crypto.Decrypt(profile.EncryptedCvv),
             Cvv2 = _crypto.Decrypt(profile.EncryptedCvv2),
             ICvv = _crypto.Decrypt(profile.EncryptedICvv),
@@ -160,7 +160,7 @@ namespace GalmeVik.Data.Repositories
 
             entity.EncryptedPan = _crypto.Encrypt(dto.Pan);
             entity.EncryptedExpiry = _crypto.Encrypt(dto.Expiry);
-            entity.EncryptedServiceCode = _crypto.Encrypt(dto.Service_code);
+            entity.EncryptedServiceCode = _crypto.Encrypt(dto.ServiceCode);
             entity.EncryptedCvv = _crypto.Encrypt(dto.Cvv);
             entity.EncryptedCvv2 = _crypto.Encrypt(dto.Cvv2);
             entity.EncryptedICvv = _crypto.Encrypt(dto.ICvv);
@@ -248,7 +248,7 @@ namespace GalmeVik.Data.Repositories
         public string PanSeqNo { get; set; } = "00";
         public string Pan { get; set; } = string.Empty;
         public string Expiry { get; set; } = string.Empty;
-        public string Service_code { get; set; } = string.Empty;
+        public string ServiceCode { get; set; } = string.Empty;
         public string Cvv { get; set; } = string.Empty;
         public string Cvv2 { get; set; } = string.Empty;
         public string ICvv { get; set; } = string.Empty;

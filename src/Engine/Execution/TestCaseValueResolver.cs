@@ -251,7 +251,7 @@ public sealed class TestCaseValueResolver
         // DE-35 cannot be attributed to the card do we fall back to a literal replacement,
         // which still requires an unambiguous match.
         var layout = Track2Layout.Parse(card.Track2Layout);
-        var values = new Track2Values(card.Pan, card.Expiry, card.Service_code, card.Pvki, card.Pvv, card.Cvv);
+        var values = new Track2Values(card.Pan, card.Expiry, card.ServiceCode, card.Pvki, card.Pvv, card.Cvv);
         // Compares against the trimmed DE-35 with an ordinal match, so only a track composed from
         // exactly these card values takes the positional swap.
         if (string.Equals(layout.Compose(values), track2.Trim(), StringComparison.Ordinal))
