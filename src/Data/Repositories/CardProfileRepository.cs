@@ -32,10 +32,10 @@ namespace GalmeVik.Data.Repositories
                 conn.Open();
 
                 var existing = new List<string>();
-                using (var pixCmd = conn.CreateCommand())
+                using (var pragmaCmd = conn.CreateCommand())
                 {
-                    pixCmd.CommandText = "PRAGMA table_info(CardProfiles);";
-                    using var reader = pixCmd.ExecuteReader();
+                    pragmaCmd.CommandText = "PRAGMA table_info(CardProfiles);";
+                    using var reader = pragmaCmd.ExecuteReader();
                     while (reader.Read())
                     {
                         existing.Add(reader.GetString(1)); // cid, name, type, notnull, dflt_value, pk
