@@ -227,7 +227,6 @@ namespace GalmeVik.Data.Repositories
             // A separate context is created here, so this runs independently of any context the
             // application injects into repositories.
             using var ctx = new AppDbContext();
-            var repo      = new CryptoKeyRepository(ctx, crypto);
             var profiles  = ctx.CardProfiles.ToList();
             if (profiles.Count == 0) return;
 
