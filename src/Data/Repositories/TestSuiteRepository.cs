@@ -84,13 +84,13 @@ public class TestSuiteRepository
     private static void BackfillSpecIds()
     {
         using var ctx = new AppDbContext();
-        var sqls = new[]
+        var targets = new[]
         {
             ("TestSuites", "Spec"),
             ("TestCases", "SpecProfileName"),
             ("MessageLogs", "SpecProfileName"),
         };
-        foreach (var (tbl, textCol) in sqls)
+        foreach (var (tbl, textCol) in targets)
         {
             // The EXISTS guard keeps rows whose name matches no Spec at NULL instead of writing a
             // NULL subquery result; if several Specs share a name, the subquery's first row wins.
