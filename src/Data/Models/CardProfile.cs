@@ -67,7 +67,7 @@ public class CardProfile
     // ARPC computation method, stored as the method name. Default Method1.
     public string ArpcMethod { get; set; } = "Method1";
 
-    // Plaintext card-security-unit text. Default empty.
+    // Plaintext Card Status Update (CSU) text. Default empty.
     public string Csu { get; set; } = string.Empty;
 
     // ── Cached display fields ───────────────────────────────────────────────────
