@@ -85,11 +85,11 @@ namespace GalmeVik.Network.Framing
 
         public async Task<byte[]> ReadFrameAsync(Stream stream, CancellationToken ct = default)
         {
-            // 1️⃣ Read TPDU (5 bytes)
+            // Read TPDU (5 bytes)
             var tpdu = new byte[5];
             await StreamHelper.ReadExactAsync(stream, tpdu, ct);
 
-            // 2️⃣ Read Length (2 bytes)
+            // Read Length (2 bytes)
             var lenBytes = new byte[2];
             await StreamHelper.ReadExactAsync(stream, lenBytes, ct);
 
@@ -98,7 +98,7 @@ namespace GalmeVik.Network.Framing
             if (length <= 0)
                 throw new Exception("Invalid payload length");
 
-            // 3️⃣ Read Payload
+            // Read Payload
             var payload = new byte[length];
             await StreamHelper.ReadExactAsync(stream, payload, ct);
 

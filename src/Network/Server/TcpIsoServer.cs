@@ -198,7 +198,7 @@ namespace GalmeVik.Network.Server
 
                 while (!ct.IsCancellationRequested)
                 {
-                    // 🔥 FRAMER reads the frame
+                    // The framer reads one frame
                     var payload = await _framer.ReadFrameAsync(stream, ct);
 
                     _logger.LogInformation("Received {Length} bytes from {ClientId}", payload.Length, clientId);
