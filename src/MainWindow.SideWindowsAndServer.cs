@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     // Side windows are singletons, one per type: re-opening an open window lifts it
     // and focuses it instead of creating another, and the entry is dropped once the
     // window closes. Opened non-modal so the main window stays usable beside them.
-    private void BtnExport_Click(object? sender, RoutedEventArgs e)
+    private void BtnCardData_Click(object? sender, RoutedEventArgs e)
     {
         _logger.LogInformation("Opening card profiles...");
         ShowSideWindow(() => new EditCardProfiles());
