@@ -21,7 +21,7 @@ public class ConnectionSetupTests
             Loopback.Find<CheckBox>(view, "ChkTls").IsChecked = true;
             Loopback.Find<TextBox>(view, "TxtTlsPath").Text = "/etc/galmevik/host.pem";
             Loopback.Find<CheckBox>(view, "ChkAutoReconnect").IsChecked = false;
-            Ui.Click(Loopback.Find<Button>(view, "BtnConnect"));
+            Ui.Click(Loopback.Find<Button>(view, "BtnSave"));
             // The saved-confirmation box opens once the row is written.
             await Loopback.WaitUntil(() => view.OwnedWindows.Count == 1);
             view.OwnedWindows[0].Close();
