@@ -258,13 +258,13 @@ public partial class MainWindow : Window
     /// </summary>
     private byte[] HandleIsoMessage(byte[] request)
     {
-        string hex = _converters.ToAscii(request);
-        _logger.LogInformation("PROCESSING MESSAGE: " + hex);
+        string ascii = _converters.ToAscii(request);
+        _logger.LogInformation("PROCESSING MESSAGE: " + ascii);
 
-        if (hex.StartsWith("0200"))
+        if (ascii.StartsWith("0200"))
             return _converters.FromAscii("0210");
 
-        if (hex.StartsWith("0800"))
+        if (ascii.StartsWith("0800"))
             return _converters.FromAscii("0810");
 
         return request;
