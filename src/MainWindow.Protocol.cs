@@ -177,7 +177,7 @@ public partial class MainWindow
                 // message if it just proved unresponsive.
                 _logger.LogError(
                     "Iteration {Iteration} timed out after {Seconds}s with no response - stopping the run.",
-                    i, 10);
+                    i, ResponseTimeoutMs / 1000);
                 break;
             }
             catch (OperationCanceledException)
