@@ -11,7 +11,7 @@ public static class IsoLogger
     {
         logger.LogInformation("====== ISO MESSAGE ======");
 
-        // 🔷 Headers
+        // Headers
         if (message.Headers.Any())
         {
             logger.LogInformation("---- Headers ----");
@@ -23,11 +23,11 @@ public static class IsoLogger
             }
         }
 
-        // 🔷 MTI
+        // MTI
         logger.LogInformation(
             $"MTI: {message.Mti}");
 
-        // 🔷 Fields
+        // Fields
         logger.LogInformation("---- Fields ----");
 
         // Fields are logged in ascending field number, whatever order they were added in.
@@ -41,7 +41,7 @@ public static class IsoLogger
             logger.LogInformation(
                 $"F{field.Key} ({fieldName}): {field.Value}");
 
-            // 🔥 SubFields
+            // SubFields
             if (def?.SubFields?.Any() == true)
             {
                 // Subfields are fixed-width and consecutive, e.g. lengths 4 and 2 over "123456"
@@ -67,7 +67,7 @@ public static class IsoLogger
                 }
             }
 
-            // 🔥 EMV Parsing (Field 55)
+            // EMV Parsing (Field 55)
             if (field.Key == 55)
             {
                 LogEmv(field.Value, fieldName, logger);

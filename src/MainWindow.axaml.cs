@@ -678,7 +678,7 @@ namespace GalmeVik
                         BtnConnect.IsEnabled = false;
                         BtnDisconnect.IsEnabled = true;
 
-                        // 🔥 UPDATE UI STATUS
+                        // UPDATE UI STATUS
                         StatusIndicator.Fill = new SolidColorBrush(Color.Parse("#22C55E"));
                         StatusText.Text = "Connected";
                         StatusText.Foreground = new SolidColorBrush(Color.Parse("#22C55E"));
