@@ -28,9 +28,7 @@ public class TwoByteHeaderFramer : IMessageFramer
         if (length <= 0 || length > 8192)
             throw new Exception($"Invalid frame length: {length}");
 
-        var data = await ReadExactAsync(stream, length, ct);
-
-        return data;
+        return await ReadExactAsync(stream, length, ct);
     }
 
     private async Task<byte[]> ReadExactAsync(Stream stream, int length, CancellationToken ct)
