@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     // Side windows are singletons, one per type: re-opening an open window lifts it
     // and focuses it instead of creating another, and the entry is dropped once the
     // window closes. Opened non-modal so the main window stays usable beside them.
-    private void BtnExport_Click(object? sender, RoutedEventArgs e)
+    private void BtnCardData_Click(object? sender, RoutedEventArgs e)
     {
         _logger.LogInformation("Opening card profiles...");
         ShowSideWindow(() => new EditCardProfiles());
@@ -258,13 +258,13 @@ public partial class MainWindow : Window
     /// </summary>
     private byte[] HandleIsoMessage(byte[] request)
     {
-        string hex = _converters.ToAscii(request);
-        _logger.LogInformation("PROCESSING MESSAGE: " + hex);
+        string ascii = _converters.ToAscii(request);
+        _logger.LogInformation("PROCESSING MESSAGE: " + ascii);
 
-        if (hex.StartsWith("0200"))
+        if (ascii.StartsWith("0200"))
             return _converters.FromAscii("0210");
 
-        if (hex.StartsWith("0800"))
+        if (ascii.StartsWith("0800"))
             return _converters.FromAscii("0810");
 
         return request;
