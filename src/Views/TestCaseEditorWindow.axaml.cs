@@ -136,7 +136,7 @@ public partial class TestCaseEditorWindow : Window
     /// </summary>
     private async Task InitializeDataAsync()
     {
-        await LoadTestSuitess();
+        await LoadTestSuites();
         await LoadCardData();
 
         if (_editTestCaseId is { } editTestCaseId)
@@ -148,11 +148,11 @@ public partial class TestCaseEditorWindow : Window
         ConfigureModeUi();
     }
 
-    private async Task LoadTestSuitess()
+    private async Task LoadTestSuites()
     {
         try
         {
-            var suites = await GetTestSuitessFromDatabase();
+            var suites = await GetTestSuitesFromDatabase();
 
             _testSuites.Clear();
             _testSuites.AddRange(suites.Select(suite => new Choice(suite.Id, suite.Name)));
@@ -350,7 +350,7 @@ public partial class TestCaseEditorWindow : Window
         }
     }
 
-    private async Task<List<TestSuites>> GetTestSuitessFromDatabase()
+    private async Task<List<TestSuites>> GetTestSuitesFromDatabase()
     {
         using var db = new AppDbContext();
         // Children of the active spec, plus shared (SpecId == null) groups.
