@@ -667,8 +667,8 @@ public partial class EditCardProfiles : Window
 
         var orderDescription = layout.IsDefault ? "the default order" : "this card's saved order";
         // A longer result is still written out. The hint only warns when it exceeds 37 characters.
-        TxtTrack2Hint.Text = composed.Length > 37
-            ? $"Rebuilt in {orderDescription} - {composed.Length} characters, over the {37} ISO/IEC 7813 allows."
+        TxtTrack2Hint.Text = composed.Length > Track2Layout.MaxDataLength
+            ? $"Rebuilt in {orderDescription} - {composed.Length} characters, over the {Track2Layout.MaxDataLength} ISO/IEC 7813 allows."
             : $"Rebuilt in {orderDescription} - {composed.Length} characters.";
     }
 
