@@ -260,8 +260,8 @@ public partial class SettingsWindow : Window
 
         // Every keystroke is pushed to the store and applied live, but an unparsable entry stores
         // the default colour, so a half-typed value like "#12" never reaches ApplyLogColors.
-        SettingsStore.LogBackground = Normalize(TxtLogBg.Text, "#000000");
-        SettingsStore.LogForeground = Normalize(TxtLogFg.Text, "#22C55E");
+        SettingsStore.LogBackground = Normalize(TxtLogBg.Text, SettingsStore.DefaultLogBackground);
+        SettingsStore.LogForeground = Normalize(TxtLogFg.Text, SettingsStore.DefaultLogForeground);
         SettingsStore.ApplyLogColors();
 
         // Thresholds follow WCAG: 7:1 is AAA and 4.5:1 is the AA minimum for body text; 3:1 is the
@@ -416,11 +416,11 @@ public partial class SettingsWindow : Window
 
     private void BtnReset_Click(object? sender, RoutedEventArgs e)
     {
-        SettingsStore.Theme = "System";
+        SettingsStore.Theme = SettingsStore.ThemeSystem;
         SettingsStore.WriteLogFiles = true;
-        SettingsStore.MaxLogFileSizeKb = 5120;
-        SettingsStore.LogBackground = "#000000";
-        SettingsStore.LogForeground = "#22C55E";
+        SettingsStore.MaxLogFileSizeKb = SettingsStore.DefaultMaxLogFileSizeKb;
+        SettingsStore.LogBackground = SettingsStore.DefaultLogBackground;
+        SettingsStore.LogForeground = SettingsStore.DefaultLogForeground;
         // Reset changes values only live; like other edits it is rolled back on close unless Save
         // is pressed.
         SettingsStore.ResetLogDirectory();
