@@ -454,9 +454,7 @@ public partial class ReversalEditorWindow : Window
                     ? CheckIcon()
                     : null
             };
-            // Copied into a local for the closure so each entry keeps its own field number.
-            var source = fieldNumber;
-            choice.Click += (_, _) => ApplyCopyChoice(field, source);
+            choice.Click += (_, _) => ApplyCopyChoice(field, fieldNumber);
             choices.Add(choice);
         }
 

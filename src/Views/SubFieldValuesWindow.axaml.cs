@@ -113,11 +113,9 @@ public partial class SubFieldValuesWindow : Window
         foreach (var method in subField.GenerateMethods)
         {
             var item = new MenuItem { Header = MethodHeader(method) };
-            // Each menu item keeps its own method for its click handler.
-            var chosen = method;
             // The source field only matters for Copy and is cleared to zero otherwise, so plain
             // methods pass zero.
-            item.Click += (_, _) => ApplyGenerationChoice(subField, chosen, 0);
+            item.Click += (_, _) => ApplyGenerationChoice(subField, method, 0);
             if (subField.GenerateMethod == method)
                 item.Icon = CheckIcon();
             flyout.Items.Add(item);
@@ -149,9 +147,7 @@ public partial class SubFieldValuesWindow : Window
                 Icon = subField.GenerateMethod == GenerationMethod.Copy && subField.CopyFromField == source
                     ? CheckIcon() : null
             };
-            // Each item copies from its own request field.
-            var local = source;
-            item.Click += (_, _) => ApplyGenerationChoice(subField, GenerationMethod.Copy, local);
+            item.Click += (_, _) => ApplyGenerationChoice(subField, GenerationMethod.Copy, source);
             items.Add(item);
         }
         return items;

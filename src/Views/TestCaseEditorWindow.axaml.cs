@@ -413,9 +413,7 @@ public partial class TestCaseEditorWindow : Window
                             ? CheckIcon()
                             : null
                     };
-                    // Copied into a local so each click handler keeps its own item.
-                    var chosen = item;
-                    subMenu.Click += (_, _) => ApplyGenerationChoice(field, GenerationMethod.CardData, chosen);
+                    subMenu.Click += (_, _) => ApplyGenerationChoice(field, GenerationMethod.CardData, item);
                     items.Add(subMenu);
                 }
 
@@ -423,9 +421,8 @@ public partial class TestCaseEditorWindow : Window
             }
             else
             {
-                var chosen = method;
                 // Choosing any non-card method resets the card item to Automatic.
-                row.Click += (_, _) => ApplyGenerationChoice(field, chosen, CardDataItem.Automatic);
+                row.Click += (_, _) => ApplyGenerationChoice(field, method, CardDataItem.Automatic);
             }
 
             if (field.GenerateMethod == method)
