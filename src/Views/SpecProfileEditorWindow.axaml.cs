@@ -390,7 +390,7 @@ namespace GalmeVik.Views
             LoadAllSpecs();
         }
 
-        private async void BtnAddHeader_Click(object? sender, RoutedEventArgs e)
+        private void BtnAddHeader_Click(object? sender, RoutedEventArgs e)
         {
             _headers.Add(new HeaderItem
             {
@@ -398,8 +398,6 @@ namespace GalmeVik.Views
                 Encoding = FieldEncoding.ASCII,
                 Length = 0
             });
-
-            await System.Threading.Tasks.Task.CompletedTask;
         }
 
         private void BtnDeleteHeader_Click(object? sender, RoutedEventArgs e)
