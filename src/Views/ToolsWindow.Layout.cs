@@ -95,12 +95,12 @@ public partial class ToolsWindow : Window
     private Control BuildCardValuesTab()
     {
         // maxLength 0 is the Input default and leaves the box unlimited. The PAN length is
-        // enforced by the digit count in RecalcCardValues instead.
+        // enforced by the digit count in CardValue_Changed instead.
         TxtCvPan = Input("TxtCvPan", "16 or 19 digits", CardValue_Changed, 8);
         TxtCvExpiry = Input("TxtCvExpiry", "2512", CardValue_Changed, 8, maxLength: 4);
         TxtCvService = Input("TxtCvService", "201", CardValue_Changed, 8, maxLength: 3);
         TxtCvPin = Input("TxtCvPin", "1234", CardValue_Changed, 8);
-        // The PVKI starts at "1", the lowest value RecalcCardValues accepts.
+        // The PVKI starts at "1", the lowest value CardValue_Changed accepts.
         TxtCvPvki = Input("TxtCvPvki", null, CardValue_Changed, 8, text: "1", maxLength: 1);
         Grid.SetColumnSpan(TxtCvPan, 3);
 
