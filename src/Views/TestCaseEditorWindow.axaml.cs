@@ -136,7 +136,7 @@ public partial class TestCaseEditorWindow : Window
     /// </summary>
     private async Task InitializeDataAsync()
     {
-        await LoadTestSuitess();
+        await LoadTestSuites();
         await LoadCardData();
 
         if (_editTestCaseId is { } editTestCaseId)
@@ -148,11 +148,11 @@ public partial class TestCaseEditorWindow : Window
         ConfigureModeUi();
     }
 
-    private async Task LoadTestSuitess()
+    private async Task LoadTestSuites()
     {
         try
         {
-            var suites = await GetTestSuitessFromDatabase();
+            var suites = await GetTestSuitesFromDatabase();
 
             _testSuites.Clear();
             _testSuites.AddRange(suites.Select(suite => new Choice(suite.Id, suite.Name)));
@@ -350,7 +350,7 @@ public partial class TestCaseEditorWindow : Window
         }
     }
 
-    private async Task<List<TestSuites>> GetTestSuitessFromDatabase()
+    private async Task<List<TestSuites>> GetTestSuitesFromDatabase()
     {
         using var db = new AppDbContext();
         // Children of the active spec, plus shared (SpecId == null) groups.
@@ -413,9 +413,7 @@ public partial class TestCaseEditorWindow : Window
                             ? CheckIcon()
                             : null
                     };
-                    // Copied into a local so each click handler keeps its own item.
-                    var chosen = item;
-                    subMenu.Click += (_, _) => ApplyGenerationChoice(field, GenerationMethod.CardData, chosen);
+                    subMenu.Click += (_, _) => ApplyGenerationChoice(field, GenerationMethod.CardData, item);
                     items.Add(subMenu);
                 }
 
@@ -423,9 +421,8 @@ public partial class TestCaseEditorWindow : Window
             }
             else
             {
-                var chosen = method;
                 // Choosing any non-card method resets the card item to Automatic.
-                row.Click += (_, _) => ApplyGenerationChoice(field, chosen, CardDataItem.Automatic);
+                row.Click += (_, _) => ApplyGenerationChoice(field, method, CardDataItem.Automatic);
             }
 
             if (field.GenerateMethod == method)
